@@ -359,20 +359,20 @@ internal sealed class Person
         if (Coat)
         {
             // A coat gets no lower-body strip, so the coat colour covers the hips.
-            f.Add(R("top"), Local(CoatSide).Select(Torso).Select(M).ToList().Smooth(amount: 5), close: false, opaque: true);
+            f.Add(R("top"), Local(CoatSide).Select(Torso).Select(M).ToList().Smooth(amount: 5), sharp: false, mask: true);
         }
         else
         {
             var torso = Local(Woman ? WomanSide : ManSide).Select(Torso).Select(M).ToList().Smooth(amount: 5);
             // A dress colours the whole torso outline with the bottom role.
-            f.Add(R(Lower == "dress" ? "bottom" : "top"), torso, close: false, opaque: true);
+            f.Add(R(Lower == "dress" ? "bottom" : "top"), torso, sharp: false, mask: true);
             if (!hemmed)
             {
                 // Keeps the part of the torso below 0.06 H above the hip and paints it
                 // bottom-coloured with no line; fewer than three points cannot enclose an area, so
                 // that case is skipped.
                 var legEdge = torso.ClipY(-1e9, hip.Y + L(0.06));
-                if (legEdge.Count >= 3) f.Add(R("bottom"), legEdge, close: false, opaque: false).Line = LineMode.None;
+                if (legEdge.Count >= 3) f.Add(R("bottom"), legEdge, sharp: false, mask: false).Line = LineMode.None;
             }
         }
         // Near leg after the torso, so the distal segments sit above the
@@ -399,7 +399,7 @@ internal sealed class Person
                 new(rightHem - L(0.010), hemY), new(rightHem, hemY + L(0.020)),
                 M(Torso(new V2(0.065 * H, 0))),
             };
-            f.Add(R("bottom"), hem.Smooth(amount: 4), close: false, opaque: true);
+            f.Add(R("bottom"), hem.Smooth(amount: 4), sharp: false, mask: true);
         }
 
         // Neck.
@@ -418,7 +418,7 @@ internal sealed class Person
         // -0.15, and falls to 1/e of that 0.13 to either side.
         f.Add(R("skin"), Radial(head, 60, a =>
             HeadRx * HeadRy / Math.Sqrt(HeadRy * HeadRy * Math.Cos(a) * Math.Cos(a)
-                + HeadRx * HeadRx * Math.Sin(a) * Math.Sin(a)) + noseOf(a)), close: false, opaque: true);
+                + HeadRx * HeadRx * Math.Sin(a) * Math.Sin(a)) + noseOf(a)), sharp: false, mask: true);
         // Hair goes over the face, and Between then fires before the near arm is drawn.
         DrawHairSide(f, head);
         Between?.Invoke(f, this);
@@ -434,7 +434,7 @@ internal sealed class Person
         Limb(f, role, hip, 0.056, knee, 0.037, back);
         Limb(f, role, knee, 0.035, ankle, 0.022, back, openStart: true);
         // The shoe also takes the back flag, so the far foot is laid back together with its leg.
-        f.Add(R("shoe"), shoe, close: false, opaque: true).Back = back;
+        f.Add(R("shoe"), shoe, sharp: false, mask: true).Back = back;
     }
 
     /// <summary>Sleeve and hand of one side-view arm.</summary>
@@ -471,43 +471,43 @@ internal sealed class Person
         switch (Hair)
         {
             case "cap":
-                f.Add(R("hair"), Cap(1.06, 0.10), close: false, opaque: true);
+                f.Add(R("hair"), Cap(1.06, 0.10), sharp: false, mask: true);
                 // The crown is the part of a slightly larger ellipse that lies above 0.25 HeadRy
                 // over the head centre.
                 f.Add(R("acc"), Geo.ClipY(Geo.Ellipse(head + new V2(0, L(0.004)), HeadRx * 1.10, HeadRy * 1.12, 0, 48),
-                    head.Y + HeadRy * 0.25, 1e9), close: false, opaque: true);
+                    head.Y + HeadRy * 0.25, 1e9), sharp: false, mask: true);
                 // The peak is centred 1.25 HeadRx ahead of the head, on the +x side.
                 f.Add(R("acc"), Geo.RoundedRect(head + new V2(HeadRx * 1.25, HeadRy * 0.3),
                     HeadRx * 1.1, L(0.008), L(0.004), 3), true, true);
                 break;
             case "hardhat":
                 f.Add(R("acc"), Geo.ClipY(Geo.Ellipse(head + new V2(0, L(0.010)), HeadRx * 1.22, HeadRy * 1.12, 0, 48),
-                    head.Y + HeadRy * 0.18, 1e9), close: false, opaque: true);
+                    head.Y + HeadRy * 0.18, 1e9), sharp: false, mask: true);
                 f.Add(R("acc"), Geo.RoundedRect(head + new V2(HeadRx * 0.2, HeadRy * 0.2),
                     HeadRx * 2.9, L(0.010), L(0.004), 3), true, true);
                 break;
             case "sunhat":
-                f.Add(R("hair"), Cap(1.06, 0.10), close: false, opaque: true);
+                f.Add(R("hair"), Cap(1.06, 0.10), sharp: false, mask: true);
                 f.Add(R("acc"), Geo.ClipY(Geo.Ellipse(head + new V2(0, L(0.012)), HeadRx * 1.05, HeadRy * 1.1, 0, 40),
-                    head.Y + HeadRy * 0.30, 1e9), close: false, opaque: true);
+                    head.Y + HeadRy * 0.30, 1e9), sharp: false, mask: true);
                 // The brim is a flat ellipse 0.12 H by 0.011 H, turned by -4 degrees.
                 f.Add(R("acc"), Geo.Ellipse(head + new V2(0, HeadRy * 0.32), L(0.12), L(0.011), Rad(-4), 40), false, true);
                 break;
             case "beanie":
-                f.Add(R("hair"), Cap(1.05, 0.10), close: false, opaque: true);
+                f.Add(R("hair"), Cap(1.05, 0.10), sharp: false, mask: true);
                 f.Add(R("acc"), Geo.ClipY(Geo.Ellipse(head + new V2(-L(0.004), L(0.008)), HeadRx * 1.12, HeadRy * 1.15, 0, 48),
-                    head.Y + HeadRy * 0.10, 1e9), close: false, opaque: true);
+                    head.Y + HeadRy * 0.10, 1e9), sharp: false, mask: true);
                 break;
             case "bun":
-                f.Add(R("hair"), Cap(1.07, 0.12), close: false, opaque: true);
-                f.Add(R("hair"), Geo.Circle(head + new V2(-HeadRx * 0.85, HeadRy * 0.75), L(0.024), 24), close: false, opaque: true);
+                f.Add(R("hair"), Cap(1.07, 0.12), sharp: false, mask: true);
+                f.Add(R("hair"), Geo.Circle(head + new V2(-HeadRx * 0.85, HeadRy * 0.75), L(0.024), 24), sharp: false, mask: true);
                 break;
             case "bald":
                 break;
             default:
                 // Long hair gets the largest cut, 0.25, so it covers more of the head; long hair
                 // and ponytails also grow to 1.08.
-                f.Add(R("hair"), Cap(Hair == "long" || Hair == "ponytail" ? 1.08 : 1.06, Hair == "long" ? 0.25 : 0.10), close: false, opaque: true);
+                f.Add(R("hair"), Cap(Hair == "long" || Hair == "ponytail" ? 1.08 : 1.06, Hair == "long" ? 0.25 : 0.10), sharp: false, mask: true);
                 break;
         }
     }
@@ -546,7 +546,7 @@ internal sealed class Person
         // LegOutL 3 an adult ankle sits near 927.5 - 857.5 × cos 3° ≈ 71.2.
         var ankle = hip + new V2(-Math.Sin(Rad(LegOutL)), -Math.Cos(Rad(LegOutL))) * (thigh + shin);
         var ankleR = legR + new V2(Math.Sin(Rad(LegOutR)), -Math.Cos(Rad(LegOutR))) * (thigh + shin);
-        var kneeL = V2.Lerp(hip, ankle, 0.5), kneeR = V2.Lerp(legR, ankleR, 0.5);
+        V2 kneeL = V2.Lerp(hip, ankle, 0.5), kneeR = V2.Lerp(legR, ankleR, 0.5);
 
         // The point held in neck is the head centre, 0.405 H above the hips for an adult and 0.42
         // × 0.88 H for a child; the Neck output is the lower 0.31 H point.
@@ -589,7 +589,7 @@ internal sealed class Person
 
         // Hair long first so the torso can cover its shoulders.
         if (Hair == "long")
-            f.Add(R("hair"), Geo.RoundedRect(neck + new V2(0, -L(0.045)), HeadRx * 2.5, L(0.170), L(0.045), 6), close: false, opaque: true);
+            f.Add(R("hair"), Geo.RoundedRect(neck + new V2(0, -L(0.045)), HeadRx * 2.5, L(0.170), L(0.045), 6), sharp: false, mask: true);
 
         // The first tuple member is the hip socket; neither leg is laid back.
         foreach (var (soleCorner, knee, ank) in new[] { (hip, kneeL, ankle), (legR, kneeR, ankleR) })
@@ -604,18 +604,18 @@ internal sealed class Person
         foreach (var (ank, side) in new[] { (ankle, -1.0), (ankleR, 1.0) })
         {
             // Soles face down the sheet.
-            f.Add(R("shoe"), Ellipse(ank + new V2(side * L(0.010), -L(0.020)), L(0.032), L(0.020), 0, 24), close: false, opaque: true);
+            f.Add(R("shoe"), Ellipse(ank + new V2(side * L(0.010), -L(0.020)), L(0.032), L(0.020), 0, 24), sharp: false, mask: true);
         }
 
         // Torso: one closed outline, or a hemmed skirt joined at the legs.
         var torso = Mirrored(Coat ? CoatFront : Woman ? WomanFront : ManFront, hipY, torsoScale).Smooth(amount: 5);
         // Drawn after the legs and shoes, so the torso covers the tops of the legs.
-        f.Add(R(Lower == "dress" ? "bottom" : "top"), torso, close: false, opaque: true);
+        f.Add(R(Lower == "dress" ? "bottom" : "top"), torso, sharp: false, mask: true);
         // Trousers colour the bottom of the torso outline, without an edge.
         if (!hemmed && !Coat)
         {
             var legEdge = torso.ClipY(-1e9, hipY + L(0.055));
-            if (legEdge.Count >= 3) f.Add(R("bottom"), legEdge, close: false, opaque: false).Line = LineMode.None;
+            if (legEdge.Count >= 3) f.Add(R("bottom"), legEdge, sharp: false, mask: false).Line = LineMode.None;
         }
         if (hemmed)
         {
@@ -628,13 +628,13 @@ internal sealed class Person
                 new(L(0.078), hipY + L(0.090)), new(-L(0.078), hipY + L(0.090)),
                 new(-L(0.105), hipY), new(-L(0.125), hemY), new(L(0.125), hemY), new(L(0.105), hipY),
             };
-            f.Add(R("bottom"), hem.Smooth(amount: 3), close: false, opaque: true);
+            f.Add(R("bottom"), hem.Smooth(amount: 3), sharp: false, mask: true);
         }
 
         // Neck, head, features.
         Limb(f, "skin", new V2(0, hipY + 0.29 * H * torsoScale), 0.022, neck + new V2(0, -L(0.035)), 0.021, openStart: true);
         // The front face is a plain ellipse with no nose bump.
-        f.Add(R("skin"), Ellipse(neck, HeadRx, HeadRy, 0, 48), close: false, opaque: true);
+        f.Add(R("skin"), Ellipse(neck, HeadRx, HeadRy, 0, 48), sharp: false, mask: true);
         DrawHairFront(f, neck);
         Between?.Invoke(f, this);
 
@@ -662,24 +662,24 @@ internal sealed class Person
         switch (Hair)
         {
             case "hardhat":
-                f.Add(R("acc"), Cap(1.20, 0.18), close: false, opaque: true);
+                f.Add(R("acc"), Cap(1.20, 0.18), sharp: false, mask: true);
                 f.Add(R("acc"), Geo.RoundedRect(head + new V2(0, HeadRy * 0.22), HeadRx * 2.7, L(0.010), L(0.004), 3), true, true);
                 break;
             case "cap":
-                f.Add(R("hair"), Cap(1.06, 0.15), close: false, opaque: true);
+                f.Add(R("hair"), Cap(1.06, 0.15), sharp: false, mask: true);
                 // The accent crown is cut higher, at 0.30, so hair shows beneath it.
-                f.Add(R("acc"), Cap(1.10, 0.30), close: false, opaque: true);
+                f.Add(R("acc"), Cap(1.10, 0.30), sharp: false, mask: true);
                 break;
             case "sunhat":
-                f.Add(R("hair"), Cap(1.06, 0.10), close: false, opaque: true);
-                f.Add(R("acc"), Cap(1.05, 0.35), close: false, opaque: true);
+                f.Add(R("hair"), Cap(1.06, 0.10), sharp: false, mask: true);
+                f.Add(R("acc"), Cap(1.05, 0.35), sharp: false, mask: true);
                 f.Add(R("acc"), Geo.Ellipse(head + new V2(0, HeadRy * 0.36), L(0.120), L(0.012), 0, 40), false, true);
                 break;
             case "beanie":
-                f.Add(R("acc"), Cap(1.12, 0.12), close: false, opaque: true);
+                f.Add(R("acc"), Cap(1.12, 0.12), sharp: false, mask: true);
                 break;
             case "long":
-                f.Add(R("hair"), Cap(1.08, 0.20), close: false, opaque: true);
+                f.Add(R("hair"), Cap(1.08, 0.20), sharp: false, mask: true);
                 // Side locks hang from 0.92 HeadRx on either side down to 0.09 H below the head
                 // centre.
                 foreach (double side in new[] { -1.0, 1.0 })
@@ -688,13 +688,13 @@ internal sealed class Person
                 break;
             case "bun":
                 // The bun sits just above the top of the head, 1.05 HeadRy up.
-                f.Add(R("hair"), Geo.Circle(head + new V2(0, HeadRy * 1.05), L(0.024), 24), close: false, opaque: true);
-                f.Add(R("hair"), Cap(1.07, 0.20), close: false, opaque: true);
+                f.Add(R("hair"), Geo.Circle(head + new V2(0, HeadRy * 1.05), L(0.024), 24), sharp: false, mask: true);
+                f.Add(R("hair"), Cap(1.07, 0.20), sharp: false, mask: true);
                 break;
             case "bald":
                 break;
             default:
-                f.Add(R("hair"), Cap(1.07, Hair == "ponytail" ? 0.20 : 0.25), close: false, opaque: true);
+                f.Add(R("hair"), Cap(1.07, Hair == "ponytail" ? 0.20 : 0.25), sharp: false, mask: true);
                 break;
         }
     }

@@ -173,7 +173,7 @@ internal static class Vehicles2D {
         // Door lines are vertical details from 40 above the sill up to 10 above the belt line.
         foreach (double x in s.DoorLines) body.Detail(new List<V2> { new V2(x, s.Sill + 40), new V2(x, s.Belt + 10) });
         foreach (double x in s.Handles)
-            body.Detail(new List<V2> { new V2(x, s.Belt - 90), new V2(x + 130, s.Belt - 90) }, flat: true);
+            body.Detail(new List<V2> { new V2(x, s.Belt - 90), new V2(x + 130, s.Belt - 90) }, smooth: false);
         var glass = Fillet(s.Glass);
         Geo.Bounds(glass, out var lo, out var hi);
         double start = lo.X - 1;
@@ -368,10 +368,10 @@ internal static class Vehicles2D {
         var f = New("1F4E79");
         // The chassis rail is drawn as a plain rectangle behind both shapes and spans the whole
         // length from 200 to 6900.
-        f.Add("trim", Geo.Rect(200, 600, 6900, 760), flat: true).Heavy = false;  // chassis rail
+        f.Add("trim", Geo.Rect(200, 600, 6900, 760), sharp: true).Heavy = false;  // chassis rail
         var box = f.Add("box", Body(new (double, double, double)[] {
             (0, 760, 0), (0, 3400, 40), (5200, 3400, 40), (5200, 760, 0)
-        }, 760, wheelR, axles), flat: true);
+        }, 760, wheelR, axles), sharp: true);
         // Five ribs at sixths of the box length, 5200 / 6, or about 866.7 apart, kept 40 inside
         // its top and bottom edges.
         for (int i = 1; i < 6; i++) box.Detail(new List<V2> { new(i * 5200.0 / 6, 800), new(i * 5200.0 / 6, 3360) });
@@ -380,7 +380,7 @@ internal static class Vehicles2D {
             (7200, 1100, 80), (7180, 650, 0)
         }, 650, wheelR, axles));
         cab.Detail(new List<V2> { new(5450, 700), new(5450, 2650) });
-        cab.Detail(new List<V2> { new(6300, 1700), new(6450, 1700) }, flat: true);  // door handle
+        cab.Detail(new List<V2> { new(6300, 1700), new(6450, 1700) }, smooth: false);  // door handle
         // The cab glass is one filleted outline, split by two clips that leave an 80-wide frame
         // from 5980 to 6060. The upper clip bound of 9000 lies beyond the outline, so the second
         // pane runs to its own edge.
@@ -425,9 +425,9 @@ internal static class Vehicles2D {
         // Door glass is added after the bay windows and spans from 520 to 2850, with a centre line
         // splitting each 1000-wide door into two leaves.
         foreach (double x in new[] { 5250.0, 10350 }) {  // glazed double doors
-            var bump = f.Add("glass", Geo.Rect(x, 520, x + 1000, 2850), flat: true);
+            var bump = f.Add("glass", Geo.Rect(x, 520, x + 1000, 2850), sharp: true);
             bump.Heavy = false;
-            bump.Detail(new List<V2> { new(x + 500, 520), new(x + 500, 2850) }, flat: true);
+            bump.Detail(new List<V2> { new(x + 500, 520), new(x + 500, 2850) }, smooth: false);
         }
         f.Add("light", Geo.RoundedRect(new V2(11920, 900), 120, 160, 40, 3)).Heavy = false;
         f.Add("lightR", Geo.RoundedRect(new V2(50, 1000), 80, 300, 30, 3)).Heavy = false;
@@ -602,7 +602,7 @@ internal static class Vehicles2D {
         foreach (double sx in new[] { -1.0, 1 })  // side glass either side of the roof panel
             f.Add("glass", Geo.Rect(sx > 0 ? half - 250 : -half + 180,
                                     FromFront(t.RoofEnd, front) + 40, sx > 0 ? half - 180 : -half + 250,
-                                    roof - 40), flat: true).Heavy = false;
+                                    roof - 40), sharp: true).Heavy = false;
         // The roof panel is 520 narrower than the body and spans from the roof front to RoofEnd,
         // centred between them.
         f.Add("roof", Geo.RoundedRect(new V2(0, (roof + FromFront(t.RoofEnd, front)) / 2), W - 520,
