@@ -349,3 +349,16 @@ namespace Autodesk.Revit.ApplicationServices
         }
     }
 }
+
+namespace Autodesk.Revit.UI
+{
+    using Autodesk.Revit.DB;
+
+    public partial class UIDocument
+    {
+        public UIApplication Application { get; set; }
+        // Revit places the type after the command returns; the stand-in keeps what was asked for.
+        internal ElementType PlacementRequested { get; private set; }
+        public void PostRequestForElementTypePlacement(ElementType elementType) => PlacementRequested = elementType;
+    }
+}

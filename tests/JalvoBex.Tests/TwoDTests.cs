@@ -84,6 +84,22 @@ public class TwoDTests
     }
 
     [Fact]
+    public void AFamilyWithNothingDrawnFailsAndLeavesNoFile()
+    {
+        var (app, template, _, folder) = Site();
+        // Plan people in colour are fills alone, and a project with no solid fill type gives none.
+        var item = Item(Catalog2D.PeoplePlan, "Standing", Style2D.Colour);
+
+        var ex = Assert.Throws<InvalidOperationException>(() =>
+            Family2DBuilder.Ensure(app, item, 610, template, folder, new Document(), out _));
+
+        Assert.StartsWith("Revit didn't accept any of the shapes.", ex.Message);
+        Assert.Contains("no filled region type or solid fill", ex.Message);
+        Assert.Empty(Directory.GetFiles(folder, "*.rfa"));
+        Assert.True(app.FamilyDocuments.Single().IsClosed);
+    }
+
+    [Fact]
     public void ALineUnderALaterFillIsCutWhereTheFillCoversIt()
     {
         var figure = new Figure();
