@@ -317,12 +317,11 @@ namespace Autodesk.Revit.DB
 
     public partial class ImageInstance
     {
-        public XYZ Location { get; private set; }
         public bool LockProportions { get; set; } = true;
         public double Width { get; set; }
         public double Height { get; set; }
         public static ImageInstance Create(Document document, View view, ElementId typeId, ImagePlacementOptions options) =>
-            document.Add(new ImageInstance { TypeId = typeId, OwnerViewId = view.Id, Location = options.Location });
+            document.Add(new ImageInstance { TypeId = typeId, OwnerViewId = view.Id, Location = new LocationPoint(options.Location) });
     }
 }
 
