@@ -317,12 +317,11 @@ namespace Autodesk.Revit.DB
 
     public partial class ImageInstance
     {
-        public XYZ Location { get; private set; }
         public bool LockProportions { get; set; } = true;
         public double Width { get; set; }
         public double Height { get; set; }
         public static ImageInstance Create(Document document, View view, ElementId typeId, ImagePlacementOptions options) =>
-            document.Add(new ImageInstance { TypeId = typeId, OwnerViewId = view.Id, Location = options.Location });
+            document.Add(new ImageInstance { TypeId = typeId, OwnerViewId = view.Id, Location = new LocationPoint(options.Location) });
     }
 }
 
@@ -347,5 +346,18 @@ namespace Autodesk.Revit.ApplicationServices
             FamilyDocuments.Add(doc);
             return doc;
         }
+    }
+}
+
+namespace Autodesk.Revit.UI
+{
+    using Autodesk.Revit.DB;
+
+    public partial class UIDocument
+    {
+        public UIApplication Application { get; set; }
+        // Revit places the type after the command returns; the stand-in keeps what was asked for.
+        internal ElementType PlacementRequested { get; private set; }
+        public void PostRequestForElementTypePlacement(ElementType elementType) => PlacementRequested = elementType;
     }
 }
