@@ -342,7 +342,7 @@ internal sealed class GardanorReader
 
         // Planes that share a position in one axis share one name, and a plane that sits
         // on a template plane takes the template plane's name.
-        var names = FbRead.NamePlanes(planes.Select(p => (p.revitName, p.axis, p.position)).ToList(), _draft.TemplatePlanes);
+        List<(string name, bool keep)> names = FbRead.NamePlanes(planes.Select(p => (p.revitName, p.axis, p.position)).ToList(), _draft.TemplatePlanes);
         var renamed = 0;
         // Every plane id gets a name, even when its plane isn't kept. A dimension on a coincident
         // duplicate then still resolves to the shared name.

@@ -163,10 +163,10 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Angle { get; } = new ForgeTypeId("spec:angle");
         public static ForgeTypeId Length { get; } = new ForgeTypeId("spec:length");
         public static ForgeTypeId Number { get; } = new ForgeTypeId("spec:number");
-        public static ForgeTypeId String { get; } = new ForgeTypeId("spec:string");
-        public static ForgeTypeId Reference { get; } = new ForgeTypeId("spec:reference");
-        public static ForgeTypeId Int { get; } = new ForgeTypeId("spec:int");
-        public static ForgeTypeId Boolean { get; } = new ForgeTypeId("spec:boolean");
+        public static class String { public static ForgeTypeId Text { get; } = new ForgeTypeId("spec:string"); }
+        public static class Reference { public static ForgeTypeId Material { get; } = new ForgeTypeId("spec:reference"); }
+        public static class Int { public static ForgeTypeId Integer { get; } = new ForgeTypeId("spec:int"); }
+        public static class Boolean { public static ForgeTypeId YesNo { get; } = new ForgeTypeId("spec:boolean"); }
     }
 
     public static class GroupTypeId
