@@ -186,7 +186,17 @@ namespace Autodesk.Revit.DB
             Sketches().Where(s => s != null).SelectMany(s => s.Profile).SelectMany(loop => loop)
                 .Select(c => Document.GetElement(c.Reference)).Where(e => e != null && filter.Passes(e)).Select(e => e.Id).ToList();
 
-        public GeometryElement get_Geometry(Options options) => new GeometryElement();
+        /// <summary>The form's solid, where the stand-in works one out.</summary>
+        internal virtual Solid Solid() => null;
+
+        internal override IEnumerable<PlanarFace> ReferencedFaces() => Solid()?.Faces.OfType<PlanarFace>() ?? Enumerable.Empty<PlanarFace>();
+
+        public GeometryElement get_Geometry(Options options)
+        {
+            var geometry = new GeometryElement();
+            if (Solid() is Solid solid) geometry.Items.Add(solid);
+            return geometry;
+        }
 
         public BoundingBoxXYZ get_BoundingBox(View view)
         {
@@ -217,6 +227,43 @@ namespace Autodesk.Revit.DB
         public double EndOffset { get; set; }
         internal override IEnumerable<Sketch> Sketches() => new[] { Sketch };
         internal override IEnumerable<XYZ> Corners() => Moved(Sketch, StartOffset).Concat(Moved(Sketch, EndOffset));
+
+        /// <summary>
+        /// The prism: two caps, a flat side along each straight sketch line (facing away from the
+        /// material: the first loop is the outline, the others holes) and the sketch's edges at both ends.
+        /// </summary>
+        internal override Solid Solid()
+        {
+            Plane plane = Sketch.SketchPlane.GetPlane();
+            XYZ n = plane.Normal;
+            double low = Math.Min(StartOffset, EndOffset), high = Math.Max(StartOffset, EndOffset);
+            var solid = new Solid();
+            void Face(XYZ normal, XYZ origin) => solid.Faces.Add(new PlanarFace
+            {
+                FaceNormal = normal, Origin = origin, Reference = new Reference(this) { Face = "face " + solid.Faces.Count },
+            });
+            Face(-n, plane.Origin + n * low);
+            Face(n, plane.Origin + n * high);
+            double area = 0;
+            int index = 0;
+            foreach (CurveArray loop in Sketch.Profile)
+            {
+                var points = loop.SelectMany(c => c.Tessellate().Skip(1)).Select(p => new UV((p - plane.Origin).DotProduct(plane.XVec), (p - plane.Origin).DotProduct(plane.YVec))).ToList();
+                double signed = points.Select((p, i) => p.U * points[(i + 1) % points.Count].V - points[(i + 1) % points.Count].U * p.V).Sum() / 2;
+                area += index++ == 0 ? Math.Abs(signed) : -Math.Abs(signed);
+                // Counter-clockwise about the normal, the material lies left of an outline and right of a hole.
+                double outward = (signed > 0) == (index == 1) ? 1 : -1;
+                foreach (Curve c in loop)
+                {
+                    if (c is Line line)
+                        Face(line.Direction.CrossProduct(n) * outward, line.Evaluate(0.5, true) - n * (line.Evaluate(0.5, true) - plane.Origin).DotProduct(n) + n * ((low + high) / 2));
+                    foreach (double offset in new[] { low, high })
+                        solid.Edges.Add(new Edge { Curve = c.CreateTransformed(Transform.CreateTranslation(n * (offset - (c.GetEndPoint(0) - plane.Origin).DotProduct(n)))) });
+                }
+            }
+            solid.Volume = area * (high - low);
+            return solid;
+        }
     }
 
     public partial class Blend

@@ -8,7 +8,8 @@ public class GardanorTests
     // A table: a top extruded in the top view and a leg blended from a wide foot to a narrow head.
     const string Table = """
         { "format": "GardanorBuilder draft", "version": 2, "name": "Table", "category": "Furniture", "units": "mm",
-          "planes": [ { "name": "Left", "normal": "x", "offset": -300 }, { "name": "Right", "normal": "x", "offset": 300 } ],
+          "planes": [ { "name": "Left", "normal": "x", "offset": -300 }, { "name": "Right", "normal": "x", "offset": 300 },
+            { "name": "Tabletop", "normal": "z", "offset": 740 } ],
           "views": { "top": { "sketches": [
             { "id": "top", "loops": [ { "segments": [
               { "type": "line", "from": [-300, -200], "to": [300, -200] }, { "type": "line", "from": [300, -200], "to": [300, 200] },
@@ -20,7 +21,8 @@ public class GardanorTests
               { "type": "line", "from": [-20, -20], "to": [20, -20] }, { "type": "line", "from": [20, -20], "to": [20, 20] },
               { "type": "line", "from": [20, 20], "to": [-20, 20] }, { "type": "line", "from": [-20, 20], "to": [-20, -20] } ] } ] } ] } },
           "parts": [
-            { "name": "Top", "form": "extrusion", "profile": { "view": "top", "sketch": "top" }, "start": 700, "end": 740 },
+            { "name": "Top", "form": "extrusion", "profile": { "view": "top", "sketch": "top" }, "start": 700, "end": 740,
+              "constraints": [ { "lock": "top", "to": "Tabletop" } ] },
             { "name": "Leg", "form": "blend", "profile": { "view": "top", "sketch": "foot" },
               "endProfile": { "view": "top", "sketch": "head" }, "start": 0, "end": 700 } ] }
         """;
@@ -56,6 +58,7 @@ public class GardanorTests
 
         Assert.Equal(new[] { "Top: extrusion", "Leg: blend" }, builder.Built);
         Assert.Empty(builder.Problems);
+        Assert.Equal((1, 0), (builder.Locks, builder.LockFailures));
         Assert.Equal(BuiltInCategory.OST_Furniture, doc.OwnerFamily.FamilyCategory.BuiltInCategory);
         var top = new FilteredElementCollector(doc).OfClass(typeof(Extrusion)).Cast<Extrusion>().Single();
         Assert.Equal(740 / 304.8, top.get_BoundingBox(null).Max.Z, 9);
@@ -69,11 +72,12 @@ public class GardanorTests
         var read = FbDraft.Parse(FbRead.ToIndentedJson(reader.Read()));
 
         Assert.DoesNotContain(FbValidator.Check(read), i => i.IsError);
-        Assert.Equal(new[] { "Left", "Right" }, read.AllPlanes.Select(p => p.Name));
+        Assert.Equal(new[] { "Left", "Right", "Tabletop" }, read.AllPlanes.Select(p => p.Name));
         var top = read.AllParts.Single(p => p.Form == "extrusion");
         var leg = read.AllParts.Single(p => p.Form == "blend");
         Assert.Equal((700.0, 740.0), (top.Start.Value, top.End.Value));
         Assert.Equal((0.0, 700.0), (leg.Start.Value, leg.End.Value));
+        Assert.Equal("top Tabletop", string.Join(";", top.AllConstraints.Select(c => c.Lock + " " + c.To)));
         Assert.Equal(Shape(draft, draft.Parts[0].Profile), Shape(read, top.Profile));
         Assert.Equal(Shape(draft, draft.Parts[1].Profile), Shape(read, leg.Profile));
         Assert.Equal(Shape(draft, draft.Parts[1].EndProfile), Shape(read, leg.EndProfile));
