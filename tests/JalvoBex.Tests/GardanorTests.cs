@@ -96,4 +96,15 @@ public class GardanorTests
         Assert.Equal(new[] { "Top: extrusion" }, builder.Built);
         Assert.Contains(builder.Problems, p => p.StartsWith("Build Leg: Part 'Leg': the loop in sketch 'foot'"));
     }
+
+    [Fact]
+    public void ASecondLoopOutsideTheFirstIsNoHole()
+    {
+        var draft = FbDraft.Parse(Table);
+        var foot = draft.View("top").Sketches[1].Loops[0].Segments;
+        draft.View("top").Sketches[0].Loops.Add(new FbLoop { Segments = foot.Select(s => FbSegment.Line(s.From[0] + 500, s.From[1], s.To[0] + 500, s.To[1])).ToList() });
+
+        var issue = Assert.Single(FbValidator.Check(draft), i => i.IsError);
+        Assert.StartsWith("Part 'Top': loop 2 in sketch 'top' in the top view is outside loop 1.", issue.Message);
+    }
 }
