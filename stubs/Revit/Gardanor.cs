@@ -1,7 +1,8 @@
 // A stand-in for the Revit API: what building a family from a draft, and reading one back, calls.
 // Forms keep the sketches they are made from, each sketch line a model curve of its own; their box
-// is measured from those sketches. A form has no solid geometry here. A family document keeps its
-// parameters and their values per type, and an application keeps the documents it opened or saved.
+// is measured from those sketches, and an extrusion has its prism as a solid (other forms have none
+// here). A family document keeps its parameters and their values per type, and an application
+// keeps the documents it opened or saved. Transactions here undo nothing, values included.
 using System.Collections;
 
 namespace Autodesk.Revit.DB
@@ -320,7 +321,6 @@ namespace Autodesk.Revit.DB
     public class CombinableElementArray : IEnumerable<CombinableElement>
     {
         readonly List<CombinableElement> _items = new List<CombinableElement>();
-        public int Size => _items.Count;
         public void Append(CombinableElement element) => _items.Add(element);
         public IEnumerator<CombinableElement> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -459,7 +459,6 @@ namespace Autodesk.Revit.DB
         public InternalDefinition Definition { get; internal set; }
         public bool IsInstance { get; internal set; }
         public string Formula { get; internal set; }
-        public override string ToString() => Definition.Name;
     }
 
     public partial class FamilyType
