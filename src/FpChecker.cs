@@ -198,7 +198,7 @@ namespace JalvoBex.Revit
             // be found. For a 200 mm wall on a 3000 mm run, margin is 150, so the span must lie
             // within 150..2850, with 0.5 mm slack.
             var margin = (plan.Type(w.Type)?.Thickness ?? 0) / 2 + MinWall;
-            if (span.From < margin - 0.5 || span.To > span.Along - margin + 0.5)
+            if (span.From < margin - 0.5 || span.To > span.Length - margin + 0.5)
                buy($"A {word} ({t.Name}) doesn't fit in its wall: it needs to stay {Math.Round(margin)} mm from the wall's ends.", o.Id);
             // Samples the wall top at the span's ends, quarters and middle and takes the lowest,
             // so a sloped wall top is measured at its low side.
