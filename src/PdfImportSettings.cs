@@ -4,8 +4,6 @@
 #nullable enable
 using System.Security.Cryptography;
 using Autodesk.Revit.DB;
-using BIMEstimator.Core.Extensions;
-using JalvoBex.Revit.Controls;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
