@@ -17,6 +17,9 @@ public sealed class ReferenceDataStore
 {
     internal readonly SqliteConnectionFactory Connections;
     public ReferenceDataStore(SqliteConnectionFactory connections) { Connections = connections; }
+
+    /// <summary>The converter from Revit's internal units to the estimate's.</summary>
+    public BIMEstimator.Core.Quantities.UnitConverter GetUnitConverter() => new();
 }
 
 public sealed class CostStore
