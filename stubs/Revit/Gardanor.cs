@@ -25,14 +25,16 @@ namespace Autodesk.Revit.DB
         FamilyManager _familyManager;
         internal readonly List<(ElementId Solid, ElementId Void)> Cuts = new List<(ElementId, ElementId)>();
 
-        public Family OwnerFamily => IsFamilyDocument ? _owner ??= Add(new Family()) : null;
+        public Family OwnerFamily { get => IsFamilyDocument ? _owner ??= Add(new Family()) : null; internal set => _owner = value; }
         public FamilyManager FamilyManager => IsFamilyDocument ? _familyManager ??= new FamilyManager(this) : null;
         public Autodesk.Revit.Creation.FamilyItemFactory FamilyCreate => new Autodesk.Revit.Creation.FamilyItemFactory(this);
 
         public void SaveAs(string path, SaveAsOptions options)
         {
-            if (Application != null && Application.Files.ContainsKey(path) && !options.OverwriteExistingFile)
+            if ((File.Exists(path) || Application != null && Application.Files.ContainsKey(path)) && options?.OverwriteExistingFile != true)
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("The file already exists.");
+            // The saved file lists the family's types, one a line, so that loading it can make them.
+            File.WriteAllLines(path, FamilyManager?.Types.Select(t => t.Name) ?? Enumerable.Empty<string>());
             PathName = path;
             Title = Path.GetFileName(path);
             if (Application != null) Application.Files[path] = this;
@@ -41,13 +43,14 @@ namespace Autodesk.Revit.DB
         public bool Close(bool saveModified)
         {
             Application?.Documents.Items.Remove(this);
+            IsClosed = true;
             return true;
         }
 
         public GeomCombination CombineElements(CombinableElementArray members) => Add(new GeomCombination { Members = members.ToList() });
     }
 
-    public class SaveAsOptions { public bool OverwriteExistingFile { get; set; } }
+    public partial class SaveAsOptions { public bool OverwriteExistingFile { get; set; } }
 
     public class DocumentSet : IEnumerable<Document>
     {
@@ -550,8 +553,8 @@ namespace Autodesk.Revit.Creation
     /// <summary>Makes a family's elements: each form keeps its sketches, each sketch line a model curve.</summary>
     public partial class FamilyItemFactory
     {
-        readonly Document _doc;
-        internal FamilyItemFactory(Document document) { _doc = document; }
+        readonly DB.Document _doc;
+        internal FamilyItemFactory(DB.Document document) { _doc = document; }
 
         public ReferencePlane NewReferencePlane(XYZ bubbleEnd, XYZ freeEnd, XYZ cutVec, View pView)
         {
@@ -686,7 +689,12 @@ namespace Autodesk.Revit.ApplicationServices
         {
             if (!File.Exists(templateFileName))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The family template " + templateFileName + " does not exist.");
-            return Opened(new Document("Family" + (Documents.Size + 1), isFamilyDocument: true));
+            // The family starts as a detail item with the template's plan view to draw in.
+            var doc = Opened(new Document(Path.GetFileNameWithoutExtension(templateFileName), isFamilyDocument: true));
+            doc.OwnerFamily = doc.Add(new Family { Name = doc.Title, FamilyCategory = doc.Settings.Categories.get_Item(BuiltInCategory.OST_DetailComponents) });
+            doc.Add(new ViewPlan { Name = "Ref. Level" });
+            FamilyDocuments.Add(doc);
+            return doc;
         }
 
         public Document OpenDocumentFile(string fileName) =>

@@ -5,59 +5,6 @@ using Autodesk.Revit.DB.Structure;
 
 namespace Autodesk.Revit.DB
 {
-    // ---- Members other areas' stand-ins may also add (keep one copy when both are merged).
-
-    public enum ShellLayerType { Exterior, Interior }
-    public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
-
-    public partial class Color
-    {
-        public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
-        public byte Red { get; }
-        public byte Green { get; }
-        public byte Blue { get; }
-    }
-
-    public partial class Material
-    {
-        public static ElementId Create(Document document, string name) => document.Add(new Material { Name = name }).Id;
-    }
-
-    public abstract class ElementFilter
-    {
-        internal abstract bool Passes(Element element);
-    }
-
-    public partial class FailureHandlingOptions
-    {
-        internal IFailuresPreprocessor Preprocessor { get; private set; }
-        internal bool ClearAfterRollback { get; private set; }
-        public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessor = preprocessor; return this; }
-        public FailureHandlingOptions SetClearAfterRollback(bool clear) { ClearAfterRollback = clear; return this; }
-    }
-
-    public partial class Transaction
-    {
-        FailureHandlingOptions _options = new FailureHandlingOptions();
-        public FailureHandlingOptions GetFailureHandlingOptions() => _options;
-        public void SetFailureHandlingOptions(FailureHandlingOptions options) => _options = options;
-    }
-
-    public partial class FailureMessageAccessor
-    {
-        internal FailureSeverity Severity { get; set; }
-        internal string Text { get; set; }
-        public FailureSeverity GetSeverity() => Severity;
-        public string GetDescriptionText() => Text;
-    }
-
-    public partial class FailuresAccessor
-    {
-        internal readonly List<FailureMessageAccessor> Messages = new List<FailureMessageAccessor>();
-        public IList<FailureMessageAccessor> GetFailureMessages() => Messages.ToList();
-        public void DeleteWarning(FailureMessageAccessor message) => Messages.Remove(message);
-    }
-
     // ---- The plan import's own.
 
     public enum MaterialFunctionAssignment { None, Structure, Substrate, Insulation, Finish1, Finish2, Membrane, StructuralDeck }
@@ -84,7 +31,6 @@ namespace Autodesk.Revit.DB
         public void SetEntity(Autodesk.Revit.DB.ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
         internal bool HasEntity(Guid schema) => _entities.ContainsKey(schema);
 
-        public GeometryObject GetGeometryObjectFromReference(Reference reference) => reference?.Target;
     }
 
     // ElementType is not partial in the stand-in, so Duplicate is added as an extension.
@@ -144,6 +90,7 @@ namespace Autodesk.Revit.DB
     public partial class CompoundStructure
     {
         List<CompoundStructureLayer> _layers = new List<CompoundStructureLayer>();
+        internal CompoundStructure() : this(Enumerable.Empty<double>()) { }
         readonly Dictionary<ShellLayerType, int> _shells = new Dictionary<ShellLayerType, int>();
 
         public static CompoundStructure CreateSimpleCompoundStructure(IList<CompoundStructureLayer> layers) =>
@@ -203,7 +150,6 @@ namespace Autodesk.Revit.DB
 
     public static partial class HostObjectUtils
     {
-        public static IList<Reference> GetSideFaces(HostObject hostObject, ShellLayerType side) => hostObject.FacesCalled(side.ToString());
         public static IList<Reference> GetTopFaces(HostObject hostObject) => hostObject.FacesCalled("top");
         public static IList<Reference> GetBottomFaces(HostObject hostObject) => hostObject.FacesCalled("bottom");
     }

@@ -5,7 +5,6 @@ using System.Collections;
 namespace Autodesk.Revit.DB
 {
     public enum GraphicsStyleType { Projection, Cut }
-    public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
     public enum ImageTypeSource { Import, Link }
     public enum BoxPlacement { TopLeft, TopRight, Center, BottomLeft, BottomRight }
 
@@ -93,8 +92,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class CurveElement { public Curve GeometryCurve { get; internal set; } }
-
     public partial class DetailCurve { public Element LineStyle { get; set; } }
 
     public partial class DetailCurveArray : IEnumerable<DetailCurve>
@@ -105,10 +102,14 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
+}
+
+namespace Autodesk.Revit.Creation
+{
+    using Autodesk.Revit.DB;
+
     public partial class FamilyItemFactory
     {
-        readonly Document _doc;
-        internal FamilyItemFactory(Document doc) { _doc = doc; }
         public DetailCurveArray NewDetailCurveArray(View view, CurveArray curves)
         {
             var made = new DetailCurveArray();
@@ -117,40 +118,27 @@ namespace Autodesk.Revit.DB
             return made;
         }
     }
+}
 
+namespace Autodesk.Revit.DB
+{
     public partial class FamilyParameter
     {
+        internal FamilyParameter() { }
         public FamilyParameter(string name, StorageType type) { Name = name; StorageType = type; }
         public string Name { get; }
         public StorageType StorageType { get; }
     }
 
-    public partial class FamilyType
-    {
-        internal readonly Dictionary<FamilyParameter, object> Values = new Dictionary<FamilyParameter, object>();
-        public string Name { get; internal set; }
-        public string AsString(FamilyParameter p) => Values.TryGetValue(p, out object v) ? v as string : null;
-    }
-
     public partial class FamilyManager
     {
         internal readonly Dictionary<BuiltInParameter, FamilyParameter> BuiltIn = new Dictionary<BuiltInParameter, FamilyParameter>();
-        internal readonly List<FamilyType> TypeList = new List<FamilyType>();
-        public FamilyType CurrentType { get; set; }
-        public FamilyType NewType(string name)
-        {
-            var type = new FamilyType { Name = name };
-            TypeList.Add(type);
-            return CurrentType = type;
-        }
         public void RenameCurrentType(string name) => CurrentType.Name = name;
         public FamilyParameter get_Parameter(BuiltInParameter id) => BuiltIn.TryGetValue(id, out FamilyParameter p) ? p : null;
-        public void Set(FamilyParameter parameter, string value) => CurrentType.Values[parameter] = value;
     }
 
     public partial class SaveAsOptions
     {
-        public bool OverwriteExistingFile { get; set; }
         public int MaximumBackups { get; set; }
     }
 
@@ -171,22 +159,7 @@ namespace Autodesk.Revit.DB
 
     public partial class Document
     {
-        FamilyManager _familyManager;
-        public Family OwnerFamily { get; internal set; }
-        public FamilyManager FamilyManager => IsFamilyDocument ? _familyManager ??= new FamilyManager() : null;
-        public FamilyItemFactory FamilyCreate => IsFamilyDocument ? new FamilyItemFactory(this) : null;
         public bool IsClosed { get; private set; }
-
-        // The saved file lists the family's types, one a line, so that loading it can make them.
-        public void SaveAs(string path, SaveAsOptions options)
-        {
-            if (File.Exists(path) && options?.OverwriteExistingFile != true)
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The file already exists.");
-            File.WriteAllLines(path, FamilyManager?.TypeList.Select(t => t.Name) ?? Enumerable.Empty<string>());
-            PathName = path;
-        }
-
-        public bool Close(bool saveModified) { IsClosed = true; return true; }
 
         public bool LoadFamily(string path, IFamilyLoadOptions options, out Family family)
         {
@@ -199,37 +172,15 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class FailureHandlingOptions
-    {
-        public IFailuresPreprocessor Preprocessor { get; private set; }
-        public bool ClearAfterRollback { get; private set; }
-        public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessor = preprocessor; return this; }
-        public FailureHandlingOptions SetClearAfterRollback(bool clear) { ClearAfterRollback = clear; return this; }
-    }
-
-    public partial class Transaction
-    {
-        FailureHandlingOptions _failureOptions = new FailureHandlingOptions();
-        public FailureHandlingOptions GetFailureHandlingOptions() => _failureOptions;
-        public void SetFailureHandlingOptions(FailureHandlingOptions options) => _failureOptions = options;
-    }
-
     public partial class FailureMessageAccessor
     {
-        public FailureSeverity Severity { get; set; }
-        public string Description { get; set; } = "";
         public string DefaultResolution { get; set; }
-        public FailureSeverity GetSeverity() => Severity;
-        public string GetDescriptionText() => Description;
         public bool HasResolutions() => DefaultResolution != null;
         public string GetDefaultResolutionCaption() => DefaultResolution;
     }
 
     public partial class FailuresAccessor
     {
-        internal readonly List<FailureMessageAccessor> Messages = new List<FailureMessageAccessor>();
-        public IList<FailureMessageAccessor> GetFailureMessages() => Messages.ToList();
-        public void DeleteWarning(FailureMessageAccessor message) => Messages.Remove(message);
         public void ResolveFailure(FailureMessageAccessor message) => Messages.Remove(message);
     }
 
@@ -331,21 +282,7 @@ namespace Autodesk.Revit.ApplicationServices
 
     public partial class Application
     {
-        public double ShortCurveTolerance { get; set; } = 1 / 256.0;
         internal readonly List<Document> FamilyDocuments = new List<Document>();
-
-        // A new family document from a template file: its family, of the template's category, and
-        // the template's plan view to draw in.
-        public Document NewFamilyDocument(string templateFileName)
-        {
-            if (!File.Exists(templateFileName))
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The template file doesn't exist.");
-            var doc = new Document(Path.GetFileNameWithoutExtension(templateFileName), true) { Application = this };
-            doc.OwnerFamily = doc.Add(new Family { Name = doc.Title, FamilyCategory = doc.Settings.Categories.get_Item(BuiltInCategory.OST_DetailComponents) });
-            doc.Add(new ViewPlan { Name = "Ref. Level" });
-            FamilyDocuments.Add(doc);
-            return doc;
-        }
     }
 }
 
