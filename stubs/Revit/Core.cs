@@ -235,7 +235,7 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class Categories : IEnumerable<Category>
+    public partial class Categories : IEnumerable<Category>
     {
         readonly Dictionary<BuiltInCategory, Category> _items = new Dictionary<BuiltInCategory, Category>();
         public Category get_Item(BuiltInCategory id)
