@@ -38,6 +38,21 @@ public class PdfTests
     }
 
     [Fact]
+    public void ALineShorterThanRevitAllowsAtTheScaleIsCountedAndLeftOut()
+    {
+        var content = new PdfPageContent();
+        // Half a point at 1:1 is under 0.2 mm on paper.
+        content.Strokes.Add(new PdfStroke { X1 = 10, Y1 = 10, X2 = 10.5, Y2 = 10, Width = 1 });
+        var document = new Document();
+        var view = document.Add(new ViewDrafting { ViewType = ViewType.DraftingView });
+        var importer = new PdfImporter(document, view, content, new PdfImportSettings(), XYZ.Zero, Path.GetTempPath());
+        importer.Run();
+
+        Assert.Equal(1, importer.TooShort);
+        Assert.Empty(importer.Created);
+    }
+
+    [Fact]
     public void AFileThatIsNotAPdfIsReportedAsUnreadable()
     {
         var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
