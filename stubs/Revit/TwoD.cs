@@ -92,8 +92,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class DetailCurve { public Element LineStyle { get; set; } }
-
     public partial class DetailCurveArray : IEnumerable<DetailCurve>
     {
         internal readonly List<DetailCurve> Items = new List<DetailCurve>();
