@@ -1,0 +1,86 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
+using JalvoBex.Revit;
+
+namespace JalvoBex.Tests;
+
+public class PlanTests
+{
+    // Four walls round a 6000 mm square and a straight stair up to the next level; {0} is wall w1's
+    // height and {1} extra entries for the openings list.
+    const string Plan = """
+        {"format":"Gardanor plan","version":1,"id":"p1","name":"House","units":"mm",
+         "levels":[{"id":"l0","name":"Ground","elevation":0,"height":2800},{"id":"l1","name":"First","elevation":2800,"height":2800}],
+         "types":[{"id":"wt","category":"wall","name":"Brick","layers":[{"function":"structure","thickness":200}]},
+                  {"id":"dt","category":"door","name":"Door","width":900,"height":2100,"leaves":1},
+                  {"id":"st","category":"stair","name":"Stair","riser":175,"tread":280},
+                  {"id":"rt","category":"railing","name":"Guard","height":900,"spacing":100}],
+         "walls":[{"id":"w1","level":"l0","type":"wt","start":[0,0],"end":[6000,0],"height":{0},"topToRoof":false},
+                  {"id":"w2","level":"l0","type":"wt","start":[6000,0],"end":[6000,6000],"height":2800,"topToRoof":false},
+                  {"id":"w3","level":"l0","type":"wt","start":[6000,6000],"end":[0,6000],"height":2800,"topToRoof":false},
+                  {"id":"w4","level":"l0","type":"wt","start":[0,6000],"end":[0,0],"height":2800,"topToRoof":false}],
+         "openings":[{1}],
+         "stairs":[{"id":"s1","level":"l0","top":"l1","type":"st","path":[[1000,1000],[1000,5500]],"width":1000,"railings":"both","railing":"rt"}]}
+        """;
+
+    static string Json(int height = 2800, string openings = "") =>
+        Plan.Replace("{0}", height.ToString()).Replace("{1}", openings);
+
+    static Document Project()
+    {
+        var doc = new Document { Application = new Autodesk.Revit.ApplicationServices.Application() };
+        var wall = doc.Add(new WallType { Name = "Generic" });
+        wall.SetCompoundStructure(CompoundStructure.CreateSimpleCompoundStructure(
+            [new CompoundStructureLayer(0.5, MaterialFunctionAssignment.Structure, ElementId.InvalidElementId)]));
+        doc.Add(new StairsType { Name = "Monolithic", ConstructionMethod = StairsConstructionMethod.CastInPlace });
+        doc.Add(new RailingType { Name = "Guardrail", TopRailHeight = 3 });
+        return doc;
+    }
+
+    [Fact]
+    public void ImportBuildsTheWallsAndTheStair()
+    {
+        var doc = Project();
+        Assert.Empty(FpChecker.Errors(FpPlan.Parse(Json())));
+
+        var (ok, message, _) = PlanImporter.Import(doc, Json());
+
+        Assert.True(ok, message);
+        var walls = doc.Elements.OfType<Wall>().ToList();
+        Assert.Equal(4, walls.Count);
+        Assert.Equal(2800 / 304.8, walls[0].get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble(), 6);
+        var stair = Assert.Single(doc.Elements.OfType<Stairs>());
+        Assert.Equal(16, stair.DesiredRisersNumber);
+        Assert.Single(stair.GetStairsRuns());
+        Assert.Single(stair.GetAssociatedRailings());
+    }
+
+    [Fact]
+    public void ADoorTooNearItsWallsEndIsAnIssue()
+    {
+        var plan = FpPlan.Parse(Json(openings: """{"id":"d1","kind":"door","type":"dt","wall":"w1","at":5800,"sill":0}"""));
+
+        var issue = Assert.Single(FpChecker.Errors(plan));
+
+        Assert.Equal("d1", issue.Id);
+        Assert.Contains("doesn't fit in its wall", issue.Message);
+    }
+
+    [Fact]
+    public void ASecondImportRebuildsOnlyTheChangedWall()
+    {
+        var doc = Project();
+        PlanImporter.Import(doc, Json());
+        var before = doc.Elements.Where(e => e is Wall or Stairs).ToDictionary(e => e.Id, e => e);
+
+        var (ok, message, _) = PlanImporter.Import(doc, Json(height: 2500));
+
+        Assert.True(ok, message);
+        Assert.Contains("1 updated, 4 unchanged", message);
+        var after = doc.Elements.Where(e => e is Wall or Stairs).ToList();
+        Assert.Equal(5, after.Count);
+        Assert.Single(after, e => !before.ContainsKey(e.Id));
+        Assert.Equal(2500 / 304.8, after.OfType<Wall>().Single(e => !before.ContainsKey(e.Id))
+            .get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble(), 6);
+    }
+}
