@@ -83,4 +83,46 @@ public class PlanTests
         Assert.Equal(2500 / 304.8, after.OfType<Wall>().Single(e => !before.ContainsKey(e.Id))
             .get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble(), 6);
     }
+
+    [Fact]
+    public async Task ThePanelsImportDownloadsThePlanFromTheSiteAndBuildsIt()
+    {
+        // The site is the one plugin.json names: a server on this machine.
+        var listener = new System.Net.HttpListener();
+        int port = 0;
+        for (var random = new Random(); port == 0;)
+        {
+            int p = random.Next(20000, 60000);
+            listener.Prefixes.Clear();
+            listener.Prefixes.Add($"http://localhost:{p}/");
+            try { listener.Start(); port = p; } catch (System.Net.HttpListenerException) { listener = new System.Net.HttpListener(); }
+        }
+        var config = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(config, "JalvoBex"));
+        File.WriteAllText(Path.Combine(config, "JalvoBex", "plugin.json"), $"{{\"siteUrl\": \"http://localhost:{port}\"}}");
+        var before = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        var site = PluginSettings.Load().SiteUrl;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", before);
+        var served = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            var body = System.Text.Encoding.UTF8.GetBytes(Json());
+            await context.Response.OutputStream.WriteAsync(body);
+            context.Response.Close();
+        });
+        var doc = Project();
+        Autodesk.Revit.UI.ExternalEvent.Host = new Autodesk.Revit.UI.UIApplication(doc.Application) { ActiveUIDocument = new Autodesk.Revit.UI.UIDocument(doc) };
+        var replies = new List<(bool Ok, string Message)>();
+        try
+        {
+            await new PlanLoader().BeginAsync(new Uri(site, "/plans/p1.fbplan.json"), "House", (ok, m) => replies.Add((ok, m)));
+        }
+        finally { Autodesk.Revit.UI.ExternalEvent.Host = null; listener.Stop(); }
+
+        await served;
+        Assert.Equal(port, site.Port);
+        Assert.True(replies[^1].Ok, replies[^1].Message);
+        Assert.Equal(4, doc.Elements.OfType<Wall>().Count());
+    }
 }
