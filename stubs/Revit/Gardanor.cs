@@ -387,16 +387,12 @@ namespace Autodesk.Revit.DB
 
     public partial class WallType
     {
-        CompoundStructure _structure;
-        public CompoundStructure GetCompoundStructure() => _structure?.Copy();
-        public void SetCompoundStructure(CompoundStructure structure) => _structure = structure.Copy();
-
         public ElementType Duplicate(string name)
         {
             if (new FilteredElementCollector(Document).OfClass(typeof(WallType)).Any(t => t.Name == name))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The name " + name + " is already in use.");
             var copy = Document.Add(new WallType { Name = name, Category = Category });
-            copy._structure = _structure?.Copy();
+            copy.SetCompoundStructure(GetCompoundStructure());
             return copy;
         }
     }
@@ -405,7 +401,7 @@ namespace Autodesk.Revit.DB
     {
         readonly List<double> _widths;
         internal CompoundStructure(IEnumerable<double> widths) { _widths = widths.ToList(); }
-        internal CompoundStructure Copy() => new CompoundStructure(_widths);
+        internal CompoundStructure Copy() => new CompoundStructure(_widths) { _layers = _layers.ToList(), };
         public int LayerCount => _widths.Count;
         public double GetLayerWidth(int layerIndex) => _widths[layerIndex];
         public void SetLayerWidth(int layerIndex, double width) => _widths[layerIndex] = width;

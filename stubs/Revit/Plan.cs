@@ -94,7 +94,7 @@ namespace Autodesk.Revit.DB
         readonly Dictionary<ShellLayerType, int> _shells = new Dictionary<ShellLayerType, int>();
 
         public static CompoundStructure CreateSimpleCompoundStructure(IList<CompoundStructureLayer> layers) =>
-            new CompoundStructure { _layers = layers.Select(l => new CompoundStructureLayer(l.Width, l.Function, l.MaterialId)).ToList() };
+            new CompoundStructure(layers.Select(l => l.Width)) { _layers = layers.Select(l => new CompoundStructureLayer(l.Width, l.Function, l.MaterialId)).ToList() };
 
         public IList<CompoundStructureLayer> GetLayers() => _layers.Select(l => new CompoundStructureLayer(l.Width, l.Function, l.MaterialId)).ToList();
         public void SetNumberOfShellLayers(ShellLayerType side, int count) => _shells[side] = count;
@@ -123,8 +123,8 @@ namespace Autodesk.Revit.DB
     public partial class HostObjAttributes
     {
         CompoundStructure _structure;
-        public CompoundStructure GetCompoundStructure() => _structure;
-        public void SetCompoundStructure(CompoundStructure structure) => _structure = structure;
+        public CompoundStructure GetCompoundStructure() => _structure?.Copy();
+        public void SetCompoundStructure(CompoundStructure structure) => _structure = structure?.Copy();
     }
 
     public partial class WallType { public WallKind Kind { get; set; } = WallKind.Basic; }
