@@ -106,7 +106,7 @@ namespace Autodesk.Revit.DB
 
     public partial class FailureMessageAccessor
     {
-        public FailureMessageAccessor(FailureSeverity severity, string description, bool hasResolutions)
+        internal FailureMessageAccessor(FailureSeverity severity, string description, bool hasResolutions)
         {
             Severity = severity; Description = description; Resolvable = hasResolutions;
         }
@@ -121,7 +121,7 @@ namespace Autodesk.Revit.DB
     /// <summary>The failures a transaction raised, queued in Messages; deleted and resolved ones are taken out.</summary>
     public partial class FailuresAccessor
     {
-        public List<FailureMessageAccessor> Messages { get; } = new List<FailureMessageAccessor>();
+        internal List<FailureMessageAccessor> Messages { get; } = new List<FailureMessageAccessor>();
         public IList<FailureMessageAccessor> GetFailureMessages() => Messages.ToList();
         public void DeleteWarning(FailureMessageAccessor failure) => Messages.Remove(failure);
         public void ResolveFailure(FailureMessageAccessor failure) => Messages.Remove(failure);
@@ -129,8 +129,8 @@ namespace Autodesk.Revit.DB
 
     public partial class FailureHandlingOptions
     {
-        public IFailuresPreprocessor Preprocessor { get; private set; }
-        public bool ClearAfterRollback { get; private set; }
+        internal IFailuresPreprocessor Preprocessor { get; private set; }
+        internal bool ClearAfterRollback { get; private set; }
         public void SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) => Preprocessor = preprocessor;
         public void SetClearAfterRollback(bool clear) => ClearAfterRollback = clear;
     }
