@@ -75,7 +75,7 @@ namespace Autodesk.Revit.DB
         internal string Face { get; set; }
     }
 
-    public class ReferenceArray : IEnumerable<Reference>
+    public partial class ReferenceArray : IEnumerable<Reference>
     {
         readonly List<Reference> _items = new List<Reference>();
         public int Size => _items.Count;

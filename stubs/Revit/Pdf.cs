@@ -2,15 +2,12 @@
 // the document; a dimension measures the distance between its references along its line.
 namespace Autodesk.Revit.DB
 {
-    public enum ElementTypeGroup { TextNoteType, LinearDimensionType, FilledRegionType }
+    public enum ElementTypeGroup { TextNoteType, LinearDimensionType, AngularDimensionType, RadialDimensionType, FilledRegionType, WallType }
+
     public enum TextNoteLeaderTypes { TNLT_STRAIGHT_L, TNLT_STRAIGHT_R, TNLT_ARC_L, TNLT_ARC_R }
 
     public partial class Document
     {
-        /// <summary>The first type of the group's class kept in the document.</summary>
-        public ElementId GetDefaultElementTypeId(ElementTypeGroup group) =>
-            Elements.FirstOrDefault(e => e.GetType().Name == group.ToString())?.Id ?? ElementId.InvalidElementId;
-
         /// <summary>A copy of a type under a new name, with the type's parameters and their values.</summary>
         internal T Duplicate<T>(T source, string name) where T : Element, new()
         {
@@ -47,11 +44,6 @@ namespace Autodesk.Revit.DB
     }
 
     public partial class TextNoteType : ElementType
-    {
-        public ElementType Duplicate(string name) => Document.Duplicate(this, name);
-    }
-
-    public partial class DimensionType : ElementType
     {
         public ElementType Duplicate(string name) => Document.Duplicate(this, name);
     }
@@ -110,17 +102,18 @@ namespace Autodesk.Revit.Creation
             return curve;
         }
 
-        /// <summary>The value is the distance along the line between the first two references' curves.</summary>
+        /// <summary>The value is the distance along the line between the first two references' curves, when both are curves.</summary>
         public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType type)
         {
             var at = references.Select(r => (_doc.GetElement(r) as CurveElement)?.GeometryCurve)
                 .Select(c => c == null ? double.NaN : (c.GetEndPoint(0) - line.Origin).DotProduct(line.Direction)).ToList();
-            if (at.Count < 2 || at.Any(double.IsNaN))
-                throw new Autodesk.Revit.Exceptions.ArgumentException("The references are not valid.");
+            if (at.Count < 2)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("A dimension needs at least two references.");
             return _doc.Add(new Dimension
             {
-                OwnerViewId = view.Id, TypeId = type.Id, Curve = line, References = references,
-                Value = Math.Abs(at[1] - at[0])
+                View = view, OwnerViewId = view.Id, TypeId = type.Id, DimensionType = type, Curve = line, References = references,
+                Category = _doc.Settings.Categories.get_Item(BuiltInCategory.OST_Dimensions),
+                Value = at.Any(double.IsNaN) ? null : Math.Abs(at[1] - at[0])
             });
         }
     }
