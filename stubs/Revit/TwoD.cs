@@ -165,8 +165,29 @@ namespace Autodesk.Revit.DB
             if (!File.Exists(path)) return false;
             family = Add(new Family { Name = Path.GetFileNameWithoutExtension(path) });
             foreach (var type in File.ReadAllLines(path))
-                Add(new FamilySymbol { Name = type, Family = family, FamilyName = family.Name });
+                LoadedType(type, family);
             return true;
+        }
+
+        // Loads the one type that the type catalog beside the family file names.
+        public bool LoadFamilySymbol(string path, string symbolName, IFamilyLoadOptions options, out FamilySymbol symbol)
+        {
+            symbol = null;
+            string catalog = Path.ChangeExtension(path, ".txt");
+            if (!File.Exists(path) || !File.Exists(catalog)
+                || !File.ReadLines(catalog).Skip(1).Any(line => line.Split(',')[0] == symbolName)) return false;
+            string name = Path.GetFileNameWithoutExtension(path);
+            symbol = LoadedType(symbolName, Elements.OfType<Family>().FirstOrDefault(f => f.Name == name) ?? Add(new Family { Name = name }));
+            return true;
+        }
+
+        // Every loaded type carries the URL and Manufacturer parameters.
+        FamilySymbol LoadedType(string name, Family family)
+        {
+            var type = Add(new FamilySymbol { Name = name, Family = family, FamilyName = family.Name });
+            type.Param("URL", StorageType.String, BuiltInParameter.ALL_MODEL_URL);
+            type.Param("Manufacturer", StorageType.String, BuiltInParameter.ALL_MODEL_MANUFACTURER);
+            return type;
         }
     }
 
