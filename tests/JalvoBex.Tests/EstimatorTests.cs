@@ -9,6 +9,7 @@ using BIMEstimator.RevitAdapter.Scanning;
 
 namespace JalvoBex.Tests;
 
+[Collection("Revit host")]
 public class EstimatorTests
 {
     static string TempDb() => Path.Combine(Path.GetTempPath(), "estimator-" + Guid.NewGuid().ToString("N"), "estimator.db");

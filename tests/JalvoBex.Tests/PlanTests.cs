@@ -4,6 +4,7 @@ using JalvoBex.Revit;
 
 namespace JalvoBex.Tests;
 
+[Collection("Revit host")]
 public class PlanTests
 {
     // Four walls round a 6000 mm square and a straight stair up to the next level; {0} is wall w1's
