@@ -8,6 +8,7 @@
  * ExportResult.
  */
 using Autodesk.Revit.DB;
+using BIMEstimator.Core.Export;
 using ApplicationException = Autodesk.Revit.Exceptions.ApplicationException;
 using ArgumentException = Autodesk.Revit.Exceptions.ArgumentException;
 using RevitParameter = Autodesk.Revit.DB.Parameter;
