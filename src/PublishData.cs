@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using Autodesk.Revit.DB;
 
 /// <summary>
 /// A family read out of Revit, ready to be published as JSON.
@@ -28,6 +29,66 @@ internal sealed class PublishData
     /// Counts parameters whose Formula is non-empty.
     /// </summary>
     public int FormulaCount => Parameters.Count(p => p.Formula.Length > 0);
+
+    /// <summary>
+    /// Reads an open family document: its parameters in Revit's order, then each type's values.
+    /// Lengths are given in the family's length unit and angles in degrees. The license stamp's
+    /// parameter is left out, since it belongs to one downloaded copy, not to the family.
+    /// </summary>
+    public static PublishData From(Document doc)
+    {
+        FamilyManager manager = doc.FamilyManager;
+        var data = new PublishData
+        {
+            Name = doc.Title.EndsWith(".rfa", StringComparison.OrdinalIgnoreCase) ? doc.Title[..^4] : doc.Title,
+            Category = doc.OwnerFamily?.FamilyCategory?.Name ?? "",
+            RevitVersion = doc.Application?.VersionNumber ?? "",
+        };
+        string length = LengthUnit(doc.GetUnits().GetFormatOptions(SpecTypeId.Length).GetUnitTypeId().TypeId);
+        var read = new List<(FamilyParameter Revit, PublishParameter Data)>();
+        foreach (FamilyParameter fp in manager.GetParameters())
+        {
+            if (fp.Definition.Name == LicenseStamp.ParameterName) continue;
+            ForgeTypeId spec = fp.Definition.GetDataType();
+            string kind = spec == SpecTypeId.Length ? "length" : spec == SpecTypeId.Angle ? "angle"
+                : spec == SpecTypeId.Number ? "number" : spec == SpecTypeId.Int.Integer ? "integer"
+                : spec == SpecTypeId.Boolean.YesNo ? "yesno" : spec == SpecTypeId.String.Text ? "text"
+                : spec == SpecTypeId.Reference.Material ? "material" : "other";
+            var p = new PublishParameter
+            {
+                Name = fp.Definition.Name,
+                Group = LabelUtils.GetLabelForGroup(fp.Definition.GetGroupTypeId()),
+                IsInstance = fp.IsInstance,
+                Kind = kind,
+                Unit = kind == "length" ? length : kind == "angle" ? "°" : "",
+                Formula = fp.Formula ?? "",
+                IsReporting = fp.IsReporting,
+            };
+            data.Parameters.Add(p);
+            read.Add((fp, p));
+        }
+        foreach (FamilyType type in manager.Types)
+        {
+            var t = new PublishType { Name = type.Name, IsCurrent = type.Name == manager.CurrentType?.Name };
+            foreach ((FamilyParameter fp, PublishParameter p) in read)
+            {
+                if (!type.HasValue(fp)) continue;
+                t.Values[p.Name] = p.Kind switch
+                {
+                    "length" => type.AsDouble(fp) * PerFoot(length),
+                    "angle" => type.AsDouble(fp) * 180 / Math.PI,
+                    "number" => type.AsDouble(fp),
+                    "integer" => type.AsInteger(fp),
+                    "yesno" => type.AsInteger(fp) != 0,
+                    "text" => type.AsString(fp),
+                    "material" => (doc.GetElement(type.AsElementId(fp)) as Material)?.Name,
+                    _ => type.AsValueString(fp),
+                };
+            }
+            data.Types.Add(t);
+        }
+        return data;
+    }
 
     /// <summary>The publish endpoint's body. Numbers carry a dot, whatever the locale.</summary>
     public string ToJson()
