@@ -239,17 +239,22 @@ namespace Autodesk.Revit.DB
     public partial class Categories : IEnumerable<Category>
     {
         readonly Dictionary<BuiltInCategory, Category> _items = new Dictionary<BuiltInCategory, Category>();
+        internal Document Document { get; set; }
         public Category get_Item(BuiltInCategory id)
         {
             if (!_items.TryGetValue(id, out Category c))
-                _items[id] = c = new Category(id.ToString().Replace("OST_", ""), id);
+                _items[id] = c = new Category(id.ToString().Replace("OST_", ""), id) { Document = Document };
             return c;
         }
         public IEnumerator<Category> GetEnumerator() => _items.Values.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class Settings { public Categories Categories { get; } = new Categories(); }
+    public class Settings
+    {
+        internal Settings(Document document) { Categories = new Categories { Document = document }; }
+        public Categories Categories { get; }
+    }
 
     public partial class Document : IDisposable
     {
@@ -268,7 +273,8 @@ namespace Autodesk.Revit.DB
         public bool IsReadOnly { get; set; }
         public bool IsModifiable => OpenTransactions > 0;
         internal int OpenTransactions { get; set; }
-        public Settings Settings { get; } = new Settings();
+        public Settings Settings => _settings ??= new Settings(this);
+        Settings _settings;
         public View ActiveView { get; set; }
         public Autodesk.Revit.ApplicationServices.Application Application { get; internal set; }
 

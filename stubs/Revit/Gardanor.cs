@@ -112,6 +112,7 @@ namespace Autodesk.Revit.DB
     {
         public bool ComputeReferences { get; set; }
         public bool IncludeNonVisibleObjects { get; set; }
+        public View View { get; set; }
     }
 
     public partial class CurveArrArray
@@ -195,7 +196,7 @@ namespace Autodesk.Revit.DB
 
         internal override IEnumerable<PlanarFace> ReferencedFaces() => Solid()?.Faces.OfType<PlanarFace>() ?? Enumerable.Empty<PlanarFace>();
 
-        public GeometryElement get_Geometry(Options options)
+        public override GeometryElement get_Geometry(Options options)
         {
             var geometry = new GeometryElement();
             if (Solid() is Solid solid) geometry.Items.Add(solid);

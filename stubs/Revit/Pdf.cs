@@ -32,7 +32,7 @@ namespace Autodesk.Revit.DB
         {
             if (parent.SubCategories.Contains(name))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The name " + name + " is already in use.");
-            var sub = new Category(name, BuiltInCategory.INVALID) { Parent = parent };
+            var sub = new Category(name, BuiltInCategory.INVALID) { Parent = parent, Document = parent.Document };
             parent.SubCategories.Items[name] = sub;
             return sub;
         }

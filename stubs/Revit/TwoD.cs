@@ -24,7 +24,9 @@ namespace Autodesk.Revit.DB
         public void SetLineWeight(int weight, GraphicsStyleType type) => _weights[type] = weight;
         public int? GetLineWeight(GraphicsStyleType type) => _weights.TryGetValue(type, out int w) ? w : null;
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) =>
-            _styles.TryGetValue(type, out GraphicsStyle s) ? s : _styles[type] = new GraphicsStyle { Name = Name, GraphicsStyleCategory = this };
+            _styles.TryGetValue(type, out GraphicsStyle s) ? s : _styles[type] = Kept(new GraphicsStyle { Name = Name, GraphicsStyleCategory = this });
+        // A style is an element of the category's document, where the category has one.
+        GraphicsStyle Kept(GraphicsStyle style) => Document?.Add(style) ?? style;
     }
 
     // Categories is not partial in the stand-in, so its method is added as an extension.
