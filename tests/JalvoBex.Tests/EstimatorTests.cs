@@ -73,4 +73,23 @@ public class EstimatorTests
         Assert.Equal(length, new FileInfo(path).Length);
         Assert.Equal((byte)'M', File.ReadAllBytes(path)[0]);
     }
+
+    [Fact]
+    public void ForThisPc_is_signed_out_with_no_stored_pass_and_with_a_forged_one()
+    {
+        var before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory().FullName);
+        try
+        {
+            Assert.Equal(BIMEstimator.Core.Abstractions.AccessLevel.SignedOut, EstimatorAccess.ForThisPc().Check().Level);
+            JalvoBex.Revit.SubscriberPass.Store("eyJ1c2VyIjo3LCJwbGFuIjoidGVhbSJ9.forged");
+            var forged = EstimatorAccess.ForThisPc().Check();
+            Assert.Equal(BIMEstimator.Core.Abstractions.AccessLevel.SignedOut, forged.Level);
+            Assert.NotEmpty(forged.Problem);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", before);
+        }
+    }
 }
