@@ -68,15 +68,5 @@ internal static class ExportNaming
                 StringComparison.OrdinalIgnoreCase);
 
     /// <summary>The name itself when it isn't taken, otherwise the first of "name (2)", "name (3)" ... that isn't.</summary>
-    public static string Unique(string name, Func<string, bool> taken)
-    {
-        if (!taken(name))
-            return name;
-        for (var n = 2; ; n++)
-        {
-            var next = $"{name} ({n})";
-            if (!taken(next))
-                return next;
-        }
-    }
+    public static string Unique(string name, Func<string, bool> taken) => PlanImporter.UniqueName(name, taken);
 }

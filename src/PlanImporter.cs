@@ -991,7 +991,7 @@ internal sealed partial class PlanImporter(Document doc, FpPlan plan)
         return sb.Length == 0 ? "Plan" : sb.ToString();
     }
 
-    private static string UniqueName(string name, Func<string, bool> taken)
+    internal static string UniqueName(string name, Func<string, bool> taken)
     {
         // Tries "name (2)", "name (3)" and so on until the test reports a name as free; the
         // caller's test decides what counts as taken.
