@@ -29,19 +29,6 @@ namespace Autodesk.Revit.DB
         GraphicsStyle Kept(GraphicsStyle style) => Document?.Add(style) ?? style;
     }
 
-    // Categories is not partial in the stand-in, so its method is added as an extension.
-    public static class CategoriesTwoD
-    {
-        public static Category NewSubcategory(this Categories categories, Category parent, string name)
-        {
-            if (parent.SubCategories.Contains(name))
-                throw new Autodesk.Revit.Exceptions.ArgumentException("The subcategory already exists.");
-            var sub = new Category(name, parent.BuiltInCategory) { Parent = parent };
-            parent.SubCategories.Items[name] = sub;
-            return sub;
-        }
-    }
-
     public partial class GraphicsStyle { public Category GraphicsStyleCategory { get; set; } }
 
     public partial class FillPattern { public bool IsSolidFill { get; set; } }
