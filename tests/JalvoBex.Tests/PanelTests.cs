@@ -38,12 +38,11 @@ public class PanelTests
         Assert.Equal(new[] { 2 }, saved.SavedIds(7));
     }
 
-    [Fact]
-    public async Task ADownloadedFamilyIsLoadedStampedPlacedAndKeptToLoadAgain()
+    /// <summary>A server on this machine, at a free port.</summary>
+    internal static System.Net.HttpListener ListenOnThisMachine(out int port)
     {
-        // The family file is served by a server on this machine; the stand-in reads its lines as type names.
         var listener = new System.Net.HttpListener();
-        int port = 0;
+        port = 0;
         for (var random = new Random(); port == 0;)
         {
             int p = random.Next(20000, 60000);
@@ -51,6 +50,14 @@ public class PanelTests
             listener.Prefixes.Add($"http://localhost:{p}/");
             try { listener.Start(); port = p; } catch (System.Net.HttpListenerException) { listener = new System.Net.HttpListener(); }
         }
+        return listener;
+    }
+
+    [Fact]
+    public async Task ADownloadedFamilyIsLoadedStampedPlacedAndKeptToLoadAgain()
+    {
+        // The family file is served by a server on this machine; the stand-in reads its lines as type names.
+        var listener = ListenOnThisMachine(out int port);
         var served = Task.Run(async () =>
         {
             var context = await listener.GetContextAsync();

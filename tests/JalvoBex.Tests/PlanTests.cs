@@ -89,15 +89,7 @@ public class PlanTests
     public async Task ThePanelsImportDownloadsThePlanFromTheSiteAndBuildsIt()
     {
         // The site is the one plugin.json names: a server on this machine.
-        var listener = new System.Net.HttpListener();
-        int port = 0;
-        for (var random = new Random(); port == 0;)
-        {
-            int p = random.Next(20000, 60000);
-            listener.Prefixes.Clear();
-            listener.Prefixes.Add($"http://localhost:{p}/");
-            try { listener.Start(); port = p; } catch (System.Net.HttpListenerException) { listener = new System.Net.HttpListener(); }
-        }
+        var listener = PanelTests.ListenOnThisMachine(out int port);
         var config = Directory.CreateTempSubdirectory().FullName;
         Directory.CreateDirectory(Path.Combine(config, "JalvoBex"));
         File.WriteAllText(Path.Combine(config, "JalvoBex", "plugin.json"), $"{{\"siteUrl\": \"http://localhost:{port}\"}}");
