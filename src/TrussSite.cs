@@ -71,13 +71,17 @@ internal sealed class TrussSite
 
         // The footprint runs along the eaves, so the supports stand one overhang inside it.
         double overhang = slopes.Count > 0 ? roof.get_Overhang(slopes[0]) : 0;
+        // Likewise the end walls stand one overhang inside the footprint's edges across the length.
+        var ends = edges.Where(e => e.GeometryCurve is Line l && Math.Abs(l.Direction.DotProduct(along)) < 0.001)
+                        .OrderBy(e => (e.GeometryCurve.GetEndPoint(0) - start).DotProduct(along)).ToList();
+        double first = ends.Count > 0 ? roof.get_Overhang(ends[0]) : 0, last = ends.Count > 0 ? roof.get_Overhang(ends[^1]) : 0;
         double z = ((roof.Document.GetElement(roof.LevelId) as Level)?.Elevation ?? 0)
                    + (roof.get_Parameter(BuiltInParameter.ROOF_LEVEL_OFFSET_PARAM)?.AsDouble() ?? 0);
         return new TrussSite
         {
             LevelId = roof.LevelId, Along = along, Across = across,
-            Origin = new XYZ(start.X, start.Y, z) + along * xs.Min() + across * (ys.Min() + overhang),
-            LengthMm = (xs.Max() - xs.Min()) * 304.8,
+            Origin = new XYZ(start.X, start.Y, z) + along * (xs.Min() + first) + across * (ys.Min() + overhang),
+            LengthMm = (xs.Max() - xs.Min() - first - last) * 304.8,
             SpanMm = (ys.Max() - ys.Min() - 2 * overhang) * 304.8,
             SuggestedShape = slopes.Count == 0 ? TrussShape.Flat : slopes.Count == 1 ? TrussShape.Mono : null,
             SuggestedPitch = slopes.Count > 0 ? Math.Atan(roof.get_SlopeAngle(slopes[0])) * 180 / Math.PI : null,

@@ -90,6 +90,36 @@ public class TrussPlacerTests
     }
 
     [Fact]
+    public void OnARoofTheEndTrussesStandTheInsetInsideTheWalls()
+    {
+        // A 9000 x 6000 mm building under a footprint roof with a 600 mm overhang on every edge.
+        var (doc, state, types) = Site();
+        var footprint = new CurveArray();
+        var corners = new[] { new XYZ(-600, -600, 0), new XYZ(9600, -600, 0), new XYZ(9600, 6600, 0), new XYZ(-600, 6600, 0) }
+            .Select(p => p / 304.8).ToArray();
+        for (int i = 0; i < 4; i++) footprint.Append(Line.CreateBound(corners[i], corners[(i + 1) % 4]));
+        var roof = doc.Create.NewFootPrintRoof(footprint, (Level)doc.GetElement(state.Site.LevelId), null, out var edges);
+        foreach (ModelCurve edge in edges)
+        {
+            roof.set_Overhang(edge, 600 / 304.8);
+            if (Math.Abs(edge.GeometryCurve.GetEndPoint(0).Y - edge.GeometryCurve.GetEndPoint(1).Y) < 1e-9)
+            { roof.set_DefinesSlope(edge, true); roof.set_SlopeAngle(edge, 0.6); }
+        }
+        state.UseSite(TrussSite.FromRoof(roof));
+        state.Design.Shape = TrussShape.Howe;
+        state.EndInsetMm = 300;
+        state.EvenGaps = false;
+        Assert.Equal(6000, state.Design.Span);
+
+        TrussPlacer.Build(doc, state.Site, state.Design, state.Positions(), types, false);
+
+        var xs = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
+            .Select(f => ((LocationCurve)f.Location).Curve.GetEndPoint(0).X * 304.8).ToList();
+        Assert.Equal(300, xs.Min(), 6);
+        Assert.Equal(8700, xs.Max(), 6);
+    }
+
+    [Fact]
     public void ADesignBreakingARuleIsNotBuilt()
     {
         var (doc, state, types) = Site();
