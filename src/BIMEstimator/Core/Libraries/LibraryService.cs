@@ -8,14 +8,11 @@ namespace BIMEstimator.Core.Libraries;
 /// <summary>Chooses the company library folder.</summary>
 public interface ILibraryFolderPicker
 {
-    string? PickFolder(string? start);
 }
 
 /// <summary>Lists the files a library folder holds.</summary>
 public sealed class LibraryFileReader
 {
-    public IReadOnlyList<string> Files(string folder) =>
-        Directory.Exists(folder) ? Directory.GetFiles(folder) : Array.Empty<string>();
 }
 
 /// <summary>Brings price books, assemblies, mapping rules and report templates in from a library folder.</summary>

@@ -3,9 +3,6 @@ using BIMEstimator.Data.Stores;
 
 namespace BIMEstimator.Core.Scanning;
 
-/// <summary>A recorded scan: its id, its project and how many elements it holds.</summary>
-public sealed record ScanResult(long ScanId, long ProjectId, int ElementCount);
-
 /// <summary>Reads the model through the source and records every element as a new scan of its project.</summary>
 public sealed class ScanService
 {
@@ -25,14 +22,5 @@ public sealed class ScanService
         _mapping = mapping;
         _log = log;
         _agent = agent;
-    }
-
-    public async Task<ScanResult> ScanAsync()
-    {
-        var model = await _source.ReadAsync();
-        var project = _projects.Ensure(model.DocumentKey, model.DocumentName);
-        var scan = _scans.Record(project, _agent, model.Elements);
-        _log.Info($"Scan {scan} of {model.DocumentName}: {model.Elements.Count} elements");
-        return new ScanResult(scan, project, model.Elements.Count);
     }
 }

@@ -1,4 +1,3 @@
-using Autodesk.Revit.DB;
 using BIMEstimator.Core.Logging;
 using BIMEstimator.Core.Scanning;
 using BIMEstimator.RevitAdapter.Bridge;
@@ -16,21 +15,4 @@ public sealed class RevitModelSource : IModelSource
         _bridge = bridge;
         _log = log;
     }
-
-    /// <summary>
-    /// Every element that is not a type, belongs to a category and is not owned by a view; the
-    /// document is keyed by its path, or its title while it is unsaved.
-    /// </summary>
-    public Task<ModelSnapshot> ReadAsync() => _bridge.Run(app =>
-    {
-        var doc = app.ActiveUIDocument?.Document
-                  ?? throw new InvalidOperationException("Open a Revit project before scanning.");
-        var elements = new FilteredElementCollector(doc)
-            .WhereElementIsNotElementType()
-            .Where(e => e.Category is not null && e.OwnerViewId == ElementId.InvalidElementId && e is not View)
-            .Select(e => new ModelElement(e.UniqueId, e.Id.Value, e.Category.Name, e.Name))
-            .ToList();
-        return new ModelSnapshot(
-            string.IsNullOrEmpty(doc.PathName) ? doc.Title : doc.PathName, doc.Title, elements);
-    });
 }

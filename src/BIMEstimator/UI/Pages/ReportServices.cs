@@ -1,15 +1,8 @@
-using Microsoft.Win32;
-
 namespace BIMEstimator.UI.Pages.Reports;
 
 /// <summary>Asks where a report file is saved.</summary>
 public sealed class WpfReportFiles
 {
-    public string? AskSavePath(string suggestedName, string filter)
-    {
-        var dialog = new SaveFileDialog { FileName = suggestedName, Filter = filter };
-        return dialog.ShowDialog() == true ? dialog.FileName : null;
-    }
 }
 
 /// <summary>Report sessions kept per page while the window is open; a new scan or mapping clears them.</summary>

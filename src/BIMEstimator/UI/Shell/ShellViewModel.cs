@@ -40,7 +40,6 @@ public sealed class ShellViewModel
     public PageViewModel Current { get; private set; }
     public AccessDecision Access { get; private set; } = new(AccessLevel.SignedOut, null);
     public bool ShowAccessPanel => !Access.IsPaid;
-    public bool HasEstimateFile => _hasEstimateFile();
 
     /// <summary>Raised when the page or the access answer changes.</summary>
     public event Action? Changed;
@@ -61,5 +60,4 @@ public sealed class ShellViewModel
 
     public void OpenPlans() => _actions.OpenPlans();
     public void SignIn() => _actions.SignIn();
-    public void OpenLogFolder() => _openLogFolder();
 }
