@@ -3,7 +3,8 @@
  * lie along each chosen side's direction and lays every string out with the DimLayout rules, keeping
  * the planned dimensions in the instance. Place then creates them as Revit dimensions and fills the
  * report. A left or right string measures along the view's up direction, a top or bottom string
- * along its right direction; a picked line measures along itself.
+ * along its right direction; a picked line measures along itself. Model pattern lines are found by
+ * index on their face, each through a trial dimension that Measure deletes again.
  */
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
@@ -17,6 +18,12 @@ internal sealed class AutoDimensioner
 {
     /// <summary>A dimension worked out by Measure, waiting to be placed.</summary>
     private sealed record Planned(Line Line, List<DimCandidate> Points, bool Eq);
+
+    /// <summary>
+    /// The pattern line search on a face: indices are tried this many at a time, up to the last
+    /// index, and given up after the empty limit while none is found.
+    /// </summary>
+    private const int PatternBatch = 10, PatternLimit = 2000, PatternEmptyLimit = 50;
 
     private readonly Document _doc;
     private readonly View _view;
@@ -78,11 +85,14 @@ internal sealed class AutoDimensioner
     private void Side(string label, AutoDimensionSetup setup, XYZ along, XYZ outward, double outermost, bool outerOnly)
     {
         var walls = outerOnly ? BandWalls(along, outward) : new List<BandWall>();
+        // Columns tell their exterior face by the middle of everything along the direction.
+        var span = Extents(along).DefaultIfEmpty(0).ToList();
+        var middle = (span.Min() + span.Max()) / 2;
         var placed = 0;
         for (var i = 0; i < setup.Strings.Count; i++)
         {
             var spec = setup.Strings[i];
-            var points = spec.Kinds.SelectMany(kind => Candidates(kind, spec, along, outward, walls))
+            var points = spec.Kinds.SelectMany(kind => Candidates(kind, spec, along, outward, walls, middle))
                 .Select(c => new DimPoint<DimCandidate>(c.Position, c.Kind, c, c.RunKey));
             var merged = DimLayout.Merge(points);
             var at = DimLayout.StringPlace(outermost, i, setup.FirstOffsetMm, setup.GapMm, _view.Scale);
@@ -106,47 +116,64 @@ internal sealed class AutoDimensioner
     }
 
     /// <summary>
-    /// Where the string's elements of one kind lie along the direction. Kinds that can't be read
-    /// plainly, such as pattern lines, filled regions and slab edges, give none.
+    /// Where the string's elements of one kind lie along the direction. The pattern lines of one
+    /// face share a run key, so DimLayout can make an EQ piece of them.
     /// </summary>
     private IEnumerable<DimCandidate> Candidates(string kind, DimStringSpec spec, XYZ along, XYZ outward,
-        List<BandWall> walls)
+        List<BandWall> walls, double middle)
     {
         foreach (var element in _targets)
         {
-            var found = new List<(double Position, Reference Reference, string Role)>();
+            var found = new List<(double Position, Reference Reference, string Role, string RunKey)>();
             if (kind == DimKinds.Walls && element is Wall wall && Across(Geometry(wall), along) is Line line)
             {
                 // Each face lies half the width either side of the location line.
                 var centre = line.Origin.DotProduct(along);
                 var half = wall.Orientation.DotProduct(along) * wall.Width / 2;
                 if (WallMeasure.Wants(spec.WallsTo, WallMeasure.Exterior))
-                    found.Add((centre + half, HostObjectUtils.GetSideFaces(wall, ShellLayerType.Exterior)[0], WallMeasure.Exterior));
+                    found.Add((centre + half, HostObjectUtils.GetSideFaces(wall, ShellLayerType.Exterior)[0], WallMeasure.Exterior, ""));
                 if (WallMeasure.Wants(spec.WallsTo, WallMeasure.Interior))
-                    found.Add((centre - half, HostObjectUtils.GetSideFaces(wall, ShellLayerType.Interior)[0], WallMeasure.Interior));
-                if (spec.WallsTo == WallMeasure.Centreline) found.Add((centre, new Reference(wall), WallMeasure.Centreline));
+                    found.Add((centre - half, HostObjectUtils.GetSideFaces(wall, ShellLayerType.Interior)[0], WallMeasure.Interior, ""));
+                if (spec.WallsTo == WallMeasure.Centreline) found.Add((centre, new Reference(wall), WallMeasure.Centreline, ""));
             }
             else if (element is FamilyInstance instance && FamilyKind(instance) == kind)
             {
                 // Left and right references measure along the family's own x axis, front and back across it.
                 var sideways = Math.Abs(instance.GetTransform().BasisX.DotProduct(along)) > 0.5;
                 var box = instance.get_BoundingBox(_view);
-                if (spec.FamiliesTo != FamilyMeasure.Centre && box is not null)
+                // Columns are measured as the "Walls and columns to" setting asks, their face away
+                // from the middle being the exterior one.
+                var column = kind == DimKinds.Columns;
+                if ((column ? spec.WallsTo != WallMeasure.Centreline : spec.FamiliesTo != FamilyMeasure.Centre) && box is not null)
                 {
                     var (low, high) = (box.Min.DotProduct(along), box.Max.DotProduct(along));
-                    found.Add((Math.Min(low, high), instance.GetReferences(sideways
-                        ? FamilyInstanceReferenceType.Left : FamilyInstanceReferenceType.Front)[0], "edge"));
-                    found.Add((Math.Max(low, high), instance.GetReferences(sideways
-                        ? FamilyInstanceReferenceType.Right : FamilyInstanceReferenceType.Back)[0], "edge"));
+                    var sides = DimLayout.ColumnSides(new[] { Math.Min(low, high), Math.Max(low, high) }, middle);
+                    if (!column || WallMeasure.Wants(spec.WallsTo, sides[0]))
+                        found.Add((Math.Min(low, high), instance.GetReferences(sideways
+                            ? FamilyInstanceReferenceType.Left : FamilyInstanceReferenceType.Front)[0], column ? sides[0] : "edge", ""));
+                    if (!column || WallMeasure.Wants(spec.WallsTo, sides[1]))
+                        found.Add((Math.Max(low, high), instance.GetReferences(sideways
+                            ? FamilyInstanceReferenceType.Right : FamilyInstanceReferenceType.Back)[0], column ? sides[1] : "edge", ""));
                 }
-                if (spec.FamiliesTo != FamilyMeasure.Edges && instance.Location is LocationPoint point)
+                if ((column ? spec.WallsTo == WallMeasure.Centreline : spec.FamiliesTo != FamilyMeasure.Edges)
+                    && instance.Location is LocationPoint point)
                     found.Add((point.Point.DotProduct(along), instance.GetReferences(sideways
-                        ? FamilyInstanceReferenceType.CenterLeftRight : FamilyInstanceReferenceType.CenterFrontBack)[0], "centre"));
+                        ? FamilyInstanceReferenceType.CenterLeftRight : FamilyInstanceReferenceType.CenterFrontBack)[0], "centre", ""));
             }
             else if (((kind == DimKinds.Grids && element is Grid) || (kind == DimKinds.ReferencePlanes && element is ReferencePlane)
                       || (kind == DimKinds.Lines && element is CurveElement)) && Across(Geometry(element), along) is Line straight)
             {
-                found.Add((straight.Origin.DotProduct(along), new Reference(element), "line"));
+                found.Add((straight.Origin.DotProduct(along), new Reference(element), "line", ""));
+            }
+            else if ((kind == DimKinds.FilledRegions && element is FilledRegion)
+                     || (kind == DimKinds.SlabEdges && element is Floor or Ceiling or RoofBase))
+            {
+                found.AddRange(Solids(element).SelectMany(solid => Edges(solid, along))
+                    .Select(edge => (edge.Position, edge.Reference, "edge", "")));
+            }
+            else if (kind == DimKinds.Patterns && element is Floor or Ceiling or Wall or FilledRegion)
+            {
+                found.AddRange(PatternLines(element, along));
             }
             if (found.Count == 0) continue;
             if (walls.Count > 0)
@@ -159,9 +186,86 @@ internal sealed class AutoDimensioner
             foreach (var f in found)
                 yield return new DimCandidate
                 {
-                    Reference = f.Reference, Kind = kind, RunKey = "", Element = element.Id, Position = f.Position, Role = f.Role,
+                    Reference = f.Reference, Kind = kind, RunKey = f.RunKey, Element = element.Id, Position = f.Position, Role = f.Role,
                 };
         }
+    }
+
+    /// <summary>The solids an element shows in the view, with references.</summary>
+    private IEnumerable<Solid> Solids(Element element) =>
+        element.get_Geometry(new Options { ComputeReferences = true, View = _view })?.OfType<Solid>() ?? Enumerable.Empty<Solid>();
+
+    /// <summary>A solid's straight edges across the direction, in the view's plane, and where they lie.</summary>
+    private IEnumerable<(double Position, Reference Reference, Line Line)> Edges(Solid solid, XYZ along) =>
+        from Edge edge in solid.Edges
+        let line = Across(edge.AsCurve(), along)
+        where line is not null && Math.Abs(line.Direction.DotProduct(_view.ViewDirection)) < 1e-6
+        select (line.Origin.DotProduct(along), edge.Reference, line);
+
+    /// <summary>
+    /// The model pattern lines across the direction on the element's faces that face the view, the
+    /// lines of one face being one run. Pattern lines have no geometry of their own: each index on
+    /// the face is tried as a reference in a trial dimension from the solid's lowest edge across the
+    /// direction, and the dimension's value tells how far beyond that edge the line lies.
+    /// </summary>
+    private IEnumerable<(double Position, Reference Reference, string Role, string RunKey)> PatternLines(Element element, XYZ along)
+    {
+        foreach (var solid in Solids(element))
+        {
+            var edges = Edges(solid, along).ToList();
+            if (edges.Count == 0) continue;
+            var anchor = edges.MinBy(e => e.Position);
+            foreach (var face in solid.Faces.Cast<Face>())
+            {
+                if (face is not PlanarFace planar || !planar.FaceNormal.IsAlmostEqualTo(_view.ViewDirection)
+                    || !ModelPattern(element, face)) continue;
+                var key = face.Reference.ConvertToStableRepresentation(_doc);
+                var found = new List<(double Position, Reference Item)>();
+                for (int next = 0, inBatch = 0; DimLayout.KeepSearching(found.Count, inBatch, 0, next, PatternLimit, PatternEmptyLimit); )
+                {
+                    var before = found.Count;
+                    for (var end = next + PatternBatch; next < end; next++)
+                        if (Probe(key + "/" + next, anchor, along) is { } line) found.Add(line);
+                    inBatch = found.Count - before;
+                }
+                var corners = face.Triangulate().Vertices.Select(p => p.DotProduct(along)).ToList();
+                foreach (var line in DimLayout.DistinctWithin(found, corners.Min(), corners.Max()))
+                    yield return (line.Position, line.Item, "pattern", key);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The reference the representation names and where it lies, measured from the anchor edge by
+    /// a dimension that is deleted again; null where Revit refuses it.
+    /// </summary>
+    private (double Position, Reference Item)? Probe(string representation,
+        (double Position, Reference Reference, Line Line) anchor, XYZ along)
+    {
+        try
+        {
+            var line = Reference.ParseFromStableRepresentation(_doc, representation);
+            var references = new ReferenceArray();
+            references.Append(anchor.Reference);
+            references.Append(line);
+            var trial = _doc.Create.NewDimension(_view, Line.CreateBound(anchor.Line.Origin, anchor.Line.Origin + along), references);
+            var value = trial.Value;
+            _doc.Delete(trial.Id);
+            return value is double distance ? (anchor.Position + distance, line) : null;
+        }
+        catch (Autodesk.Revit.Exceptions.ArgumentException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>Whether the face shows a model pattern: a filled region's own, else its material's surface pattern.</summary>
+    private bool ModelPattern(Element element, Face face)
+    {
+        var pattern = (element is FilledRegion
+            ? (_doc.GetElement(element.GetTypeId()) as FilledRegionType)?.ForegroundPatternId
+            : (_doc.GetElement(face.MaterialElementId) as Material)?.SurfaceForegroundPatternId) ?? ElementId.InvalidElementId;
+        return (_doc.GetElement(pattern) as FillPatternElement)?.GetFillPattern().Target == FillPatternTarget.Model;
     }
 
     /// <summary>The line or curve an element is drawn along: a grid's curve, a plane's two ends, else its location.</summary>
@@ -256,8 +360,6 @@ internal sealed class AutoDimensioner
                 report.Problems.Add("A dimension couldn't be placed: " + ex.Message);
             }
         }
-        if (setup.Strings.Any(s => s.Kinds.Any(k => k is DimKinds.Patterns or DimKinds.FilledRegions or DimKinds.SlabEdges)))
-            report.Notes.Add("Pattern lines, filled regions and floor, ceiling and roof edges are not measured.");
         return report;
     }
 

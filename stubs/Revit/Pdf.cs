@@ -102,11 +102,16 @@ namespace Autodesk.Revit.Creation
             return curve;
         }
 
-        /// <summary>The value is the distance along the line between the first two references' curves, when both are curves.</summary>
+        /// <summary>
+        /// The value is the distance along the line between the first two references' curves, when both are
+        /// curves; a straight reference that doesn't run square to the line is refused.
+        /// </summary>
         public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType type)
         {
-            var at = references.Select(r => (_doc.GetElement(r) as CurveElement)?.GeometryCurve)
-                .Select(c => c == null ? double.NaN : (c.GetEndPoint(0) - line.Origin).DotProduct(line.Direction)).ToList();
+            var curves = references.Select(r => r.GeometryCurve(_doc)).ToList();
+            if (curves.OfType<Line>().Any(c => Math.Abs(c.Direction.DotProduct(line.Direction)) > 1e-6))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("A reference doesn't run square to the dimension line.");
+            var at = curves.Select(c => c == null ? double.NaN : (c.GetEndPoint(0) - line.Origin).DotProduct(line.Direction)).ToList();
             if (at.Count < 2)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("A dimension needs at least two references.");
             return _doc.Add(new Dimension

@@ -23,10 +23,12 @@ public class AutoDimensionTests
         return (doc, view);
     }
 
-    // Measures in a scratch transaction that is rolled back, then places, as the command does.
-    private static AutoDimensionReport Run(Document doc, View view, AutoDimensionSetup setup)
+    // Measures in a scratch transaction that is rolled back, then places, as the command does, EQ strings
+    // with the count type when asked.
+    private static AutoDimensionReport Run(Document doc, View view, AutoDimensionSetup setup, bool countType = false)
     {
         var type = doc.Add(new DimensionType { Name = "Linear" });
+        doc.SetDefaultElementTypeId(ElementTypeGroup.LinearDimensionType, type.Id);
         var targets = new FilteredElementCollector(doc, view.Id).WhereElementIsNotElementType().ToElements().ToList();
         var measurer = new AutoDimensioner(doc, view, targets);
         using (var scratch = new Transaction(doc, "measure"))
@@ -35,8 +37,28 @@ public class AutoDimensionTests
             measurer.Measure(setup, null);
             scratch.RollBack();
         }
-        return measurer.Place(setup, type, type);
+        return measurer.Place(setup, type, countType ? AutoDimensioner.CountType(doc, type, setup.EqText, null) : type);
     }
+
+    // A rectangle as one closed loop.
+    private static List<CurveLoop> Rectangle(double x0, double y0, double x1, double y1)
+    {
+        var corners = new[] { new XYZ(x0, y0, 0), new XYZ(x1, y0, 0), new XYZ(x1, y1, 0), new XYZ(x0, y1, 0) };
+        return [CurveLoop.Create(corners.Select((c, i) => (Curve)Line.CreateBound(c, corners[(i + 1) % 4])).ToList())];
+    }
+
+    // A floor inside the room's walls, of a material with the given surface pattern.
+    private static void Floor(Document doc, ElementId pattern)
+    {
+        var material = doc.Add(new Material { Name = "Finish", SurfaceForegroundPatternId = pattern });
+        var type = doc.Add(new FloorType { Name = "Finish" });
+        type.SetCompoundStructure(CompoundStructure.CreateSimpleCompoundStructure(
+            [new CompoundStructureLayer(0.1, MaterialFunctionAssignment.Finish1, material.Id)]));
+        Autodesk.Revit.DB.Floor.Create(doc, Rectangle(0.25, 0.25, 19.75, 9.75), type.Id, Level.Create(doc, 0).Id);
+    }
+
+    // Where a dimension line starts and ends along the view's up direction.
+    private static (double, double) Span(Dimension dim) => (Math.Round(dim.Curve.GetEndPoint(0).Y, 6), Math.Round(dim.Curve.GetEndPoint(1).Y, 6));
 
     private static AutoDimensionSetup LeftWalls(bool outerOnly) => new()
     {
@@ -108,5 +130,57 @@ public class AutoDimensionTests
         Assert.Equal("Linear - EQ count", made.Name);
         Assert.Equal(("", " EQ SPACED TILES"), (made.Prefix, made.Suffix));
         Assert.Single(notes);
+    }
+
+    [Fact]
+    public void ModelPatternLinesOnAFloorMakeAnEqStringWithTheSetupsCountText()
+    {
+        var (doc, view) = Room();
+        // Square tiles 2 ft apart: the lines across the left side's direction lie at y = 2, 4, 6 and 8.
+        var tiles = new FillPattern { Target = FillPatternTarget.Model };
+        tiles.Grids.Add((new UV(0, 0), 0, 2));
+        tiles.Grids.Add((new UV(0, 0), Math.PI / 2, 2));
+        Floor(doc, doc.Add(new FillPatternElement { Name = "Tiles", Pattern = tiles }).Id);
+        var setup = AutoDimensionSetup.Default();
+        setup.EqText = "{n} TILES";
+
+        var report = Run(doc, view, setup, countType: true);
+
+        var eq = Dimensions(doc).Single(d => d.AreSegmentsEqual);
+        Assert.Equal((2, 8), Span(eq));
+        Assert.Equal("3 TILES", eq.DimensionType.Prefix + eq.NumberOfSegments + eq.DimensionType.Suffix);
+        // The wall faces below and above the tiles are the plain rest of the first string.
+        Assert.Equal(new[] { (-0.25, 2.0), (2.0, 8.0), (8.0, 10.25) }, Dimensions(doc).Take(3).Select(Span));
+        Assert.Equal((1, Dimensions(doc).Count), (report.EqDimensions, report.Dimensions));
+        Assert.Empty(report.Notes);
+    }
+
+    [Fact]
+    public void FilledRegionAndFloorEdgesAndColumnExteriorFacesAreMeasured()
+    {
+        var (doc, view) = Room();
+        Floor(doc, ElementId.InvalidElementId);
+        var regionType = doc.Add(new FilledRegionType { Name = "Hatch" });
+        FilledRegion.Create(doc, regionType.Id, view.Id, Rectangle(8, 3, 12, 6));
+        // Two columns 1 ft square; the face of each further from the room's middle is its exterior.
+        foreach (var y in new[] { 1.0, 8.0 })
+            doc.Add(new FamilyInstance
+            {
+                StructuralType = Autodesk.Revit.DB.Structure.StructuralType.Column, Location = new LocationPoint(new XYZ(10, y + 0.5, 0)),
+                Box = new BoundingBoxXYZ { Min = new XYZ(9.5, y, 0), Max = new XYZ(10.5, y + 1, 10) },
+            });
+        var setup = LeftWalls(false);
+        setup.Strings = new()
+        {
+            new DimStringSpec { Kinds = { DimKinds.FilledRegions } },
+            new DimStringSpec { Kinds = { DimKinds.SlabEdges } },
+            new DimStringSpec { Kinds = { DimKinds.Columns }, WallsTo = WallMeasure.Exterior },
+        };
+
+        var report = Run(doc, view, setup);
+
+        Assert.Equal(new[] { (3.0, 6.0), (0.25, 9.75), (1.0, 9.0) }, Dimensions(doc).Select(Span));
+        Assert.All(Dimensions(doc), d => Assert.Equal(2, d.References.Size));
+        Assert.Empty(report.Problems);
     }
 }
