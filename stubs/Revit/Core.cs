@@ -243,9 +243,19 @@ namespace Autodesk.Revit.DB
         public Category get_Item(BuiltInCategory id)
         {
             if (!_items.TryGetValue(id, out Category c))
-                _items[id] = c = new Category(id.ToString().Replace("OST_", ""), id) { Document = Document };
+                _items[id] = c = new Category(NameOf(id), id) { Document = Document };
             return c;
         }
+
+        /// <summary>The name Revit shows: the enum name's words, or Revit's own where they differ.</summary>
+        internal static string NameOf(BuiltInCategory id) => id switch
+        {
+            BuiltInCategory.OST_GenericModel => "Generic Models",
+            BuiltInCategory.OST_SpecialityEquipment => "Specialty Equipment",
+            BuiltInCategory.OST_DetailComponents => "Detail Items",
+            BuiltInCategory.OST_InvisibleLines => "<Invisible lines>",
+            _ => System.Text.RegularExpressions.Regex.Replace(id.ToString().Replace("OST_", ""), "(?<=[a-z])(?=[A-Z])", " "),
+        };
         public IEnumerator<Category> GetEnumerator() => _items.Values.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
