@@ -1,9 +1,10 @@
 // A stand-in for the Revit API: what building a family from a draft, and reading one back, calls.
 // Forms keep the sketches they are made from, each sketch line a model curve of its own; their box
-// is measured from those sketches, and an extrusion has its prism as a solid (other forms have none
-// here). A family document keeps its parameters and their values per type, and an application
+// is measured from those sketches, and each has a solid of flat faces worked out from its profiles.
+// A family document keeps its parameters and their values per type, and an application
 // keeps the documents it opened or saved. Transactions here undo nothing, values included.
 using System.Collections;
+using Loop = System.Collections.Generic.List<(Autodesk.Revit.DB.XYZ At, bool Straight)>;
 
 namespace Autodesk.Revit.DB
 {
@@ -221,6 +222,121 @@ namespace Autodesk.Revit.DB
             return sketch.Profile.SelectMany(loop => loop).SelectMany(c => c.Tessellate())
                 .Select(p => p - normal * (p - origin).DotProduct(normal) + normal * offset);
         }
+
+        /// <summary>A loop's points in order, each with whether the side to the next point runs along a straight line.</summary>
+        internal static Loop Points(CurveArray loop) => loop.SelectMany(c => c.Tessellate().SkipLast(1).Select(p => (p, c is Line))).ToList();
+
+        /// <summary>A loop's points moved along a plane's normal to an offset from it.</summary>
+        internal static Loop Moved(Loop loop, Plane plane, double offset) =>
+            loop.Select(p => (p.At - plane.Normal * (p.At - plane.Origin).DotProduct(plane.Normal) + plane.Normal * offset, p.Straight)).ToList();
+
+        /// <summary>The loop wound the other way round from the same first point.</summary>
+        static Loop Reversed(Loop loop) =>
+            Enumerable.Range(0, loop.Count).Select(j => (loop[(loop.Count - j) % loop.Count].At, loop[(2 * loop.Count - j - 1) % loop.Count].Straight)).ToList();
+
+        static XYZ Normal(IEnumerable<XYZ> points) => new Face { Vertices = points.ToList() }.Normal();
+
+        /// <summary>
+        /// Two loops as the same number of points, the second first turned to wind as the first: each
+        /// takes a point wherever either has one, by the share of the way round it lies at.
+        /// </summary>
+        internal static (Loop, Loop) Matched(Loop a, Loop b)
+        {
+            if (Normal(a.Select(p => p.At)).DotProduct(Normal(b.Select(p => p.At))) < 0) b = Reversed(b);
+            List<double> Shares(Loop loop)
+            {
+                var lengths = loop.Select((p, i) => p.At.DistanceTo(loop[(i + 1) % loop.Count].At)).ToList();
+                return lengths.Select((_, i) => lengths.Take(i).Sum() / lengths.Sum()).ToList();
+            }
+            var shares = Shares(a).Concat(Shares(b)).Order().Aggregate(new List<double>(), (all, s) => { if (all.Count == 0 || s - all[^1] > 1e-6) all.Add(s); return all; });
+            Loop At(Loop loop)
+            {
+                var own = Shares(loop);
+                return shares.Select(s =>
+                {
+                    int i = own.FindLastIndex(o => o <= s + 1e-6);
+                    double next = i + 1 < own.Count ? own[i + 1] : 1;
+                    return (loop[i].At + (loop[(i + 1) % loop.Count].At - loop[i].At) * ((s - own[i]) / (next - own[i])), loop[i].Straight);
+                }).ToList();
+            }
+            return (At(a), At(b));
+        }
+
+        /// <summary>
+        /// A section carried along a path's points: from each point to the next it moves along the path
+        /// onto the plane that halves the turn there (at the last point, the plane square to the given
+        /// normal), so that it keeps its shape square to each piece of the path.
+        /// </summary>
+        internal static List<List<Loop>> Stepped(List<Loop> section, IList<XYZ> path, XYZ end)
+        {
+            var steps = new List<List<Loop>> { section };
+            for (int k = 1; k < path.Count; k++)
+            {
+                XYZ along = (path[k] - path[k - 1]).Normalize();
+                XYZ square = k + 1 < path.Count ? (along + (path[k + 1] - path[k]).Normalize()).Normalize() : end;
+                steps.Add(steps[^1].Select(loop => loop.Select(p => (p.At + along * ((path[k] - p.At).DotProduct(square) / along.DotProduct(square)), p.Straight)).ToList()).ToList());
+            }
+            return steps;
+        }
+
+        /// <summary>A path sketch's points in order, each with whether the piece to the next point is straight.</summary>
+        internal static (List<XYZ> Points, List<bool> Straight) PathPoints(Sketch sketch)
+        {
+            CurveArray curves = sketch.Profile.get_Item(0);
+            Loop points = Points(curves);
+            return (points.Select(p => p.At).Append(curves.get_Item(curves.Size - 1).GetEndPoint(1)).ToList(), points.Select(p => p.Straight).ToList());
+        }
+
+        /// <summary>
+        /// The solid through sections of the same loops, point for point, one after another (the first
+        /// loop the outline, the others holes): the first and last sections are its caps, unless the last
+        /// comes back onto the first, and a side face joins two neighbouring points of a loop to the same
+        /// two of the next section. Each face winds outward and keeps its outline. Flat faces (an outline's
+        /// cap; a side between straight sides along a straight step) are planar faces references point at.
+        /// </summary>
+        internal Solid Lofted(List<List<Loop>> sections, IList<bool> straightSteps)
+        {
+            // Holes wind against the outline, so that every face winds the same way round the solid.
+            sections = sections.Select(s => s.Select((loop, i) => i > 0 && Normal(loop.Select(p => p.At)).DotProduct(Normal(s[0].Select(p => p.At))) > 0 ? Reversed(loop) : loop).ToList()).ToList();
+            var solid = new Solid();
+            void Add(IEnumerable<XYZ> outline, bool flat)
+            {
+                Face face = flat ? new PlanarFace() : new Face();
+                face.Vertices = outline.ToList();
+                solid.Faces.Add(face);
+            }
+            bool closes = sections[^1].SelectMany(l => l).Zip(sections[0].SelectMany(l => l)).All(p => p.First.At.IsAlmostEqualTo(p.Second.At));
+            for (int i = 0; i < sections[0].Count && !closes; i++)
+            {
+                Add(sections[0][i].Select(p => p.At).Reverse(), i == 0);
+                Add(sections[^1][i].Select(p => p.At), i == 0);
+            }
+            for (int s = 0; s + 1 < sections.Count; s++)
+                for (int i = 0; i < sections[s].Count; i++)
+                {
+                    Loop a = sections[s][i], b = sections[s + 1][i];
+                    for (int j = 0; j < a.Count; j++)
+                    {
+                        int k = (j + 1) % a.Count;
+                        var side = new List<XYZ> { a[j].At, a[k].At, b[k].At, b[j].At };
+                        XYZ n = Normal(side);
+                        Add(side, straightSteps[s] && a[j].Straight && b[j].Straight && side.All(p => Math.Abs((p - side[0]).DotProduct(n)) < 1e-9));
+                    }
+                }
+            foreach (Loop loop in sections.SelectMany(s => s))
+                for (int j = 0; j < loop.Count; j++)
+                    if (!loop[j].At.IsAlmostEqualTo(loop[(j + 1) % loop.Count].At))
+                        solid.Edges.Add(new Edge { Curve = Line.CreateBound(loop[j].At, loop[(j + 1) % loop.Count].At) });
+            if (solid.Enclosed() < 0)
+                foreach (Face face in solid.Faces) face.Vertices.Reverse();
+            solid.Volume = solid.Enclosed();
+            foreach (var (face, index) in solid.Faces.Select((f, i) => (f, i)))
+            {
+                face.Reference = new Reference(this) { Face = "face " + index };
+                if (face is PlanarFace planar) { planar.FaceNormal = face.Normal(); planar.Origin = face.Vertices[0]; }
+            }
+            return solid;
+        }
     }
 
     public partial class FreeFormElement : GenericForm { }
@@ -233,41 +349,12 @@ namespace Autodesk.Revit.DB
         internal override IEnumerable<Sketch> Sketches() => new[] { Sketch };
         internal override IEnumerable<XYZ> Corners() => Moved(Sketch, StartOffset).Concat(Moved(Sketch, EndOffset));
 
-        /// <summary>
-        /// The prism: two caps, a flat side along each straight sketch line (facing away from the
-        /// material: the first loop is the outline, the others holes) and the sketch's edges at both ends.
-        /// </summary>
+        /// <summary>The prism: the sketch's loops at both offsets.</summary>
         internal override Solid Solid()
         {
+            var loops = Sketch.Profile.Select(Points).ToList();
             Plane plane = Sketch.SketchPlane.GetPlane();
-            XYZ n = plane.Normal;
-            double low = Math.Min(StartOffset, EndOffset), high = Math.Max(StartOffset, EndOffset);
-            var solid = new Solid();
-            void Face(XYZ normal, XYZ origin) => solid.Faces.Add(new PlanarFace
-            {
-                FaceNormal = normal, Origin = origin, Reference = new Reference(this) { Face = "face " + solid.Faces.Count },
-            });
-            Face(-n, plane.Origin + n * low);
-            Face(n, plane.Origin + n * high);
-            double area = 0;
-            int index = 0;
-            foreach (CurveArray loop in Sketch.Profile)
-            {
-                var points = loop.SelectMany(c => c.Tessellate().Skip(1)).Select(p => new UV((p - plane.Origin).DotProduct(plane.XVec), (p - plane.Origin).DotProduct(plane.YVec))).ToList();
-                double signed = points.Select((p, i) => p.U * points[(i + 1) % points.Count].V - points[(i + 1) % points.Count].U * p.V).Sum() / 2;
-                area += index++ == 0 ? Math.Abs(signed) : -Math.Abs(signed);
-                // Counter-clockwise about the normal, the material lies left of an outline and right of a hole.
-                double outward = (signed > 0) == (index == 1) ? 1 : -1;
-                foreach (Curve c in loop)
-                {
-                    if (c is Line line)
-                        Face(line.Direction.CrossProduct(n) * outward, line.Evaluate(0.5, true) - n * (line.Evaluate(0.5, true) - plane.Origin).DotProduct(n) + n * ((low + high) / 2));
-                    foreach (double offset in new[] { low, high })
-                        solid.Edges.Add(new Edge { Curve = c.CreateTransformed(Transform.CreateTranslation(n * (offset - (c.GetEndPoint(0) - plane.Origin).DotProduct(n)))) });
-                }
-            }
-            solid.Volume = area * (high - low);
-            return solid;
+            return Lofted(new[] { StartOffset, EndOffset }.Select(offset => loops.Select(l => Moved(l, plane, offset)).ToList()).ToList(), new[] { true });
         }
     }
 
@@ -282,6 +369,14 @@ namespace Autodesk.Revit.DB
         // Both offsets are measured from the base sketch's plane.
         internal override IEnumerable<XYZ> Corners() =>
             Moved(BottomSketch, BottomOffset).Concat(Moved(new Sketch { SketchPlane = BottomSketch.SketchPlane, Profile = TopSketch.Profile }, TopOffset));
+
+        /// <summary>From the base loop to the top one, matched point for point.</summary>
+        internal override Solid Solid()
+        {
+            Plane plane = BottomSketch.SketchPlane.GetPlane();
+            var (bottom, top) = Matched(Moved(Points(BottomSketch.Profile.get_Item(0)), plane, BottomOffset), Moved(Points(TopSketch.Profile.get_Item(0)), plane, TopOffset));
+            return Lofted(new List<List<Loop>> { new List<Loop> { bottom }, new List<Loop> { top } }, new[] { true });
+        }
     }
 
     public partial class Revolution
@@ -291,6 +386,17 @@ namespace Autodesk.Revit.DB
         public double StartAngle { get; set; }
         public double EndAngle { get; set; }
         internal override IEnumerable<Sketch> Sketches() => new[] { Sketch };
+
+        /// <summary>The sketch's loops turned about the axis from the start angle to the end, in the steps an arc tessellates in.</summary>
+        internal override Solid Solid()
+        {
+            var axis = (Line)Axis.GeometryCurve;
+            var loops = Sketch.Profile.Select(Points).ToList();
+            int steps = Math.Max(2, (int)Math.Ceiling(Math.Abs(EndAngle - StartAngle) / (Math.PI / 24)));
+            var sections = Enumerable.Range(0, steps + 1).Select(i => Transform.CreateRotationAtPoint(axis.Direction, StartAngle + (EndAngle - StartAngle) * i / steps, axis.Origin))
+                .Select(turn => loops.Select(l => l.Select(p => (turn.OfPoint(p.At), p.Straight)).ToList()).ToList()).ToList();
+            return Lofted(sections, new bool[steps]);
+        }
     }
 
     public partial class Sweep
@@ -298,6 +404,15 @@ namespace Autodesk.Revit.DB
         public Sketch PathSketch { get; internal set; }
         public Sketch ProfileSketch { get; internal set; }
         internal override IEnumerable<Sketch> Sketches() => new[] { PathSketch, ProfileSketch };
+
+        /// <summary>The profile, which sits at the path's start, stepped along the path to its end.</summary>
+        internal override Solid Solid()
+        {
+            var (path, straight) = PathPoints(PathSketch);
+            CurveArray curves = PathSketch.Profile.get_Item(0);
+            XYZ end = Autodesk.Revit.Creation.FamilyItemFactory.EndTangent(curves.get_Item(curves.Size - 1));
+            return Lofted(Stepped(ProfileSketch.Profile.Select(Points).ToList(), path, end), straight);
+        }
     }
 
     public partial class SweptBlend
@@ -306,6 +421,24 @@ namespace Autodesk.Revit.DB
         public Sketch BottomSketch { get; internal set; }
         public Sketch TopSketch { get; internal set; }
         internal override IEnumerable<Sketch> Sketches() => new[] { PathSketch, BottomSketch, TopSketch };
+
+        /// <summary>
+        /// The start loop stepped along the path, turning into the end loop on the way: the end loop is
+        /// stepped back to the start, matched there with the start loop point for point, and both are
+        /// stepped along, each section as far between them as it is along the path.
+        /// </summary>
+        internal override Solid Solid()
+        {
+            var (path, straight) = PathPoints(PathSketch);
+            var back = Stepped(new List<Loop> { Points(TopSketch.Profile.get_Item(0)) }, path.AsEnumerable().Reverse().ToList(), BottomSketch.SketchPlane.GetPlane().Normal)[^1][0];
+            var (bottom, top) = Matched(Points(BottomSketch.Profile.get_Item(0)), back);
+            var from = Stepped(new List<Loop> { bottom }, path, TopSketch.SketchPlane.GetPlane().Normal);
+            var to = Stepped(new List<Loop> { top }, path, TopSketch.SketchPlane.GetPlane().Normal);
+            return Lofted(from.Select((s, k) => new List<Loop>
+            {
+                s[0].Select((p, i) => (p.At + (to[k][0][i].At - p.At) * ((double)k / (path.Count - 1)), p.Straight && to[k][0][i].Straight)).ToList(),
+            }).ToList(), straight);
+        }
     }
 
     public abstract partial class SweepProfile : GeometryObject { }
@@ -595,6 +728,7 @@ namespace Autodesk.Revit.Creation
         T Form<T>(T form, bool isSolid) where T : GenericForm
         {
             form.IsSolid = isSolid;
+            form.Category = _doc.OwnerFamily?.FamilyCategory;
             _doc.Add(form);
             form.Param("Material", StorageType.ElementId, BuiltInParameter.MATERIAL_ID_PARAM).Set(ElementId.InvalidElementId);
             form.Param("Visible", StorageType.Integer, BuiltInParameter.IS_VISIBLE_PARAM).Set(1);
@@ -638,7 +772,7 @@ namespace Autodesk.Revit.Creation
         }
 
         static XYZ StartTangent(Curve c) => (c.Evaluate(1e-6, true) - c.GetEndPoint(0)).Normalize();
-        static XYZ EndTangent(Curve c) => (c.GetEndPoint(1) - c.Evaluate(1 - 1e-6, true)).Normalize();
+        internal static XYZ EndTangent(Curve c) => (c.GetEndPoint(1) - c.Evaluate(1 - 1e-6, true)).Normalize();
 
         public Sweep NewSweep(bool isSolid, CurveArray path, SketchPlane pathPlane, SweepProfile profile, int profileLocationCurveIndex, ProfilePlaneLocation profilePlaneLocation)
         {
@@ -686,10 +820,24 @@ namespace Autodesk.Revit.ApplicationServices
         {
             if (!File.Exists(templateFileName))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The family template " + templateFileName + " does not exist.");
-            // The family starts as a detail item with the template's plan view to draw in.
+            // The template's name tells its category ("Metric Lighting Fixture" a Lighting Fixtures family),
+            // a generic model where it names none. A detail-item template holds the plan view to draw in; a
+            // model template the reference level with its floor plan, the four elevations and a 3D view.
             var doc = Opened(new Document(Path.GetFileNameWithoutExtension(templateFileName), isFamilyDocument: true));
-            doc.OwnerFamily = doc.Add(new Family { Name = doc.Title, FamilyCategory = doc.Settings.Categories.get_Item(BuiltInCategory.OST_DetailComponents) });
-            doc.Add(new ViewPlan { Name = "Ref. Level" });
+            string kind = doc.Title.StartsWith("Metric ") ? doc.Title.Substring("Metric ".Length) : doc.Title;
+            BuiltInCategory category = Enum.GetValues<BuiltInCategory>()
+                .FirstOrDefault(c => Categories.NameOf(c) == kind || Categories.NameOf(c) == kind + "s", BuiltInCategory.OST_GenericModel);
+            doc.OwnerFamily = doc.Add(new Family { Name = doc.Title, FamilyCategory = doc.Settings.Categories.get_Item(category) });
+            if (doc.OwnerFamily.FamilyCategory.CategoryType != CategoryType.Model)
+                doc.Add(new ViewPlan { Name = "Ref. Level" });
+            else
+            {
+                var level = doc.Add(new Level { Name = "Ref. Level" });
+                doc.Add(new ViewPlan { Name = "Ref. Level", ViewType = ViewType.FloorPlan, GenLevel = level });
+                foreach (var (name, towards) in new[] { ("Front", -XYZ.BasisY), ("Back", XYZ.BasisY), ("Left", -XYZ.BasisX), ("Right", XYZ.BasisX) })
+                    doc.Add(new ViewSection { Name = name, ViewType = ViewType.Elevation, ViewDirection = towards });
+                doc.Add(new View3D { Name = "View 1", ViewType = ViewType.ThreeD });
+            }
             FamilyDocuments.Add(doc);
             return doc;
         }

@@ -69,6 +69,13 @@ namespace Autodesk.Revit.DB
         public XYZ ComputeNormal(UV point) => Normal();
     }
 
+    public partial class Solid
+    {
+        /// <summary>The volume its faces enclose: the divergence theorem over the fanned triangles.</summary>
+        internal double Enclosed() => Faces.Sum(face => Enumerable.Range(1, face.Vertices.Count - 2)
+            .Sum(i => face.Vertices[0].DotProduct(face.Vertices[i].CrossProduct(face.Vertices[i + 1])))) / 6;
+    }
+
     public class MeshTriangle
     {
         readonly Mesh _mesh;
@@ -153,9 +160,7 @@ namespace Autodesk.Revit.DB
                         face.FaceNormal = face.Normal();
                         solid.Faces.Add(face);
                     }
-                    // The divergence theorem over the fanned triangles.
-                    solid.Volume = solid.Faces.Sum(face => Enumerable.Range(1, face.Vertices.Count - 2)
-                        .Sum(i => face.Vertices[0].DotProduct(face.Vertices[i].CrossProduct(face.Vertices[i + 1])))) / 6;
+                    solid.Volume = solid.Enclosed();
                     objects.Add(solid);
                 }
                 else

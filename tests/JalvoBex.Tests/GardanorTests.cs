@@ -5,7 +5,8 @@ namespace JalvoBex.Tests;
 
 public class GardanorTests
 {
-    // A table: a top extruded in the top view and a leg blended from a wide foot to a narrow head.
+    // A table: a top extruded in the top view, a leg blended from a wide foot to a narrow head, a round
+    // pad turned under it, a rail swept round two sides under the top and a brace that narrows along an arc.
     const string Table = """
         { "format": "GardanorBuilder draft", "version": 2, "name": "Table", "category": "Furniture", "units": "mm",
           "planes": [ { "name": "Left", "normal": "x", "offset": -300 }, { "name": "Right", "normal": "x", "offset": 300 },
@@ -19,27 +20,42 @@ public class GardanorTests
               { "type": "line", "from": [30, 30], "to": [-30, 30] }, { "type": "line", "from": [-30, 30], "to": [-30, -30] } ] } ] },
             { "id": "head", "loops": [ { "segments": [
               { "type": "line", "from": [-20, -20], "to": [20, -20] }, { "type": "line", "from": [20, -20], "to": [20, 20] },
-              { "type": "line", "from": [20, 20], "to": [-20, 20] }, { "type": "line", "from": [-20, 20], "to": [-20, -20] } ] } ] } ] } },
+              { "type": "line", "from": [20, 20], "to": [-20, 20] }, { "type": "line", "from": [-20, 20], "to": [-20, -20] } ] } ] },
+            { "id": "rail", "path": [ { "type": "line", "from": [-250, -150], "to": [250, -150] }, { "type": "line", "from": [250, -150], "to": [250, 150] } ] } ] },
+            "front": { "sketches": [
+              { "id": "pad", "loops": [ { "segments": [
+                { "type": "line", "from": [0, -10], "to": [40, -10] }, { "type": "line", "from": [40, -10], "to": [40, 0] },
+                { "type": "line", "from": [40, 0], "to": [0, 0] }, { "type": "line", "from": [0, 0], "to": [0, -10] } ] } ] },
+              { "id": "brace", "path": [ { "type": "arc", "from": [30, 100], "mid": [200, 300], "to": [250, 650] } ] } ] },
+            "profile": { "sketches": [
+              { "id": "bar", "loops": [ { "segments": [
+                { "type": "line", "from": [-10, -10], "to": [10, -10] }, { "type": "line", "from": [10, -10], "to": [10, 10] },
+                { "type": "line", "from": [10, 10], "to": [-10, 10] }, { "type": "line", "from": [-10, 10], "to": [-10, -10] } ] } ] },
+              { "id": "thin", "loops": [ { "segments": [
+                { "type": "line", "from": [-5, -5], "to": [5, -5] }, { "type": "line", "from": [5, -5], "to": [5, 5] },
+                { "type": "line", "from": [5, 5], "to": [-5, 5] }, { "type": "line", "from": [-5, 5], "to": [-5, -5] } ] } ] } ] } },
           "parts": [
             { "name": "Top", "form": "extrusion", "profile": { "view": "top", "sketch": "top" }, "start": 700, "end": 740,
               "constraints": [ { "lock": "top", "to": "Tabletop" } ] },
             { "name": "Leg", "form": "blend", "profile": { "view": "top", "sketch": "foot" },
-              "endProfile": { "view": "top", "sketch": "head" }, "start": 0, "end": 700 } ] }
+              "endProfile": { "view": "top", "sketch": "head" }, "start": 0, "end": 700 },
+            { "name": "Pad", "form": "revolution", "profile": { "view": "front", "sketch": "pad" }, "axis": { "from": [0, -10], "to": [0, 0] } },
+            { "name": "Rail", "form": "sweep", "path": { "view": "top", "sketch": "rail" }, "at": 680, "profile": { "view": "profile", "sketch": "bar" } },
+            { "name": "Brace", "form": "sweptblend", "path": { "view": "front", "sketch": "brace" },
+              "profile": { "view": "profile", "sketch": "bar" }, "endProfile": { "view": "profile", "sketch": "thin" } } ] }
         """;
 
-    /// <summary>A family document as a template gives it: a level, its plan and a front elevation.</summary>
-    static Document Family()
+    /// <summary>A new family from the model template Build family takes for a category, as Revit starts one.</summary>
+    static Document Family(string category)
     {
-        var doc = new Document("Table.rfa", isFamilyDocument: true) { Application = new Autodesk.Revit.ApplicationServices.Application() };
-        var level = doc.Add(new Level { Name = "Ref. Level" });
-        doc.Add(new ViewPlan { Name = "Ref. Level", ViewType = ViewType.FloorPlan, GenLevel = level });
-        doc.Add(new View { Name = "Front", ViewType = ViewType.Elevation, ViewDirection = -XYZ.BasisY });
-        return doc;
+        var template = Path.Combine(Directory.CreateTempSubdirectory().FullName, GardanorBuilder.TemplateNames(category)[0]);
+        File.WriteAllText(template, "");
+        return new Autodesk.Revit.ApplicationServices.Application().NewFamilyDocument(template);
     }
 
     static Document Built(FbDraft draft)
     {
-        var doc = Family();
+        var doc = Family(draft.Category);
         new GardanorBuilder(doc, draft).Run();
         return doc;
     }
@@ -52,11 +68,11 @@ public class GardanorTests
     {
         var draft = FbDraft.Parse(Table);
         Assert.DoesNotContain(FbValidator.Check(draft), i => i.IsError);
-        var doc = Family();
+        var doc = Family(draft.Category);
         var builder = new GardanorBuilder(doc, draft);
         builder.Run();
 
-        Assert.Equal(new[] { "Top: extrusion", "Leg: blend" }, builder.Built);
+        Assert.Equal(new[] { "Top: extrusion", "Leg: blend", "Pad: revolution", "Rail: sweep", "Brace: swept blend" }, builder.Built);
         Assert.Empty(builder.Problems);
         Assert.Equal((1, 0), (builder.Locks, builder.LockFailures));
         Assert.Equal(BuiltInCategory.OST_Furniture, doc.OwnerFamily.FamilyCategory.BuiltInCategory);
@@ -68,10 +84,12 @@ public class GardanorTests
     public void ReadFamilyWritesADraftOfTheSameParts()
     {
         var draft = FbDraft.Parse(Table);
+        draft.Category = "Furniture Systems";
         var reader = new GardanorReader(Built(draft), "Table");
         var read = FbDraft.Parse(FbRead.ToIndentedJson(reader.Read()));
 
         Assert.DoesNotContain(FbValidator.Check(read), i => i.IsError);
+        Assert.Equal(draft.Category, read.Category);
         Assert.Equal(new[] { "Left", "Right", "Tabletop" }, read.AllPlanes.Select(p => p.Name));
         var top = read.AllParts.Single(p => p.Form == "extrusion");
         var leg = read.AllParts.Single(p => p.Form == "blend");
@@ -84,6 +102,18 @@ public class GardanorTests
     }
 
     [Fact]
+    public void EachPartOfABuiltFamilyExportsToGlbAsAClosedSolid()
+    {
+        var doc = Built(FbDraft.Parse(Table));
+        var exporter = new FamilyExporter(doc, new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>().Single());
+        exporter.Run();
+
+        Assert.Equal(new[] { "Furniture" }, exporter.File.PartNames);
+        var (_, importer) = GlbTests.Imported(exporter.File.ToBytes());
+        Assert.Equal((5, 0, 0), (importer.Solids, importer.Surfaces, importer.Failed));
+    }
+
+    [Fact]
     public void APartWithTooFewPointsGetsItsIssueAndIsNotBuilt()
     {
         var draft = FbDraft.Parse(Table);
@@ -91,9 +121,9 @@ public class GardanorTests
 
         var issue = Assert.Single(FbValidator.Check(draft), i => i.IsError);
         Assert.Equal("Part 'Leg': the loop in sketch 'foot' in the top view encloses no area.", issue.Message);
-        var builder = new GardanorBuilder(Family(), draft);
+        var builder = new GardanorBuilder(Family(draft.Category), draft);
         builder.Run();
-        Assert.Equal(new[] { "Top: extrusion" }, builder.Built);
+        Assert.Equal(new[] { "Top: extrusion", "Pad: revolution", "Rail: sweep", "Brace: swept blend" }, builder.Built);
         Assert.Contains(builder.Problems, p => p.StartsWith("Build Leg: Part 'Leg': the loop in sketch 'foot'"));
     }
 

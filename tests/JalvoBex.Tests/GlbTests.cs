@@ -50,7 +50,7 @@ public class GlbTests
     }
 
     /// <summary>Builds a .glb into a new generic-model family in one transaction, as Import GLB does.</summary>
-    private static (Document Family, FamilyImporter Importer) Imported(byte[] glb)
+    internal static (Document Family, FamilyImporter Importer) Imported(byte[] glb)
     {
         var family = new Document("Part", isFamilyDocument: true);
         family.OwnerFamily.FamilyCategory = family.Settings.Categories.get_Item(BuiltInCategory.OST_GenericModel);
