@@ -288,6 +288,14 @@ namespace Autodesk.Revit.DB
         }
 
         internal bool Contains(ElementId id) => id != null && _elements.ContainsKey(id.Value);
+
+        /// <summary>The elements as they stand, for a rollback to go back to.</summary>
+        internal List<Element> Snapshot() => _elements.Values.ToList();
+        internal void Restore(List<Element> snapshot)
+        {
+            _elements.Clear();
+            foreach (var e in snapshot) _elements[e.Id.Value] = e;
+        }
         internal IEnumerable<Element> Elements => _elements.Values;
 
         public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id.Value, out Element e) ? e : null;
@@ -318,6 +326,7 @@ namespace Autodesk.Revit.DB
     public partial class Transaction : IDisposable
     {
         readonly Document _doc;
+        List<Element> _before;
         TransactionStatus _status = TransactionStatus.Uninitialized;
         public Transaction(Document document) : this(document, "") { }
         public Transaction(Document document, string name) { _doc = document; Name = name; }
@@ -326,11 +335,17 @@ namespace Autodesk.Revit.DB
         {
             if (_doc.IsReadOnly) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is read-only.");
             _doc.OpenTransactions++;
+            _before = _doc.Snapshot();
             return _status = TransactionStatus.Started;
         }
         public TransactionStatus Start(string name) => Start();
         public TransactionStatus Commit() { End(); return _status = TransactionStatus.Committed; }
-        public TransactionStatus RollBack() { End(); return _status = TransactionStatus.RolledBack; }
+        public TransactionStatus RollBack()
+        {
+            if (_status == TransactionStatus.Started) _doc.Restore(_before);
+            End();
+            return _status = TransactionStatus.RolledBack;
+        }
         public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status == TransactionStatus.Started;
         public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
@@ -340,12 +355,18 @@ namespace Autodesk.Revit.DB
 
     public partial class TransactionGroup : IDisposable
     {
+        readonly Document _doc;
+        List<Element> _before;
         TransactionStatus _status;
-        public TransactionGroup(Document document, string name) { }
-        public TransactionStatus Start() => _status = TransactionStatus.Started;
+        public TransactionGroup(Document document, string name) { _doc = document; }
+        public TransactionStatus Start() { _before = _doc.Snapshot(); return _status = TransactionStatus.Started; }
         public TransactionStatus Assimilate() => _status = TransactionStatus.Committed;
         public TransactionStatus Commit() => _status = TransactionStatus.Committed;
-        public TransactionStatus RollBack() => _status = TransactionStatus.RolledBack;
+        public TransactionStatus RollBack()
+        {
+            if (_status == TransactionStatus.Started) _doc.Restore(_before);
+            return _status = TransactionStatus.RolledBack;
+        }
         public TransactionStatus GetStatus() => _status;
         public void Dispose() { }
     }

@@ -2,7 +2,8 @@
 // Forms keep the sketches they are made from, each sketch line a model curve of its own; their box
 // is measured from those sketches, and an extrusion has its prism as a solid (other forms have none
 // here). A family document keeps its parameters and their values per type, and an application
-// keeps the documents it opened or saved. Transactions here undo nothing, values included.
+// keeps the documents it opened or saved. A rolled-back transaction takes back the elements made or
+// deleted in it, but not the values set on elements.
 using System.Collections;
 
 namespace Autodesk.Revit.DB
@@ -66,7 +67,7 @@ namespace Autodesk.Revit.DB
         internal virtual IEnumerable<PlanarFace> ReferencedFaces() => Enumerable.Empty<PlanarFace>();
 
         public GeometryObject GetGeometryObjectFromReference(Reference reference) =>
-            reference == null ? null : ReferencedFaces().FirstOrDefault(f => f.Reference.ElementId == reference.ElementId && f.Reference.Face == reference.Face);
+            reference == null ? null : reference.Target ?? ReferencedFaces().FirstOrDefault(f => f.Reference.ElementId == reference.ElementId && f.Reference.Face == reference.Face);
     }
 
     public partial class Reference
@@ -402,7 +403,15 @@ namespace Autodesk.Revit.DB
     {
         readonly List<double> _widths;
         internal CompoundStructure(IEnumerable<double> widths) { _widths = widths.ToList(); }
-        internal CompoundStructure Copy() => new CompoundStructure(_widths) { _layers = _layers.ToList(), };
+        internal CompoundStructure Copy()
+        {
+            var copy = new CompoundStructure(_widths)
+            {
+                _layers = _layers.ToList(), StructuralMaterialIndex = StructuralMaterialIndex, EndCap = EndCap, OpeningWrapping = OpeningWrapping,
+            };
+            foreach (var (side, count) in _shells) copy._shells[side] = count;
+            return copy;
+        }
         public int LayerCount => _widths.Count;
         public double GetLayerWidth(int layerIndex) => _widths[layerIndex];
         public void SetLayerWidth(int layerIndex, double width) => _widths[layerIndex] = width;

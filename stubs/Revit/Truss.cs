@@ -75,7 +75,7 @@ namespace Autodesk.Revit.DB
         (bool Defines, double Slope, double Overhang) Edge(ModelCurve edge) => _edges.TryGetValue(edge.Id, out var e) ? e : default;
     }
 
-    public partial class RoofType : ElementType { }
+    public partial class RoofType : HostObjAttributes { }
 
     public static partial class ElementTransformUtils
     {

@@ -7,12 +7,15 @@ namespace JalvoBex.Tests;
 [Collection("Revit host")]
 public class PlanTests
 {
-    // Four walls round a 6000 mm square and a straight stair up to the next level; {0} is wall w1's
-    // height and {1} extra entries for the openings list.
+    // Four layered walls round a 6000 mm square, a floor painted on top, a hipped roof on the next level
+    // and a straight stair up to it; {0} is wall w1's height and {1} extra entries for the openings list.
     const string Plan = """
         {"format":"Gardanor plan","version":1,"id":"p1","name":"House","units":"mm",
          "levels":[{"id":"l0","name":"Ground","elevation":0,"height":2800},{"id":"l1","name":"First","elevation":2800,"height":2800}],
-         "types":[{"id":"wt","category":"wall","name":"Brick","layers":[{"function":"structure","thickness":200}]},
+         "materials":[{"id":"m1","name":"Oak","color":"#aa7744"}],
+         "types":[{"id":"wt","category":"wall","name":"Brick 200","layers":[{"function":"finish1","thickness":15},{"function":"structure","thickness":200}]},
+                  {"id":"ft","category":"floor","name":"Slab","layers":[{"function":"structure","thickness":150}]},
+                  {"id":"rf","category":"roof","name":"Tiles","layers":[{"function":"structure","thickness":250}]},
                   {"id":"dt","category":"door","name":"Door","width":900,"height":2100,"leaves":1},
                   {"id":"st","category":"stair","name":"Stair","riser":175,"tread":280},
                   {"id":"rt","category":"railing","name":"Guard","height":900,"spacing":100}],
@@ -20,6 +23,8 @@ public class PlanTests
                   {"id":"w2","level":"l0","type":"wt","start":[6000,0],"end":[6000,6000],"height":2800,"topToRoof":false},
                   {"id":"w3","level":"l0","type":"wt","start":[6000,6000],"end":[0,6000],"height":2800,"topToRoof":false},
                   {"id":"w4","level":"l0","type":"wt","start":[0,6000],"end":[0,0],"height":2800,"topToRoof":false}],
+         "floors":[{"id":"f1","level":"l0","type":"ft","outline":[[0,0],[6000,0],[6000,6000],[0,6000]],"paint":{"top":"m1"}}],
+         "roofs":[{"id":"r1","level":"l1","type":"rf","outline":[[0,0],[6000,0],[6000,6000],[0,6000]],"slopes":[30,30,30,30]}],
          "openings":[{1}],
          "stairs":[{"id":"s1","level":"l0","top":"l1","type":"st","path":[[1000,1000],[1000,5500]],"width":1000,"railings":"both","railing":"rt"}]}
         """;
@@ -33,20 +38,25 @@ public class PlanTests
         var wall = doc.Add(new WallType { Name = "Generic" });
         wall.SetCompoundStructure(CompoundStructure.CreateSimpleCompoundStructure(
             [new CompoundStructureLayer(0.5, MaterialFunctionAssignment.Structure, ElementId.InvalidElementId)]));
+        foreach (var type in new HostObjAttributes[] { doc.Add(new FloorType { Name = "Generic" }), doc.Add(new RoofType { Name = "Generic" }) })
+            type.SetCompoundStructure(wall.GetCompoundStructure());
         doc.Add(new StairsType { Name = "Monolithic", ConstructionMethod = StairsConstructionMethod.CastInPlace });
         doc.Add(new RailingType { Name = "Guardrail", TopRailHeight = 3 });
         return doc;
     }
 
     [Fact]
-    public void ImportBuildsTheWallsAndTheStair()
+    public void ImportBuildsTheWallsTheFloorTheRoofAndTheStair()
     {
         var doc = Project();
         Assert.Empty(FpChecker.Errors(FpPlan.Parse(Json())));
 
-        var (ok, message, _) = PlanImporter.Import(doc, Json());
+        var (ok, message, notes) = PlanImporter.Import(doc, Json());
 
         Assert.True(ok, message);
+        Assert.Empty(notes);
+        Assert.Single(doc.Elements.OfType<Floor>());
+        Assert.Single(doc.Elements.OfType<FootPrintRoof>());
         var walls = doc.Elements.OfType<Wall>().ToList();
         Assert.Equal(4, walls.Count);
         Assert.Equal(2800 / 304.8, walls[0].get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble(), 6);
@@ -54,6 +64,20 @@ public class PlanTests
         Assert.Equal(16, stair.DesiredRisersNumber);
         Assert.Single(stair.GetStairsRuns());
         Assert.Single(stair.GetAssociatedRailings());
+    }
+
+    [Fact]
+    public void AnImportThatFailsLeavesTheProjectAsItWas()
+    {
+        var doc = Project();
+        doc.Delete(doc.Elements.OfType<RoofType>().Single().Id);
+        var before = doc.Elements.ToList();
+
+        var (ok, message, _) = PlanImporter.Import(doc, Json());
+
+        Assert.False(ok);
+        Assert.Contains("no layered roof type", message);
+        Assert.Equal(before, doc.Elements);
     }
 
     [Fact]
@@ -77,7 +101,8 @@ public class PlanTests
         var (ok, message, _) = PlanImporter.Import(doc, Json(height: 2500));
 
         Assert.True(ok, message);
-        Assert.Contains("1 updated, 4 unchanged", message);
+        Assert.Contains("1 updated, 6 unchanged", message);
+        Assert.Single(doc.Elements.OfType<WallType>(), t => t.Name.StartsWith("Brick 200"));
         var after = doc.Elements.Where(e => e is Wall or Stairs).ToList();
         Assert.Equal(5, after.Count);
         Assert.Single(after, e => !before.ContainsKey(e.Id));
