@@ -4,7 +4,7 @@
  * the planned dimensions in the instance. Place then creates them as Revit dimensions and fills the
  * report. A left or right string measures along the view's up direction, a top or bottom string
  * along its right direction; a picked line measures along itself. Model pattern lines are found by
- * index on their face, each through a trial dimension that Measure deletes again.
+ * index on their face, each through a trial dimension that the scratch transaction takes back.
  */
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
@@ -237,7 +237,7 @@ internal sealed class AutoDimensioner
 
     /// <summary>
     /// The reference the representation names and where it lies, measured from the anchor edge by
-    /// a dimension that is deleted again; null where Revit refuses it.
+    /// a trial dimension; null where Revit refuses it.
     /// </summary>
     private (double Position, Reference Item)? Probe(string representation,
         (double Position, Reference Reference, Line Line) anchor, XYZ along)
@@ -249,9 +249,7 @@ internal sealed class AutoDimensioner
             references.Append(anchor.Reference);
             references.Append(line);
             var trial = _doc.Create.NewDimension(_view, Line.CreateBound(anchor.Line.Origin, anchor.Line.Origin + along), references);
-            var value = trial.Value;
-            _doc.Delete(trial.Id);
-            return value is double distance ? (anchor.Position + distance, line) : null;
+            return trial.Value is double distance ? (anchor.Position + distance, line) : null;
         }
         catch (Autodesk.Revit.Exceptions.ArgumentException)
         {
