@@ -43,12 +43,13 @@ namespace Autodesk.Revit.DB
         /// <summary>The box set for the element, else the one around its outline; null where it has neither.</summary>
         public BoundingBoxXYZ get_BoundingBox(View view)
         {
-            var points = Loops()?.SelectMany(l => l).SelectMany(c => c.Tessellate()).ToList();
-            return Box ?? (points == null ? null : new BoundingBoxXYZ
+            if (Box != null || Loops() is not { } loops) return Box;
+            var points = loops.SelectMany(l => l).SelectMany(c => c.Tessellate()).ToList();
+            return new BoundingBoxXYZ
             {
                 Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)),
                 Max = new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)),
-            });
+            };
         }
 
         /// <summary>The outline of a flat element, the first loop outermost; null for others.</summary>
