@@ -14,6 +14,7 @@ public sealed class EstimatorWindow : Window
     private readonly ShellViewModel _shell;
     private readonly ListBox _nav = new() { DisplayMemberPath = "Title", Width = 180 };
     private readonly TextBlock _title = new() { FontSize = 20, Margin = new Thickness(12) };
+    private readonly TextBlock _estimateFile = new() { Margin = new Thickness(12, 0, 12, 8) };
     private readonly TextBlock _problem = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
     private readonly StackPanel _access = new() { Margin = new Thickness(12) };
     private bool _closing;
@@ -33,6 +34,11 @@ public sealed class EstimatorWindow : Window
         buttons.Children.Add(plans);
         buttons.Children.Add(signIn);
         _access.Children.Add(_problem);
+        var logs = new Button { Content = "Open log folder", VerticalAlignment = VerticalAlignment.Center };
+        logs.Click += (_, _) => _shell.OpenLogFolder();
+        var header = new StackPanel { Orientation = Orientation.Horizontal };
+        header.Children.Add(_title);
+        header.Children.Add(logs);
         _access.Children.Add(buttons);
 
         _nav.ItemsSource = shell.Pages.Pages;
@@ -45,9 +51,11 @@ public sealed class EstimatorWindow : Window
 
         var body = new DockPanel();
         DockPanel.SetDock(_access, Dock.Top);
-        DockPanel.SetDock(_title, Dock.Top);
+        DockPanel.SetDock(header, Dock.Top);
+        DockPanel.SetDock(_estimateFile, Dock.Top);
         body.Children.Add(_access);
-        body.Children.Add(_title);
+        body.Children.Add(header);
+        body.Children.Add(_estimateFile);
         var root = new DockPanel();
         DockPanel.SetDock(_nav, Dock.Left);
         root.Children.Add(_nav);
@@ -86,5 +94,6 @@ public sealed class EstimatorWindow : Window
         _nav.SelectedItem = _shell.Current;
         _problem.Text = _shell.Access.Problem ?? "";
         _access.Visibility = _shell.ShowAccessPanel ? Visibility.Visible : Visibility.Collapsed;
+        _estimateFile.Text = _shell.HasEstimateFile ? "" : "No estimate file exists yet.";
     }
 }

@@ -41,6 +41,9 @@ public sealed class ShellViewModel
     public AccessDecision Access { get; private set; } = new(AccessLevel.SignedOut, null);
     public bool ShowAccessPanel => !Access.IsPaid;
 
+    /// <summary>Asks the host each time whether the estimate database exists on disk.</summary>
+    public bool HasEstimateFile => _hasEstimateFile();
+
     /// <summary>Raised when the page or the access answer changes.</summary>
     public event Action? Changed;
 
@@ -60,4 +63,5 @@ public sealed class ShellViewModel
 
     public void OpenPlans() => _actions.OpenPlans();
     public void SignIn() => _actions.SignIn();
+    public void OpenLogFolder() => _openLogFolder();
 }
