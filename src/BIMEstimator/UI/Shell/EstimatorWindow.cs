@@ -34,12 +34,12 @@ public sealed class EstimatorWindow : Window
         buttons.Children.Add(plans);
         buttons.Children.Add(signIn);
         _access.Children.Add(_problem);
+        _access.Children.Add(buttons);
         var logs = new Button { Content = "Open log folder", VerticalAlignment = VerticalAlignment.Center };
         logs.Click += (_, _) => _shell.OpenLogFolder();
         var header = new StackPanel { Orientation = Orientation.Horizontal };
         header.Children.Add(_title);
         header.Children.Add(logs);
-        _access.Children.Add(buttons);
 
         _nav.ItemsSource = shell.Pages.Pages;
         _nav.SelectionChanged += (_, _) =>
