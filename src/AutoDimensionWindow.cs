@@ -698,9 +698,9 @@ internal sealed class AutoDimensionWindow : Window
 
     private bool TryPaper(TextBox box, out double mm)
     {
-        // Spaces and a trailing inch mark are removed first, so 3 1/2" becomes "31/2". That misses
-        // the plain number and the fraction rule, and is read as 31 over 2.
-        var text = box.Text.Trim().Replace(" ", "").TrimEnd('"');
+        // A space between a whole number and its fraction becomes a dash, then the other spaces
+        // and a trailing inch mark are removed, so 3 1/2" becomes "3-1/2".
+        var text = System.Text.RegularExpressions.Regex.Replace(box.Text.Trim(), @"(\d)\s+(?=\d+\s*/)", "$1-").Replace(" ", "").TrimEnd('"');
         // Tries the user's culture first, then the invariant one, so "2.5" still parses where the
         // culture uses a comma for decimals.
         var ok = double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out var value)

@@ -121,7 +121,7 @@ internal sealed class FamilyExporter
         // skips the per-material lookup.
         if (!_document.IsFamilyDocument || element is FamilyInstance)
             return null;
-        var link = element.get_Parameter(BuiltInParameter.ELEM_PARAM_ASSOCIATED_FAMILY_PARAM);
+        var link = element.get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM);
         if (link == null)
             return null;
         // An ArgumentException from the lookup is treated as having no linked parameter.

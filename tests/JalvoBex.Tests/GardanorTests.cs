@@ -104,11 +104,15 @@ public class GardanorTests
     [Fact]
     public void EachPartOfABuiltFamilyExportsToGlbAsAClosedSolid()
     {
-        var doc = Built(FbDraft.Parse(Table));
+        var draft = FbDraft.Parse(Table);
+        // The top's material is linked to a family parameter, which names its part.
+        draft.Parameters = [new FbParameter { Name = "Top Finish", Kind = "material" }];
+        draft.Parts[0].MaterialParameter = "Top Finish";
+        var doc = Built(draft);
         var exporter = new FamilyExporter(doc, new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>().Single());
         exporter.Run();
 
-        Assert.Equal(new[] { "Furniture" }, exporter.File.PartNames);
+        Assert.Equal(new[] { "Furniture", "Top_Finish" }, exporter.File.PartNames.Order());
         var (_, importer) = GlbTests.Imported(exporter.File.ToBytes());
         Assert.Equal((5, 0, 0), (importer.Solids, importer.Surfaces, importer.Failed));
     }
