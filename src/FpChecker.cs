@@ -180,7 +180,7 @@ namespace JalvoBex.Revit
          foreach (var o in plan.Openings)
          {
             var word = o.Kind is "door" ? "door" : "window";
-            has(o.Id, word);
+            has(o.Id, o.Kind is "opening" ? "generic opening" : word);
             // Openings that aren't doors or windows get no further checks.
             if (o.Kind is "opening") { buy($"An opening is a \"{o.OpeningKind}\", not a door or window.", o.Id); continue; }
             var t = plan.Type(o.Type);

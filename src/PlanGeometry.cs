@@ -217,8 +217,9 @@ internal static class PlanGeometry
         int n = outline.Count;
         var o = outline.AsEnumerable().Reverse().ToList();
         // Reversed edge j runs from old vertex n-1-j to n-2-j, which is old edge n-2-j; with 4
-        // points, new edge 0 takes old slope 2 and new edge 3 keeps old slope 3.
-        var s = slopes == null ? null : Enumerable.Range(0, n).Select(j => slopes[((n - 2 - j) % n + n) % n]).ToList();
+        // points, new edge 0 takes old slope 2 and new edge 3 keeps old slope 3. An edge past the
+        // end of the slope list gets 0, as Planes reads it.
+        var s = slopes == null ? null : Enumerable.Range(0, n).Select(j => ((n - 2 - j) % n + n) % n).Select(k => k < slopes.Count ? slopes[k] : 0).ToList();
         return (o, s);
     }
 
@@ -281,7 +282,11 @@ internal static class PlanGeometry
     }
 
     /// <summary>The height of a roof over a point, above its underside.</summary>
-    public static double RoofHeightAt(IList<double[]> outline, IList<double> slopes, double[] p) => HeightAt(Planes(outline, slopes), p);
+    public static double RoofHeightAt(List<double[]> outline, List<double> slopes, double[] p)
+    {
+        var (o, s) = Anticlockwise(outline, slopes);
+        return HeightAt(Planes(o, s), p);
+    }
 
     /// <summary>The planes keep going past the corners where the sides of a roof meet, so the
     /// surface is the lowest of them. At a valley it is the other way round: a plane that runs

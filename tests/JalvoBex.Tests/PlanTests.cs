@@ -92,6 +92,21 @@ public class PlanTests
     }
 
     [Fact]
+    public void AWallUnderAClockwiseRoofStopsUnderItsSlope()
+    {
+        // An L-shaped roof drawn clockwise, over a 215 mm wall in its narrow arm 500 mm in from the edge.
+        var plan = FpPlan.Parse(Json().Replace("[[0,0],[6000,0],[6000,6000],[0,6000]],\"slopes\":[30,30,30,30]",
+            "[[0,0],[0,6000],[3000,6000],[3000,3000],[6000,3000],[6000,0]],\"slopes\":[30,30,30,30,30,30]"));
+        var wall = new FpWall { Id = "w5", Level = "l0", Type = "wt", Start = [500, 3500], End = [500, 5500], Height = 2800 };
+        var rise = Math.Tan(Math.PI / 6);
+
+        Assert.Equal(2800 + 500 * rise, PlanGeometry.WallTopAt(plan, wall, 1000), 6);
+        // Only the first edge slopes; the rest are gable sides.
+        plan.Roofs[0].Slopes = [30];
+        Assert.All(PlanGeometry.WallTop(plan, wall, plan.Roofs[0], 2800), p => Assert.Equal(2800 + 392.5 * rise, p.Z, 6));
+    }
+
+    [Fact]
     public void ASecondImportRebuildsOnlyTheChangedWall()
     {
         var doc = Project();
