@@ -397,11 +397,11 @@ internal sealed partial class PlanImporter(Document doc, FpPlan plan)
         // The core runs from the first to the last structural layer; everything outside it is shell.
         int first = t.Layers.FindIndex(l => l.Function == "structure" && l.Thickness > 0);
         int last = t.Layers.FindLastIndex(l => l.Function == "structure" && l.Thickness > 0);
-        // The shell counts are the number of layers before the first and after the last structural
-        // layer of positive thickness. For example, five layers with structure only at index 2
-        // give 2 and 5 - 1 - 2 = 2.
-        structure.SetNumberOfShellLayers(ShellLayerType.Interior, first);
-        structure.SetNumberOfShellLayers(ShellLayerType.Exterior, layers.Count - 1 - last);
+        // Revit orders layers from the exterior in, so the exterior shell is the layers before the
+        // first structural layer of positive thickness and the interior shell those after the last.
+        // For example, five layers with structure only at index 2 give 2 and 5 - 1 - 2 = 2.
+        structure.SetNumberOfShellLayers(ShellLayerType.Exterior, first);
+        structure.SetNumberOfShellLayers(ShellLayerType.Interior, layers.Count - 1 - last);
 
         // The first structural layer carries the structural material.
         structure.StructuralMaterialIndex = first;
@@ -799,10 +799,10 @@ internal sealed partial class PlanImporter(Document doc, FpPlan plan)
                 // from (0,0) to (1000,0) has its left at (0,1).
                 var left = new XYZ(-along.Y, along.X, 0);
                 bool facesLeft = wall.Orientation.DotProduct(left) > 0;
-                // When the wall's orientation points to the plan's left, "left" takes the interior
-                // side faces and any other key the exterior ones; otherwise the choice is
-                // reversed.
-                bool interior = (key == "left") == facesLeft;
+                // The orientation points to the exterior, so when it points to the plan's left,
+                // "left" takes the exterior side faces and any other key the interior ones;
+                // otherwise the choice is reversed.
+                bool interior = (key == "left") != facesLeft;
                 faces = HostObjectUtils.GetSideFaces(host, interior ? ShellLayerType.Interior : ShellLayerType.Exterior);
             }
             else faces = key == "top" ? HostObjectUtils.GetTopFaces(host) : HostObjectUtils.GetBottomFaces(host);

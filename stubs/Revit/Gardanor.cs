@@ -497,7 +497,8 @@ namespace Autodesk.Revit.DB
         public double Width => WallType?.GetCompoundStructure()?.GetWidth() ?? 0;
         public void Flip() => Flipped = !Flipped;
 
-        /// <summary>The two side faces: the exterior on the left of the wall's line (or the right once flipped).</summary>
+        /// <summary>The two side faces: the exterior on the left of the wall's line (or the right once flipped).
+        /// Each keeps its paint.</summary>
         internal override IEnumerable<PlanarFace> ReferencedFaces()
         {
             if (!(Location is LocationCurve { Curve: Line line })) yield break;
@@ -509,6 +510,7 @@ namespace Autodesk.Revit.DB
                     FaceNormal = normal,
                     Origin = middle + normal * (Width / 2),
                     Reference = new Reference(this) { Face = name },
+                    PaintMaterial = _faces.TryGetValue(name, out var painted) ? painted.PaintMaterial : ElementId.InvalidElementId,
                 };
         }
     }

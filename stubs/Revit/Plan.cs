@@ -140,7 +140,7 @@ namespace Autodesk.Revit.DB
 
     public partial class HostObject
     {
-        readonly Dictionary<string, Face> _faces = new Dictionary<string, Face>();
+        internal readonly Dictionary<string, Face> _faces = new Dictionary<string, Face>();
         internal IList<Reference> FacesCalled(string name) =>
             new List<Reference> { new Reference(this) { Target = _faces.TryGetValue(name, out var f) ? f : _faces[name] = new PlanarFace() } };
     }
@@ -156,7 +156,11 @@ namespace Autodesk.Revit.DB
 
     public partial class Document
     {
-        public void Paint(ElementId elementId, Face face, ElementId materialId) => face.PaintMaterial = materialId;
+        public void Paint(ElementId elementId, Face face, ElementId materialId)
+        {
+            face.PaintMaterial = materialId;
+            if (face.Reference?.Face is string name && GetElement(elementId) is Wall wall) wall._faces[name] = face;
+        }
     }
 
     public partial class Wall

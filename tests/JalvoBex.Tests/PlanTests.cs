@@ -19,7 +19,7 @@ public class PlanTests
                   {"id":"dt","category":"door","name":"Door","width":900,"height":2100,"leaves":1},
                   {"id":"st","category":"stair","name":"Stair","riser":175,"tread":280},
                   {"id":"rt","category":"railing","name":"Guard","height":900,"spacing":100}],
-         "walls":[{"id":"w1","level":"l0","type":"wt","start":[0,0],"end":[6000,0],"height":{0},"topToRoof":false},
+         "walls":[{"id":"w1","level":"l0","type":"wt","start":[0,0],"end":[6000,0],"height":{0},"topToRoof":false,"paint":{"left":"m1"}},
                   {"id":"w2","level":"l0","type":"wt","start":[6000,0],"end":[6000,6000],"height":2800,"topToRoof":false},
                   {"id":"w3","level":"l0","type":"wt","start":[6000,6000],"end":[0,6000],"height":2800,"topToRoof":false},
                   {"id":"w4","level":"l0","type":"wt","start":[0,6000],"end":[0,0],"height":2800,"topToRoof":false}],
@@ -60,6 +60,11 @@ public class PlanTests
         var walls = doc.Elements.OfType<Wall>().ToList();
         Assert.Equal(4, walls.Count);
         Assert.Equal(2800 / 304.8, walls[0].get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble(), 6);
+        // The finish layer comes first, on the exterior, which faces the wall's left.
+        var brick = walls[0].WallType.GetCompoundStructure();
+        Assert.Equal((1, 0), (brick.GetNumberOfShellLayers(ShellLayerType.Exterior), brick.GetNumberOfShellLayers(ShellLayerType.Interior)));
+        var painted = (Face)walls[0].GetGeometryObjectFromReference(HostObjectUtils.GetSideFaces(walls[0], ShellLayerType.Exterior)[0]);
+        Assert.Equal("Oak", doc.GetElement(painted.MaterialElementId)?.Name);
         var stair = Assert.Single(doc.Elements.OfType<Stairs>());
         Assert.Equal(16, stair.DesiredRisersNumber);
         Assert.Single(stair.GetStairsRuns());
