@@ -271,9 +271,12 @@ internal sealed class Family2DBuilder
             {
                 (Fills, Masks, Lines, Images, Failed) = before;
                 // Each mark of a rejected chunk gets a transaction of its own, and each one that
-                // fails there adds one to Failed.
+                // fails there has its counts restored and adds one to Failed.
                 foreach (var mark in chunk)
-                    if (!Step("Draw one shape", () => Mark(mark, folder))) Failed++;
+                {
+                    var one = (Fills, Masks, Lines, Images, Failed);
+                    if (!Step("Draw one shape", () => Mark(mark, folder))) { (Fills, Masks, Lines, Images, Failed) = one; Failed++; }
+                }
             }
         }
 

@@ -911,8 +911,8 @@ internal sealed class PdfAnnotationFinder
         var lengths = new List<double>();
         // Prime marks and curly quotes become straight ones, and two single quotes become an inch
         // mark, so the patterns below see one spelling.
-        var s = text.Trim().Replace('′', '\'').Replace('″', '"').Replace("''", "\"")
-            .Replace('’', '\'').Replace('”', '"');
+        var s = text.Trim().Replace('′', '\'').Replace('″', '"')
+            .Replace('’', '\'').Replace('”', '"').Replace("''", "\"");
         // Only short strings can be a dimension.
         if (s.Length == 0 || s.Length > 24)
             return lengths;
@@ -1059,9 +1059,14 @@ internal sealed class PdfAnnotationFinder
                 out var unions, out var shapeUnions);
             if (mark != PdfMark.None)
             {
-                // A chain shorter than one text height is too short to be a leader.
+                // A chain shorter than one text height is too short to be a leader, and an open
+                // arrowhead's box, recorded by MarkAt, is taken back with it.
                 if (chain.Sum(line => line.Length) < size)
+                {
+                    if (mark == PdfMark.OpenArrow)
+                        _openArrowEnds.RemoveAt(_openArrowEnds.Count - 1);
                     return false;
+                }
                 text.Leaders.Add(new PdfLeader
                 {
                     EndX = tipX,

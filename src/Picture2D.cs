@@ -37,8 +37,12 @@ internal static class Picture2D
         // numbers, the picture is drawn again and both files are rewritten.
         if (File.Exists(png) && File.Exists(info))
         {
-            var reference = File.ReadAllText(info).Split(' ').Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-            if (reference.Length == 4) { min = new(reference[0], reference[1]); max = new(reference[2], reference[3]); return png; }
+            try
+            {
+                var reference = File.ReadAllText(info).Split(' ').Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+                if (reference.Length == 4) { min = new(reference[0], reference[1]); max = new(reference[2], reference[3]); return png; }
+            }
+            catch (FormatException) { }
         }
 
         Render2D.SavePng(Realistic.Picture(item.FigureAt(size), 1600, out min, out max), png);

@@ -93,12 +93,14 @@ internal sealed class PlanLoader : IExternalEventHandler
         {
             return;
         }
+        bool finished = false;
         try
         {
             (bool ok, string message, System.Collections.Generic.List<string> warnings)
                 = PlanImporter.Import(app.ActiveUIDocument?.Document, _json);
             // The panel's reply is sent first, then the optional result dialog.
             Finish(ok, message);
+            finished = true;
             // The full result is shown when the import failed or when there are
             // warnings other than Revit's own.
             if (warnings != null && warnings.Count > 0
@@ -112,9 +114,10 @@ internal sealed class PlanLoader : IExternalEventHandler
         }
         catch (Exception ex)
         {
-            // An exception still ends the import, so the busy flag is cleared and a new request
-            // can start.
-            Finish(false, "The plan couldn't be imported: " + ex.Message);
+            // An exception before the reply still ends the import, so the busy flag is cleared
+            // and a new request can start; one from the result dialog comes after the reply.
+            if (!finished)
+                Finish(false, "The plan couldn't be imported: " + ex.Message);
         }
     }
 

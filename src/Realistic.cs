@@ -30,10 +30,10 @@ internal static class Realistic
         double s = Math.Max(max.X - min.X, max.Y - min.Y);
         if (f.Plan)
         {
-            // Plan shadows are shifted 4.5% of the size right and down and grown by up to 4%, so
-            // 6% of the larger extent on the right and bottom covers them.
-            max = new V2(max.X + s * 0.06, max.Y);
-            min = new V2(min.X, min.Y - s * 0.06);
+            // Plan shadows are shifted 4.5% of the size right and down and grown by up to 4%, 2% on
+            // each side, so 6.5% of the larger extent on the right and bottom covers them.
+            max = new V2(max.X + s * 0.065, max.Y);
+            min = new V2(min.X, min.Y - s * 0.065);
         }
         else
         {

@@ -3,7 +3,7 @@
  * returns the extracted file's full path. The resource is decompressed fully into memory, because
  * the same bytes are then hashed to name the folder, compared by length with any existing copy,
  * and written out. A new copy is written to a uniquely named temporary file and renamed into place
- * only while the target is still missing.
+ * only while the target is missing or of another size.
  */
 using System.IO.Compression;
 using System.Reflection;
@@ -64,8 +64,9 @@ internal static class NativeSqliteFile
         File.WriteAllBytes(temp, bytes);
         try
         {
-            if (!File.Exists(path))
-                File.Move(temp, path);
+            // A file of the wrong size, truncated or damaged, is replaced.
+            if (!File.Exists(path) || new FileInfo(path).Length != bytes.Length)
+                File.Move(temp, path, true);
         }
         catch (IOException) when (File.Exists(path))
         {
