@@ -498,20 +498,19 @@ namespace Autodesk.Revit.DB
         public void Flip() => Flipped = !Flipped;
 
         /// <summary>The two side faces: the exterior on the left of the wall's line (or the right once flipped).
-        /// Each keeps its paint.</summary>
+        /// Each is kept, with its paint, and placed where the wall stands now.</summary>
         internal override IEnumerable<PlanarFace> ReferencedFaces()
         {
             if (!(Location is LocationCurve { Curve: Line line })) yield break;
             XYZ middle = line.Evaluate(0.5, true);
             XYZ outward = XYZ.BasisZ.CrossProduct(line.Direction).Normalize() * (Flipped ? -1 : 1);
             foreach (var (name, normal) in new[] { ("exterior", outward), ("interior", -outward) })
-                yield return new PlanarFace
-                {
-                    FaceNormal = normal,
-                    Origin = middle + normal * (Width / 2),
-                    Reference = new Reference(this) { Face = name },
-                    PaintMaterial = _faces.TryGetValue(name, out var painted) ? painted.PaintMaterial : ElementId.InvalidElementId,
-                };
+            {
+                var face = (PlanarFace)(_faces.TryGetValue(name, out var kept) ? kept : _faces[name] = new PlanarFace { Reference = new Reference(this) { Face = name } });
+                face.FaceNormal = normal;
+                face.Origin = middle + normal * (Width / 2);
+                yield return face;
+            }
         }
     }
 

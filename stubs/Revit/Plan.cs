@@ -156,11 +156,7 @@ namespace Autodesk.Revit.DB
 
     public partial class Document
     {
-        public void Paint(ElementId elementId, Face face, ElementId materialId)
-        {
-            face.PaintMaterial = materialId;
-            if (face.Reference?.Face is string name && GetElement(elementId) is Wall wall) wall._faces[name] = face;
-        }
+        public void Paint(ElementId elementId, Face face, ElementId materialId) => face.PaintMaterial = materialId;
     }
 
     public partial class Wall
