@@ -61,7 +61,7 @@ internal static class EstimatorRibbon
         {
             // The first argument is the internal button name, which must differ between buttons.
             // The second is the label, where \n splits it onto two lines under the large icon.
-            var data = new PushButtonData(id, text, plugin, command.FullName)
+            return new PushButtonData(id, text, plugin, command.FullName)
             {
                 ToolTip = tip + ForSubscribers,
                 LongDescription = help,
@@ -69,7 +69,6 @@ internal static class EstimatorRibbon
                 LargeImage = icon(32),
                 Image = icon(16),
             };
-            return data;
         }
 
         // Panels appear on the tab in the order they are created, and buttons in each panel in the
