@@ -178,11 +178,8 @@ internal static class EstimatorHost
 
         // These reuse the cached Revit objects; Feed() here is where the selection feed is first
         // created.
-        var source   = Source();
-        var selector = Selector();
-        var feed     = Feed();
         var boq = new BoqViewModel(
-            source, selector, feed, EstimateService, () => true, log);
+            Source(), Selector(), Feed(), EstimateService, () => true, log);
 
         // The audit store is reached through a lambda, so opening the window does not open the
         // database for it.
