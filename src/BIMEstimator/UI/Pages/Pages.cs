@@ -36,14 +36,14 @@ namespace BIMEstimator.UI.Pages.Mapping
         internal readonly IModelSource Source;
         internal readonly Func<MappingService> Service;
         internal readonly IEstimatorLog Log;
-        internal readonly Action Sessions;
+        internal readonly Action ClearSessions;
         internal Func<bool>? AssembliesAllowed;
         internal Func<IReadOnlyList<AssemblyRow>>? Assemblies;
 
         public MappingViewModel(IModelSource source, Func<MappingService> service, IEstimatorLog log, Action sessions)
             : base("Mapping", EstimatorPage.Mapping)
         {
-            Source = source; Service = service; Log = log; Sessions = sessions;
+            Source = source; Service = service; Log = log; ClearSessions = sessions;
         }
 
         /// <summary>Offers the assemblies in the rule drawer.</summary>
