@@ -59,11 +59,11 @@ internal sealed class FamilyExporter
     private readonly Dictionary<ElementId, GlbMaterial> _materials = [];
 
     /// <summary>
-    /// Parameters that drive each material, first-listed winning. Read once, not per face (F-06).
+    /// Parameters that drive each material, first-listed winning. Read once, not per face.
     /// </summary>
     private readonly Dictionary<ElementId, List<string>> _materialParameters = [];
 
-    /// <summary>Combinations of driving parameters seen on one material; the input to F17.</summary>
+    /// <summary>Combinations of driving parameters seen on one material.</summary>
     private readonly HashSet<string> _sharedMaterials = [];
 
     /// <summary>
@@ -78,7 +78,7 @@ internal sealed class FamilyExporter
     }
 
     /// <summary>
-    /// The material parameters of the current family type (F-06). Family
+    /// The material parameters of the current family type. Family
     /// parameters live on the FamilyManager, not on the geometry, so they are
     /// read once rather than on every face.
     /// </summary>
@@ -135,7 +135,7 @@ internal sealed class FamilyExporter
         }
     }
 
-    /// <summary>The standing parameter that drives this material, recording a combination (F14).</summary>
+    /// <summary>The standing parameter that drives this material, recording a combination.</summary>
     private string MaterialParameterFor(ElementId material)
     {
         // names is sorted, so names[0] comes first alphabetically. Example: Frame and Glass
@@ -194,10 +194,10 @@ internal sealed class FamilyExporter
         if (element.IsHidden(_view))
             return false;
         // A family drops a sample host of its own kind into its editor and
-        // leaves it there (23.03). The stray one never belongs.
+        // leaves it there. The stray one never belongs.
         if (element.Document.IsFamilyDocument && IsSampleHost(element.Category))
             return false;
-        // A form that is not solid has no body to export (Toolbox 34.04).
+        // A form that is not solid has no body to export.
         if (element is GenericForm { IsSolid: false })
             return false;
         return true;
@@ -235,7 +235,7 @@ internal sealed class FamilyExporter
     }
 
     /// <summary>
-    /// One face, triangulated (F-03). Positions stay index-for-index with
+    /// One face, triangulated. Positions stay index-for-index with
     /// <see cref="Mesh.Vertices"/>; the winding is swapped when the
     /// triangulation faces inward.
     /// </summary>
@@ -329,7 +329,7 @@ internal sealed class FamilyExporter
 
     /// <summary>
     /// What to call a part: the parameter that drives its material, then its
-    /// object style's subcategory, then the owner's category (F10).
+    /// object style's subcategory, then the owner's category.
     /// </summary>
     private string PartName(ElementId material, GeometryObject geometry, Element owner) =>
         MaterialParameterFor(material) ?? StyleCategory(geometry)?.Name ?? owner.Category.Name;
