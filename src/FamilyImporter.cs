@@ -96,9 +96,9 @@ namespace JalvoBex.Revit
 
             foreach (var item in _model.Objects)
             {
-                // name can still be null when Revit refuses that subcategory name; AddShell then
+                // subcategory can still be null when Revit refuses that subcategory name; AddShell then
                 // leaves the builder's graphics style unset.
-                var name = UsedSubcategories
+                var subcategory = UsedSubcategories
                     ? Subcategory(CleanName(item.Name))
                     : null;
                 foreach (var shell in item.Shells())
@@ -107,7 +107,7 @@ namespace JalvoBex.Revit
                     // shell doesn't stop the rest of the object or the model.
                     try
                     {
-                        AddShell(item, shell, name);
+                        AddShell(item, shell, subcategory);
                     }
                     catch (ApplicationException)
                     {
