@@ -64,7 +64,7 @@ public class App : IExternalApplication
 
         // Not guarded like AddEstimator: an exception while building the first tab leaves
         // OnStartup before the estimator tab is tried.
-        AddRibbonButton(application);
+        AddRibbonTab(application);
         AddEstimator(application);
 
         return Result.Succeeded;
@@ -106,7 +106,7 @@ public class App : IExternalApplication
     /// button records this assembly's path and its command's full type name, and all of them name
     /// AlwaysAvailable. Admin gets two more buttons only when team tools are enabled at startup.
     /// </summary>
-    static void AddRibbonButton(UIControlledApplication application)
+    static void AddRibbonTab(UIControlledApplication application)
     {
         // Only Revit's ArgumentException is swallowed, which covers a tab left from a reload; any
         // other error propagates to OnStartup.
