@@ -1,9 +1,9 @@
 /*
  * Builds the 2D catalogue as one flat list the first time All is read, and keeps it after that.
  * Each shelf has a local helper that fixes its shelf, group, plan flag, size label, fit function,
- * style set and note, and then passes the item to F. F turns one drawing into one Item2D per
+ * style set and note, and then passes the item to AddItem. AddItem turns one drawing into one Item2D per
  * allowed style, and all of those items share a single lazily built, fitted figure. People and
- * vehicles are registered by AddPeople and AddVehicles, which receive F as a delegate, so they add
+ * vehicles are registered by AddPeople and AddVehicles, which receive AddItem as a delegate, so they add
  * to the same list that Build returns.
  */
 using System;
@@ -64,14 +64,14 @@ internal static class Catalog2D
 
     private static List<Item2D> Build()
     {
-        // F captures this list. F is declared after the return statement, but as a local function
+        // AddItem captures this list. AddItem is declared after the return statement, but as a local function
         // it can be called from anywhere in Build, including the helpers above it and the delegate
         // passed to AddPeople and AddVehicles.
         var list = new List<Item2D>();
 
         // --- Trees in plan, about six metres across at the canopy for a middling tree ---
         void add(string name, Func<Rng, Figure> draw, double size = 6000)
-            => F(TreesPlan, "Tree", true, name, "Canopy", size, draw, Plants2D.FitPlan, Plants, "The size is the canopy's width.");
+            => AddItem(TreesPlan, "Tree", true, name, "Canopy", size, draw, Plants2D.FitPlan, Plants, "The size is the canopy's width.");
 
         // With no size given, the helper uses 6000 mm. "Cloud canopy" gets DefaultSize 6000,
         // MinSize 1500 and MaxSize 24000, and it appears three times: once each in Line, Colour
@@ -97,7 +97,7 @@ internal static class Catalog2D
 
         // --- Trees in elevation, sized by how tall they are ---
         void addTree(string name, Func<Rng, Figure> draw, double height)
-            => F(TreesElevation, "Tree", false, name, "Height", height, draw, Plants2D.FitHeight, Plants, "The size is the tree's height.");
+            => AddItem(TreesElevation, "Tree", false, name, "Height", height, draw, Plants2D.FitHeight, Plants, "The size is the tree's height.");
 
         // Elevation trees have no default size, so each call states a height, and FitHeight scales
         // the figure to it.
@@ -119,7 +119,7 @@ internal static class Catalog2D
 
         // --- Shrubs and grasses in plan, about 1.5 metres across ---
         void shrub(string name, Func<Rng, Figure> draw, double size = 1500, string sizeName = "Width")
-            => F(ShrubsPlan, "Shrub", true, name, sizeName, size, draw, Plants2D.FitPlan, Plants,
+            => AddItem(ShrubsPlan, "Shrub", true, name, sizeName, size, draw, Plants2D.FitPlan, Plants,
                  "The size is the " + sizeName.ToLowerInvariant() + ".");
 
         // sizeName defaults to "Width", and the note is built from it in lower case, giving "The
@@ -135,7 +135,7 @@ internal static class Catalog2D
 
         // --- Shrubs and grasses in elevation, sized by height, or by length for a hedge ---
         void shrubUp(string name, Func<Rng, Figure> draw, double size, bool byWidth = false)
-            => F(ShrubsElevation, "Shrub", false, name, byWidth ? "Length" : "Height", size, draw,
+            => AddItem(ShrubsElevation, "Shrub", false, name, byWidth ? "Length" : "Height", size, draw,
                  byWidth ? Plants2D.FitWidth : Plants2D.FitHeight, Plants,
                  byWidth ? "The size is the length." : "The size is the height.");
 
@@ -150,10 +150,10 @@ internal static class Catalog2D
         shrubUp("Yucca", Plants2D.YuccaElevation, 1200);
 
         // --- People, in elevation by height and in plan by width ---
-        AddPeople(F);
+        AddPeople(AddItem);
 
         // --- Vehicles, in elevation by length and in plan by length ---
-        AddVehicles(F);
+        AddVehicles(AddItem);
 
         // The list holds 325 items: 16 plan trees, 15 elevation trees, 6 plan shrubs and 6
         // elevation shrubs at three styles each; 27 elevation people and 5 plan people at three
@@ -161,7 +161,7 @@ internal static class Catalog2D
         return list;
 
         // One item, in each of the styles its picture can be drawn in.
-        void F(string shelf, string group, bool plan, string name, string sizeName,
+        void AddItem(string shelf, string group, bool plan, string name, string sizeName,
                double size, Func<Rng, Figure> draw, Func<Figure, double, Figure> fit,
                Style2D[] styles, string note = null)
         {
