@@ -94,7 +94,7 @@ internal sealed class Person
     /// <summary>
     /// In front view the N outputs hold the right-hand limbs and the F outputs the left-hand ones.
     /// </summary>
-    public V2 KneeN_, KneeF_;
+    public V2 KneePointN, KneePointF;
     public V2 AnkleN, AnkleF;
     /// <summary>
     /// Set by the builder before the head is drawn; the hair routines read them to size caps and
@@ -262,8 +262,8 @@ internal sealed class Person
         var shoulder = Torso(new V2(-0.005 * H, 0.270 * H));
         // An adult head centre sits 0.405 H above the hip; a child's 0.390 H is scaled by 0.88 and
         // raised by 0.03 H, about 0.373 H.
-        var neckSlide = Child ? new V2(0.030 * H, 0.390 * H) : new V2(0.030 * H, 0.405 * H);
-        var head = hip0 + new V2(neckSlide.X, neckSlide.Y * torsoScale
+        var headOffset = Child ? new V2(0.030 * H, 0.390 * H) : new V2(0.030 * H, 0.405 * H);
+        var head = hip0 + new V2(headOffset.X, headOffset.Y * torsoScale
                 + (Child ? L(0.03) : 0)).Rotate(lean * 0.6);
         HeadRx = L(Child ? 0.062 : 0.050);
         HeadRy = L(Child ? 0.070 : 0.060);
@@ -332,7 +332,7 @@ internal sealed class Person
         // drawn from.
         ShoulderN = shoulder; ShoulderF = shoulder + new V2(-L(0.010), 0);
         HeadCentre = head;
-        KneeN_ = kneeN; KneeF_ = kneeF; AnkleN = ankleN; AnkleF = ankleF;
+        KneePointN = kneeN; KneePointF = kneeF; AnkleN = ankleN; AnkleF = ankleF;
         ElbowPointN = elbowN;
         // The published hand lies 0.030 H past the wrist along the forearm, inside the 0.05 H hand
         // drawn later.
@@ -412,13 +412,12 @@ internal sealed class Person
 
         // Face follows the head around.
         double nose(double a) => L(0.011) * Math.Exp(-Math.Pow((a + 0.15) / 0.13, 2));
-        Func<double, double> noseOf = nose;
         // The radius at each angle is the polar form of an ellipse with semi-axes HeadRx and
         // HeadRy, plus the nose bump; the bump peaks at 0.011 H, 19.25 mm at H 1750, at angle
         // -0.15, and falls to 1/e of that 0.13 to either side.
         f.Add(R("skin"), Radial(head, 60, a =>
             HeadRx * HeadRy / Math.Sqrt(HeadRy * HeadRy * Math.Cos(a) * Math.Cos(a)
-                + HeadRx * HeadRx * Math.Sin(a) * Math.Sin(a)) + noseOf(a)), sharp: false, mask: true);
+                + HeadRx * HeadRx * Math.Sin(a) * Math.Sin(a)) + nose(a)), sharp: false, mask: true);
         // Hair goes over the face, and Between then fires before the near arm is drawn.
         DrawHairSide(f, head);
         Between?.Invoke(f, this);
@@ -538,19 +537,19 @@ internal sealed class Person
         double hipY = thigh + shin + L(0.04);
         double torsoScale = Child ? 0.88 : 1.0;
 
-        // hip is the left hip socket and legR the right one, each 0.048 H times Width from the
+        // hipL is the left hip socket and hipR the right one, each 0.048 H times Width from the
         // centre.
-        var hip = new V2(-L(0.048) * Width, hipY);
-        var legR = new V2(L(0.048) * Width, hipY);
+        var hipL = new V2(-L(0.048) * Width, hipY);
+        var hipR = new V2(L(0.048) * Width, hipY);
         // The legs are straight, with each ankle one full leg length along its outward angle: at
         // LegOutL 3 an adult ankle sits near 927.5 - 857.5 × cos 3° ≈ 71.2.
-        var ankle = hip + new V2(-Math.Sin(Rad(LegOutL)), -Math.Cos(Rad(LegOutL))) * (thigh + shin);
-        var ankleR = legR + new V2(Math.Sin(Rad(LegOutR)), -Math.Cos(Rad(LegOutR))) * (thigh + shin);
-        V2 kneeL = V2.Lerp(hip, ankle, 0.5), kneeR = V2.Lerp(legR, ankleR, 0.5);
+        var ankleL = hipL + new V2(-Math.Sin(Rad(LegOutL)), -Math.Cos(Rad(LegOutL))) * (thigh + shin);
+        var ankleR = hipR + new V2(Math.Sin(Rad(LegOutR)), -Math.Cos(Rad(LegOutR))) * (thigh + shin);
+        V2 kneeL = V2.Lerp(hipL, ankleL, 0.5), kneeR = V2.Lerp(hipR, ankleR, 0.5);
 
-        // The point held in neck is the head centre, 0.405 H above the hips for an adult and 0.42
-        // × 0.88 H for a child; the Neck output is the lower 0.31 H point.
-        var neck = new V2(0, hipY + (Child ? 0.42 : 0.405) * H * torsoScale);
+        // The head centre sits 0.405 H above the hips for an adult and 0.42 × 0.88 H for a
+        // child; the Neck output is the lower 0.31 H point.
+        var head = new V2(0, hipY + (Child ? 0.42 : 0.405) * H * torsoScale);
         HeadRx = L(Child ? 0.058 : 0.048);
         HeadRy = L(Child ? 0.068 : 0.060);
 
@@ -574,14 +573,14 @@ internal sealed class Person
         var (elbowR, wristR) = Arm(shR, 1, ArmOutR, ElbowR, null);
 
         Hip = new V2(0, hipY);
-        HeadCentre = neck;
+        HeadCentre = head;
         Neck = new V2(0, hipY + 0.31 * H * torsoScale);
         // The right-hand limbs become the N outputs and the left-hand limbs the F outputs.
         ShoulderN = shR; ShoulderF = shL;
         HandN = wristR + (wristR - elbowR).Unit * L(0.030);
         HandF = wristL + (wristL - elbowL).Unit * L(0.030);
-        AnkleN = ankleR; AnkleF = ankle;
-        KneeN_ = kneeR; KneeF_ = kneeL;
+        AnkleN = ankleR; AnkleF = ankleL;
+        KneePointN = kneeR; KneePointF = kneeL;
         ElbowPointN = elbowR;
 
         bool hemmed = Lower == "skirt" || Lower == "dress";
@@ -589,19 +588,19 @@ internal sealed class Person
 
         // Hair long first so the torso can cover its shoulders.
         if (Hair == "long")
-            f.Add(R("hair"), Geo.RoundedRect(neck + new V2(0, -L(0.045)), HeadRx * 2.5, L(0.170), L(0.045), 6), sharp: false, mask: true);
+            f.Add(R("hair"), Geo.RoundedRect(head + new V2(0, -L(0.045)), HeadRx * 2.5, L(0.170), L(0.045), 6), sharp: false, mask: true);
 
         // The first tuple member is the hip socket; neither leg is laid back.
-        foreach (var (soleCorner, knee, ank) in new[] { (hip, kneeL, ankle), (legR, kneeR, ankleR) })
+        foreach (var (hip, knee, ank) in new[] { (hipL, kneeL, ankleL), (hipR, kneeR, ankleR) })
         {
-            Limb(f, legRole, soleCorner, 0.056, knee, 0.038);
+            Limb(f, legRole, hip, 0.056, knee, 0.038);
             Limb(f, legRole, knee, 0.036, ank, 0.023, openStart: true);
             if (Lower == "shorts")
-                Limb(f, "bottom", soleCorner, 0.062, V2.Lerp(soleCorner, knee, 0.6), 0.046);
+                Limb(f, "bottom", hip, 0.062, V2.Lerp(hip, knee, 0.6), 0.046);
         }
         // Each shoe is an ellipse 0.020 H below the ankle and nudged outward; with the ankle near
         // 71.2 its bottom lands about 1.2 mm above zero.
-        foreach (var (ank, side) in new[] { (ankle, -1.0), (ankleR, 1.0) })
+        foreach (var (ank, side) in new[] { (ankleL, -1.0), (ankleR, 1.0) })
         {
             // Soles face down the sheet.
             f.Add(R("shoe"), Ellipse(ank + new V2(side * L(0.010), -L(0.020)), L(0.032), L(0.020), 0, 24), sharp: false, mask: true);
@@ -632,10 +631,10 @@ internal sealed class Person
         }
 
         // Neck, head, features.
-        Limb(f, "skin", new V2(0, hipY + 0.29 * H * torsoScale), 0.022, neck + new V2(0, -L(0.035)), 0.021, openStart: true);
+        Limb(f, "skin", new V2(0, hipY + 0.29 * H * torsoScale), 0.022, head + new V2(0, -L(0.035)), 0.021, openStart: true);
         // The front face is a plain ellipse with no nose bump.
-        f.Add(R("skin"), Ellipse(neck, HeadRx, HeadRy, 0, 48), sharp: false, mask: true);
-        DrawHairFront(f, neck);
+        f.Add(R("skin"), Ellipse(head, HeadRx, HeadRy, 0, 48), sharp: false, mask: true);
+        DrawHairFront(f, head);
         Between?.Invoke(f, this);
 
         // Arms, drawn from the shirt outline down.
