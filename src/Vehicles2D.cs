@@ -425,9 +425,9 @@ internal static class Vehicles2D {
         // Door glass is added after the bay windows and spans from 520 to 2850, with a centre line
         // splitting each 1000-wide door into two leaves.
         foreach (double x in new[] { 5250.0, 10350 }) {  // glazed double doors
-            var bump = f.Add("glass", Geo.Rect(x, 520, x + 1000, 2850), sharp: true);
-            bump.Heavy = false;
-            bump.Detail(new List<V2> { new(x + 500, 520), new(x + 500, 2850) }, smooth: false);
+            var door = f.Add("glass", Geo.Rect(x, 520, x + 1000, 2850), sharp: true);
+            door.Heavy = false;
+            door.Detail(new List<V2> { new(x + 500, 520), new(x + 500, 2850) }, smooth: false);
         }
         f.Add("light", Geo.RoundedRect(new V2(11920, 900), 120, 160, 40, 3)).Heavy = false;
         f.Add("lightR", Geo.RoundedRect(new V2(50, 1000), 80, 300, 30, 3)).Heavy = false;
@@ -472,12 +472,12 @@ internal static class Vehicles2D {
         // Tube adds frame parts and is only called after the frame colour is set just below.
         void Tube(V2 a, V2 b, double w) => f.Add("frame", Geo.Capsule(a, w, b, w, 4)).Heavy = false;
         f.Colours["frame"] = Rgb.Hex("2E86C1");
-        var fw = new V2(340, 340); var rw = new V2(1400, 340);
-        var head = new V2(780, 300);
-        var pivot = new V2(650, 900);
-        var crank = new V2(1240, 870);
-        var hub = new V2(1200, 1020);
-        foreach (var c in new[] { fw, rw }) {
+        var rw = new V2(340, 340); var fw = new V2(1400, 340);
+        var crank = new V2(780, 300);
+        var seat = new V2(650, 900);
+        var forkTop = new V2(1240, 870);
+        var bars = new V2(1200, 1020);
+        foreach (var c in new[] { rw, fw }) {
             // Each tyre gets a second loop 40.8 inside the outer circle, and twelve spokes 30
             // degrees apart stop 3.4 short of that inner loop.
             var tyre = f.Add("tyre", Geo.Circle(c, 340, 48));
@@ -485,18 +485,18 @@ internal static class Vehicles2D {
             for (int i = 0; i < 12; i++)
                 tyre.Detail(new List<V2> { c, c + V2.Polar(340 - 44.2, i * Math.PI / 6) });
         }
-        // The tubes join at the shared points head, pivot, crank and hub. The small offsets move
+        // The tubes join at the shared points crank, seat, forkTop and bars. The small offsets move
         // some tube ends apart so they do not all meet in one spot.
-        Tube(head, pivot, 18);
-        Tube(pivot + new V2(15, -40), crank, 18);
-        Tube(head, crank + new V2(0, -80), 20);
-        Tube(head, fw, 14);
-        Tube(pivot + new V2(10, -50), fw, 14);
-        Tube(crank, rw, 16);
-        Tube(crank, hub, 14);
-        Tube(hub + new V2(-80, 0), hub + new V2(60, -20), 14);  // saddle
-        f.Add("trim", Geo.RoundedRect(pivot + new V2(-10, 25), 230, 45, 20, 3));
-        f.Add("trim", Geo.Circle(head, 75, 20)).Heavy = false;
+        Tube(crank, seat, 18);
+        Tube(seat + new V2(15, -40), forkTop, 18);
+        Tube(crank, forkTop + new V2(0, -80), 20);
+        Tube(crank, rw, 14);
+        Tube(seat + new V2(10, -50), rw, 14);
+        Tube(forkTop, fw, 16);
+        Tube(forkTop, bars, 14);
+        Tube(bars + new V2(-80, 0), bars + new V2(60, -20), 14);  // handlebar
+        f.Add("trim", Geo.RoundedRect(seat + new V2(-10, 25), 230, 45, 20, 3));
+        f.Add("trim", Geo.Circle(crank, 75, 20)).Heavy = false;
         return f;
     }
 
@@ -582,12 +582,12 @@ internal static class Vehicles2D {
                 });
         }
         double roof = FromFront(t.Roof, front), ws = FromFront(t.Windshield, front);
-        // Despite its name, this outline is the windscreen, tapering from the windscreen line
-        // inwards to the roof front.
-        var roofOutline = new (double, double, double)[] {
+        // This outline is the windscreen, tapering from the windscreen line inwards to the roof
+        // front.
+        var windscreen = new (double, double, double)[] {
             (-half + 200, ws, 120), (half - 200, ws, 120), (half - 280, roof, 60), (-half + 280, roof, 60)
         };
-        f.Add("glass", Fillet(roofOutline)).Heavy = false;        // windscreen
+        f.Add("glass", Fillet(windscreen)).Heavy = false;        // windscreen
         // Setting RearGlass to 0 skips the back window, as the van and box truck do. Any positive
         // value places the back screen between RoofEnd and RearGlass.
         if (t.RearGlass > 0) {
