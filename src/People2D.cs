@@ -78,8 +78,8 @@ internal static class People2D
         // The x midpoint of the bounds moves to 0 and the lowest y moves to 0. For example, bounds
         // from (-200, 50) to (300, 1800) give cx = 50, so every point shifts by (-50, -50). The
         // size argument plays no part in the result.
-        f.Bounds(out var min, out var b);
-        double cx = (min.X + b.X) / 2;
+        f.Bounds(out var min, out var max);
+        double cx = (min.X + max.X) / 2;
         return f.Copy(p => new V2(p.X - cx, p.Y - min.Y));
     }
 
@@ -137,7 +137,7 @@ internal static class People2D
             f.Add("acc" + q.Tag, Geo.RoundedRect(hand + new V2(0, -q.H * 0.075), q.H * 0.24, q.H * 0.16, q.H * 0.01, 3), false, true);
             // The handle is a four-point open bracket 0.08 of q.H wide and 0.012 of q.H tall,
             // attached as detail to the part just added, which is the last entry in Parts.
-            f.Parts[f.Parts.Count - 1].Detail([hand + new V2(-q.H * 0.04, -q.H * 0.0), hand + new V2(-q.H * 0.04, q.H * 0.012), hand + new V2(q.H * 0.04, q.H * 0.012), hand + new V2(q.H * 0.04, 0)], false, false);
+            f.Parts[f.Parts.Count - 1].Detail([hand + new V2(-q.H * 0.04, 0), hand + new V2(-q.H * 0.04, q.H * 0.012), hand + new V2(q.H * 0.04, q.H * 0.012), hand + new V2(q.H * 0.04, 0)], false, false);
         };
         return One(p);
     }
@@ -164,7 +164,7 @@ internal static class People2D
             // The handle arc runs from 0.15 rad to π-0.15 rad, a little less than a semicircle,
             // centred on the bag's top edge.
             f.Add("acc" + q.Tag, Geo.Smooth(pts, true, 3), false, true)
-              .Detail(Geo.Arc(hand + new V2(0, -q.H * 0.03), q.H * 0.05, 0.15, Math.PI - 0.15 + 0.0, 10), false, true);
+              .Detail(Geo.Arc(hand + new V2(0, -q.H * 0.03), q.H * 0.05, 0.15, Math.PI - 0.15, 10), false, true);
         };
         return One(p);
     }
@@ -723,11 +723,11 @@ internal static class People2D
         {
             // hi-vis bands as detail strokes over the vest (body-local,
             // tagged so they sit above the torso fill).
-            var hl = f.Lines("line" + q.Tag);
+            var bands = f.Lines("line" + q.Tag);
             // Two horizontal bands at 0.62 and 0.68 of q.H span 0.10 of q.H on each side of x = 0,
             // drawn under the stripe role.
             foreach (var y in new[] { 0.62, 0.68 })
-                hl.Detail([new V2(-q.H * 0.10, q.H * y), new V2(q.H * 0.10, q.H * y)], false, false, "stripe");
+                bands.Detail([new V2(-q.H * 0.10, q.H * y), new V2(q.H * 0.10, q.H * y)], false, false, "stripe");
         };
         var fig = One(p);
         // The stripe colour is added after Build, because the detail strokes refer to it by key.
