@@ -155,14 +155,14 @@ internal sealed class Figure
                     foreach (var d in part.Details) sketch.Marks.Add(new LineMark(d, Rgb.Black));
                     break;
                 case Style2D.Colour:
-                    var role = Colour(part.Role);
+                    var colour = Colour(part.Role);
                     // Back parts are drawn 0.14 darker than their role colour, so they read as
                     // behind.
-                    if (part.Back) role = role.Darker(0.14);
-                    if (enclosed) sketch.Marks.Add(new FillMark { Loops = part.Loops, Colour = role });
+                    if (part.Back) colour = colour.Darker(0.14);
+                    if (enclosed) sketch.Marks.Add(new FillMark { Loops = part.Loops, Colour = colour });
                     // Spine-mode parts get no stroke in the colour style; each detail uses its own
                     // role's colour.
-                    if (ColourEdges && part.Line == default(LineMode)) AddEdges(sketch, part, edge, false);
+                    if (ColourEdges && part.Line == LineMode.Outline) AddEdges(sketch, part, edge, false);
                     foreach (var d in part.Details) sketch.Marks.Add(new LineMark(d, Colour(d.Role)));
                     break;
                 case Style2D.Silhouette:
@@ -181,9 +181,9 @@ internal sealed class Figure
     /// </summary>
     private static void AddEdges(Sketch2D sketch, Piece part, Rgb colour, bool heavy)
     {
-        if (part.Line == default(LineMode) && part.Edge != null)
+        if (part.Line == LineMode.Outline && part.Edge != null)
             sketch.Marks.Add(new LineMark { Points = part.Edge, Smooth = !part.Sharp, Heavy = heavy, Colour = colour });
-        else if (part.Line == default(LineMode))
+        else if (part.Line == LineMode.Outline)
             foreach (var loop in part.Loops)
                 sketch.Marks.Add(new LineMark { Points = loop, Closed = true, Smooth = !part.Sharp, Heavy = heavy, Colour = colour });
         else if (part.Line == LineMode.Spine && part.Spine != null && part.Spine.Count >= 2)

@@ -128,7 +128,7 @@ internal static class Render2D
     /// Model coordinates become points without any scaling; the caller's transform places them.
     /// </summary>
     internal static StreamGeometry ModelShape(IEnumerable<List<V2>> loops, bool closed = true) =>
-        Shape(loops.Select(l => (IList<Point>)l.Select(p => new Point(p.X, p.Y)).ToList()), closed);
+        Shape(loops.Select(l => l.Select(p => new Point(p.X, p.Y)).ToList()), closed);
 
     public static void SavePng(BitmapSource bitmap, string path)
     {

@@ -136,7 +136,7 @@ namespace Autodesk.Revit.DB
         // Element types are copied between documents as they are, under new ids.
         public static ICollection<ElementId> CopyElements(Document source, ICollection<ElementId> ids, Document destination,
             Transform transform, CopyPasteOptions options) =>
-            ids.Select(id => destination.Add((ElementType)((ElementType)source.GetElement(id)).MemberwiseCopy()).Id).ToList();
+            ids.Select(id => destination.Add((ElementType)source.GetElement(id).MemberwiseCopy()).Id).ToList();
     }
 
     public partial class Element
