@@ -115,8 +115,7 @@ public class Library2DCommand : IExternalCommand
                 Title = "Choose a Detail Item family template",
                 Filter = "Family template (*.rft)|*.rft"
             };
-            var ok = dlg.ShowDialog();
-            if (ok != true) return Result.Cancelled;
+            if (dlg.ShowDialog() != true) return Result.Cancelled;
             template = dlg.FileName;
         }
 

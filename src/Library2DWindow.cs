@@ -260,13 +260,13 @@ namespace JalvoBex.Revit
             right.Children.Add(Docked(toolbar, Dock.Top));
             right.Children.Add(_scroll);
 
-            var right2 = new Border { BorderBrush = Line, BorderThickness = new Thickness(1, 0, 0, 0), Child = panel };
+            var selection = new Border { BorderBrush = Line, BorderThickness = new Thickness(1, 0, 0, 0), Child = panel };
             Grid.SetColumn(left, 0);
             Grid.SetColumn(right, 1);
-            Grid.SetColumn(right2, 2);
+            Grid.SetColumn(selection, 2);
             grid.Children.Add(left);
             grid.Children.Add(right);
-            grid.Children.Add(right2);
+            grid.Children.Add(selection);
             Content = grid;
 
             // Each filter handler stores its value in the state before redrawing, so Visible reads

@@ -39,8 +39,8 @@ internal static class Picture2D
         {
             try
             {
-                var reference = File.ReadAllText(info).Split(' ').Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-                if (reference.Length == 4) { min = new(reference[0], reference[1]); max = new(reference[2], reference[3]); return png; }
+                var extent = File.ReadAllText(info).Split(' ').Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+                if (extent.Length == 4) { min = new(extent[0], extent[1]); max = new(extent[2], extent[3]); return png; }
             }
             catch (FormatException) { }
         }
@@ -73,10 +73,10 @@ internal static class Picture2D
         // centre goes 4000 mm up the view from the click, so the figure's origin at its base lands
         // on the picked point.
         var middle = (min + max) / 2;
-        var right = at + view.RightDirection * (middle.X * FeetPerMm)
+        var centre = at + view.RightDirection * (middle.X * FeetPerMm)
                        + view.UpDirection * (middle.Y * FeetPerMm);
 
-        var image = ImageInstance.Create(doc, view, type.Id, new ImagePlacementOptions(right, BoxPlacement.Center));
+        var image = ImageInstance.Create(doc, view, type.Id, new ImagePlacementOptions(centre, BoxPlacement.Center));
         // Unlocked so that width and height can each be set from the extent without one resizing
         // the other.
         image.LockProportions = false;

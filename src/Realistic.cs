@@ -234,13 +234,13 @@ internal static class Realistic
         }
         // Detail line width in model units is 1/900 of the figure size, but at least 1; a figure
         // of size 3600 gives 4, and heavy details get 6.4.
-        double realSize = Math.Max(figureSize / 900, 1);
+        double detailWidth = Math.Max(figureSize / 900, 1);
         foreach (var d in p.Details)
         {
             // Foliage details use the darkened part colour at 35% opacity. Other parts use each
             // detail's own role colour, darkened, at 60%.
             var pen = new Pen(Render2D.Brush(foliage ? baseColour.Darker(0.45) : f.Colour(d.Role).Darker(0.2), foliage ? 0.35 : 0.6),
-                d.Heavy ? realSize * 1.6 : realSize)
+                d.Heavy ? detailWidth * 1.6 : detailWidth)
             { LineJoin = PenLineJoin.Round, StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
             pen.Freeze();
             dc.DrawGeometry(null, pen, Render2D.ModelShape(new[] { d.Points }, d.Closed));
