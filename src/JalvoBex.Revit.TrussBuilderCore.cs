@@ -160,11 +160,11 @@ namespace JalvoBex.Revit
             // Bottom panel points sit at the thirds, and top points at the quarters and mid-span.
             // For span 9000 the webs run from 3000 to 2250 and 4500, and from 6000 to 4500 and
             // 6750.
-            double panel = Span / 3.0, half = Span / 4.0, mid = Span / 2.0;
-            Add(list, TrussRole.Web, Bottom(panel), Top(half));
+            double panel = Span / 3.0, quarter = Span / 4.0, mid = Span / 2.0;
+            Add(list, TrussRole.Web, Bottom(panel), Top(quarter));
             Add(list, TrussRole.Web, Bottom(panel), Top(mid));
             Add(list, TrussRole.Web, Bottom(2 * panel), Top(mid));
-            Add(list, TrussRole.Web, Bottom(2 * panel), Top(3 * half));
+            Add(list, TrussRole.Web, Bottom(2 * panel), Top(3 * quarter));
         }
 
         private void AddPanelWebs(List<TrussMember> list)
