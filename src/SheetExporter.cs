@@ -479,7 +479,7 @@ internal sealed class SheetExporter
 
         // MergedViews is the inverse of ViewsAsXrefs, and enum text that names no member takes the
         // fallback given beside it.
-        var dwg = new DWGExportOptions
+        return new DWGExportOptions
         {
             FileVersion = Parse(s.Version, ACADVersion.R2018),
             TargetUnit = Parse(s.TargetUnit, ExportUnit.Default),
@@ -492,7 +492,6 @@ internal sealed class SheetExporter
             HideReferencePlane = s.HideReferencePlanes,
             HideUnreferenceViewTags = s.HideUnreferencedViewTags,
         };
-        return dwg;
     }
 
     // -----------------------------------------------------------------
