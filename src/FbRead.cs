@@ -480,8 +480,8 @@ internal static class FbRead
             writer.Flush();
         }
         // The serializer writes "/" escaped as "\/", so a note or name holding a
-        // URL would save with backslashes, which reads as an error in the file
-        // (F-07). "\/" names no escape JSON knows, so the replace changes no
+        // URL would save with backslashes, which reads as an error in the file.
+        // "\/" names no escape JSON knows, so the replace changes no
         // other string in the file.
         return Encoding.UTF8.GetString(stream.ToArray()).Replace("\\/", "/");
     }
