@@ -49,7 +49,7 @@ internal static class FbValidator
 			Error("The file's \"format\" must be \"GardanorBuilder draft\".");
 		// Versions 1 and 2 pass. Anything above 2 is treated as coming from a newer builder, and
 		// anything below 1 (including 0) as having no version.
-		if (d.Version > 2)
+		if (d.Version > FbDraft.CurrentVersion)
 			Error($"This draft is version {d.Version}, made by a newer GardanorBuilder. Update the plugin.");
 		else if (d.Version < 1)
 			Error("The draft has no \"version\". Use 2.");

@@ -115,7 +115,7 @@ internal sealed class GardanorReader
         _draft = new FbDraft
         {
             Format = "GardanorBuilder draft",
-            Version = 2,
+            Version = FbDraft.CurrentVersion,
             Name = name,
             Category = family.OwnerFamily?.FamilyCategory?.Name ?? "Generic Models",
             Units = "mm",
