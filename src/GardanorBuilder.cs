@@ -780,11 +780,11 @@ namespace JalvoBex.Revit
             // An x distance runs along x in front of the wall middle at the view's height. A y
             // distance runs along y at x = line. A z distance is vertical at x = line in the front
             // view's plane.
-            Line line2 = along == "x" ? Line.CreateBound(new XYZ(start, _wallMiddle - line, eye.Z), new XYZ(end, _wallMiddle - line, eye.Z))
+            Line dimensionLine = along == "x" ? Line.CreateBound(new XYZ(start, _wallMiddle - line, eye.Z), new XYZ(end, _wallMiddle - line, eye.Z))
                        : along == "y" ? Line.CreateBound(new XYZ(line, start, eye.Z), new XYZ(line, end, eye.Z))
                        : Line.CreateBound(new XYZ(line, eye.Y, start), new XYZ(line, eye.Y, end));
 
-            Autodesk.Revit.DB.Dimension made = _doc.FamilyCreate.NewDimension(view, line2, planes);
+            Autodesk.Revit.DB.Dimension made = _doc.FamilyCreate.NewDimension(view, dimensionLine, planes);
             if (d.Equal) made.AreSegmentsEqual = true;
             if (d.Label != null) made.FamilyLabel = _parameters[d.Label];
         }
@@ -795,14 +795,14 @@ namespace JalvoBex.Revit
             // Only the first two named planes are used. The view is that of the first angled one.
             FbPlane ap = _draft.Plane(d.Planes[0]), bp = _draft.Plane(d.Planes[1]);
             string view = ap.IsAngled ? ap.View : bp.View;
-            ap.LineIn(view, out FbPoint prja, out double alen);
-            bp.LineIn(view, out FbPoint prjb, out double blen);
+            ap.LineIn(view, out FbPoint throughA, out double angleA);
+            bp.LineIn(view, out FbPoint throughB, out double angleB);
             // The arc is centred where the two planes' lines cross in that view.
-            FbPoint point = FbGeometry.Crossing(prja, alen, prjb, blen);
+            FbPoint point = FbGeometry.Crossing(throughA, angleA, throughB, angleB);
             // The span comes from the labelled parameter's value when it has one, otherwise from
             // FbPlane.Between on the two lines.
-            double between = d.Label == null ? FbPlane.Between(alen, blen) : _draft.Parameter(d.Label)?.Value ?? FbPlane.Between(alen, blen);
-            FbGeometry.AngleArc(alen, blen, between, out double from, out double through);
+            double between = d.Label == null ? FbPlane.Between(angleA, angleB) : _draft.Parameter(d.Label)?.Value ?? FbPlane.Between(angleA, angleB);
+            FbGeometry.AngleArc(angleA, angleB, between, out double from, out double through);
 
             // The arc runs around the crossing from one side through the
             // angle to the other, further out for each dimension.
@@ -1297,7 +1297,7 @@ namespace JalvoBex.Revit
 
             // Voids that can't cut a solid directly are gathered by the
             // solid, to be combined with it below.
-            var byVoid = new Dictionary<ElementId, List<(FbPart Part, GenericForm Form)>>();
+            var voidsBySolid = new Dictionary<ElementId, List<(FbPart Part, GenericForm Form)>>();
             var cutCount = new Dictionary<ElementId, int>();
 
             foreach (var b in _built.Where(b => !b.Part.IsSolid && b.Form.IsValidObject))
@@ -1327,14 +1327,14 @@ namespace JalvoBex.Revit
                         continue;
                     }
 
-                    if (!byVoid.TryGetValue(target.Form.Id, out var group)) byVoid[target.Form.Id] = group = new List<(FbPart, GenericForm)>();
+                    if (!voidsBySolid.TryGetValue(target.Form.Id, out var group)) voidsBySolid[target.Form.Id] = group = new List<(FbPart, GenericForm)>();
                     group.Add(b);
                 }
                 // Reported, but not treated as a failure of the step.
                 if (touching == 0) Problems.Add("The void '" + b.Part.Name + "' does not touch any solid, so it cuts nothing.");
             }
 
-            foreach (var pair in byVoid)
+            foreach (var pair in voidsBySolid)
             {
                 // Every key came from a solid in the list, so First finds it.
                 var part = solids.First(b => b.Form.Id == pair.Key);

@@ -516,8 +516,8 @@ internal sealed class GardanorReader
         // "swept blend" becomes "Swept blend".
         var subcategory = form.Subcategory?.Name;
         if (!string.IsNullOrWhiteSpace(subcategory)) return subcategory;
-        var form0 = FormName(form);
-        return char.ToUpperInvariant(form0[0]) + form0[1..];
+        var kind = FormName(form);
+        return char.ToUpperInvariant(kind[0]) + kind[1..];
     }
 
     /// <summary>
@@ -1076,10 +1076,10 @@ internal sealed class GardanorReader
 
     private void ReadDimensionsAndLocks()
     {
-        // skipped counts dimensions that were reported, and locks counts alignment locks that
+        // skipped counts dimensions that were reported, and locksLeftOut counts alignment locks that
         // weren't carried. Each gets one summary note.
         var skipped = 0;
-        var locks = 0;
+        var locksLeftOut = 0;
 
         foreach (var dim in new FilteredElementCollector(_doc).OfClass(typeof(Dimension)).Cast<Dimension>())
         {
@@ -1094,7 +1094,7 @@ internal sealed class GardanorReader
                 // Only a lock with exactly two references can be carried. Carried locks raise the
                 // public Locks count.
                 if (refs.Count == 2 && ReadLock(refs[0], refs[1])) Locks++;
-                else locks++;
+                else locksLeftOut++;
                 continue;
             }
 
@@ -1160,7 +1160,7 @@ internal sealed class GardanorReader
         }
 
         if (skipped > 0) Notes.Add($"{skipped} dimension(s) couldn't be put in the draft (see above).");
-        if (locks > 0) Notes.Add($"{locks} lock(s) between other things (plane to plane, or to a curved face or an inner sketch line) were left out.");
+        if (locksLeftOut > 0) Notes.Add($"{locksLeftOut} lock(s) between other things (plane to plane, or to a curved face or an inner sketch line) were left out.");
     }
 
     /// <summary>The name of the parameter a dimension is labelled with, if any.</summary>
