@@ -1161,7 +1161,7 @@ namespace JalvoBex.Revit
             // face matches when it is parallel either way and lies within half a millimetre of the
             // plane's point. The first match is returned.
             XYZ through = Point3(plane.View, FbPoint.Of(plane.Through), 0);
-            XYZ normal = (InView(plane.View, plane.Angle.Value) as XYZ).CrossProduct(Normal(plane.View)).Normalize();
+            XYZ normal = InView(plane.View, plane.Angle.Value).CrossProduct(Normal(plane.View)).Normalize();
             const double close = 0.5 * FeetPerMm;   // half a millimetre
 
             foreach (Solid solid in Solids(form))
@@ -1248,7 +1248,7 @@ namespace JalvoBex.Revit
             // Both endpoints of a sketch line must lie within a twentieth of a millimetre of the
             // angled plane.
             XYZ through = Point3(plane.View, FbPoint.Of(plane.Through), 0);
-            XYZ normal = (InView(plane.View, plane.Angle.Value) as XYZ).CrossProduct(Normal(plane.View)).Normalize();
+            XYZ normal = InView(plane.View, plane.Angle.Value).CrossProduct(Normal(plane.View)).Normalize();
             const double close = 0.05 * FeetPerMm;     // a twentieth of a millimetre
             bool On(XYZ p) => Math.Abs((p - through).DotProduct(normal)) < close;
             return SketchLines(extrusion).FirstOrDefault(l => On(l.GetEndPoint(0)) && On(l.GetEndPoint(1)))?.Reference;
