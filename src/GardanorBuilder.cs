@@ -933,7 +933,7 @@ namespace JalvoBex.Revit
             // For example, at 45° through (0,0), the point (10,10) gives 0, so it is on the line.
             FbPoint through = FbPoint.Of(plane.Through);
             double angle = plane.Angle.Value * Math.PI / 180;
-            return Math.Abs(Math.Cos(angle) * (q.V - through.V) - Math.Sin(angle) * (q.U - through.U)) < 0.05;
+            return Math.Abs(Math.Cos(angle) * (q.V - through.V) - Math.Sin(angle) * (q.U - through.U)) < FbValidator.OnPlaneTolerance;
         }
 
         /// <summary>Whether a straight side of a sketch lies on an angled plane's line.</summary>
@@ -1249,7 +1249,7 @@ namespace JalvoBex.Revit
             // angled plane.
             XYZ through = Point3(plane.View, FbPoint.Of(plane.Through), 0);
             XYZ normal = InView(plane.View, plane.Angle.Value).CrossProduct(Normal(plane.View)).Normalize();
-            const double close = 0.05 * FeetPerMm;     // a twentieth of a millimetre
+            const double close = FbValidator.OnPlaneTolerance * FeetPerMm;     // a twentieth of a millimetre
             bool On(XYZ p) => Math.Abs((p - through).DotProduct(normal)) < close;
             return SketchLines(extrusion).FirstOrDefault(l => On(l.GetEndPoint(0)) && On(l.GetEndPoint(1)))?.Reference;
         }
