@@ -469,15 +469,14 @@ internal static class FbValidator
 				// from and to points, each with exactly two coordinates, at least 1 mm apart.
 				var profile = Profile(d, part, part.Profile, "profile", ModelViews, Error, singleLoop: false);
 				Angles(part, Error);
-				var axis = part.Axis?.From is { } from ? from : null;
-				if (axis == null || part.Axis?.To == null || part.Axis.From!.Length != 2 || part.Axis.To.Length != 2)
+				if (part.Axis?.From == null || part.Axis?.To == null || part.Axis.From!.Length != 2 || part.Axis.To.Length != 2)
 					Error($"{label} is a revolution and needs an \"axis\" with 'from' and 'to' points, each [x, y].");
 				else
 				{
 					var a = FbPoint.Of(part.Axis.From);
 					var b = FbPoint.Of(part.Axis.To);
 					if (a.DistanceTo(b) < 1)
-						Error($"{label}: the axis is too short. Give it two points at least {1} mm apart.");
+						Error($"{label}: the axis is too short. Give it two points at least 1 mm apart.");
 					else if (profile != null)
 					{
 						var length = a.DistanceTo(b);
@@ -614,7 +613,7 @@ internal static class FbValidator
 			return;
 		}
 		if (Math.Abs(part.End.Value - part.Start.Value) < 1)
-			Error($"{part.Label}: start and end depth are both {Mm(part.Start.Value)}. Make the part at least {1} mm deep.");
+			Error($"{part.Label}: start and end depth are both {Mm(part.Start.Value)}. Make the part at least 1 mm deep.");
 		else if (part.End.Value < part.Start.Value)
 			Error($"{part.Label}: the end depth ({Mm(part.End.Value)}) is less than the start ({Mm(part.Start.Value)}). Swap them.");
 	}
