@@ -33,8 +33,8 @@ namespace JalvoBex.Revit
          // Adds an issue to the shared list; the id is left out for plan-wide problems.
          void add(string m, string? id = null) => issues.Add(new FpIssue(m, id));
 
-         if (plan.Format is not "Gardanor plan") add("This is not a Gardanor plan.");
-         if (plan.Version is not 1) add($"This plan is version {plan.Version}; the plugin reads version 1.");
+         if (plan.Format is not FpPlan.FormatName) add("This is not a Gardanor plan.");
+         if (plan.Version is not FpPlan.CurrentVersion) add($"This plan is version {plan.Version}; the plugin reads version 1.");
          if (string.IsNullOrEmpty(plan.Id)) add("The plan has no id.");
          if (plan.Units is not "mm") add("Plans are in mm.");
 
