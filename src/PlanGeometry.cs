@@ -34,38 +34,37 @@ internal static class PlanGeometry
         if (level == null || top == null) { layout.Problem = "Its level or top level is missing."; return layout; }
         double rise = top.Elevation - level.Elevation;
         if (rise <= 0) { layout.Problem = "Its top level has to be above its own."; return layout; }
-        var path = s.Path; int turns = path.Count - 1; double width = s.Width;
+        var path = s.Path; int runs = path.Count - 1; double width = s.Width;
         // The small epsilon stops a division that is whole but for rounding from gaining a riser:
         // 2800 / 175 gives 16 risers of exactly 175, not 17.
         layout.Risers = (int)Math.Ceiling(rise / type.Riser - 1e-6);
         layout.Riser = rise / layout.Risers; layout.Tread = type.Tread;
 
         var dirs = new List<double[]>();
-        // One unit direction per segment; a path of n points has n - 1 runs and n - 2 turns,
-        // though the loops below call the run count turns.
-        for (int i = 0; i < turns; i++) dirs.Add(Unit(new double[] { path[i + 1][0] - path[i][0], path[i + 1][1] - path[i][1] }));
+        // One unit direction per segment; a path of n points has n - 1 runs and n - 2 turns.
+        for (int i = 0; i < runs; i++) dirs.Add(Unit(new double[] { path[i + 1][0] - path[i][0], path[i + 1][1] - path[i][1] }));
         // Holds the sine of one degree: consecutive directions pass only when their dot product is
         // within that of zero, that is within about a degree of square.
-        double cos = Math.Sin(1.0 / 180 * Math.PI);
-        for (int i = 1; i < turns; i++)
+        double sinOneDegree = Math.Sin(1.0 / 180 * Math.PI);
+        for (int i = 1; i < runs; i++)
         {
-            if (Math.Abs(dirs[i - 1][0] * dirs[i][0] + dirs[i - 1][1] * dirs[i][1]) > cos) { layout.Problem = "Its path can only turn at right angles."; return layout; }
+            if (Math.Abs(dirs[i - 1][0] * dirs[i][0] + dirs[i - 1][1] * dirs[i][1]) > sinOneDegree) { layout.Problem = "Its path can only turn at right angles."; return layout; }
         }
         // Every run ends with one riser up to its landing, or to the top level for the last run,
         // so that many risers carry no tread: 16 risers over 2 runs leaves 14 treads to share.
-        int remainingRisers = layout.Risers - turns;
+        int remainingRisers = layout.Risers - runs;
         if (remainingRisers < 0) { layout.Problem = "It has more turns than it climbs; take some out."; return layout; }
 
         int z = 0;
         double[] runEnd = path[0];
-        for (int i = 0; i < turns; i++)
+        for (int i = 0; i < runs; i++)
         {
             var dir = dirs[i];
             // A run after a corner starts half the stair's width past the corner point, and one
             // before a corner ends half the width short of it, leaving a width-square for the
             // landing.
             double[] start = i == 0 ? path[0] : new[] { path[i][0] + dir[0] * width / 2, path[i][1] + dir[1] * width / 2 };
-            double[] end = i == turns - 1 ? path[turns] : new[] { path[i + 1][0] - dir[0] * width / 2, path[i + 1][1] - dir[1] * width / 2 };
+            double[] end = i == runs - 1 ? path[runs] : new[] { path[i + 1][0] - dir[0] * width / 2, path[i + 1][1] - dir[1] * width / 2 };
             // Length is the run measured along its own direction, so a path point slightly off the
             // line does not lengthen it.
             double length = (end[0] - start[0]) * dir[0] + (end[1] - start[1]) * dir[1];
@@ -73,18 +72,18 @@ internal static class PlanGeometry
             int capacity = Math.Max(0, (int)Math.Floor(length / type.Tread + 1e-6));
             // Runs before the last take as many treads as fit, and the last takes whatever is
             // left.
-            int risers = i == turns - 1 ? remainingRisers : Math.Min(capacity, remainingRisers);
+            int risers = i == runs - 1 ? remainingRisers : Math.Min(capacity, remainingRisers);
             // This message is set even when an earlier run already set a problem, so a short last
             // run wins. Example: 12 treads of 280 need 3360 mm; on a 3000 mm run it asks for 360
             // mm more.
-            if (i == turns - 1 && risers > capacity)
+            if (i == runs - 1 && risers > capacity)
                 layout.Problem = $"Its path is too short: it needs {Math.Ceiling(risers * type.Tread - length)} mm more for {layout.Risers} risers.";
-            else if (layout.Problem == null && i < turns - 1 && risers == capacity && length - capacity * type.Tread > 1)
+            else if (layout.Problem == null && i < runs - 1 && risers == capacity && length - capacity * type.Tread > 1)
                 layout.Problem = $"Its turn {i + 1} comes part-way along a tread; move it {Math.Round(length - capacity * type.Tread)} mm back, or to the next tread.";
             // A run with no treads is a problem; with nothing left to hand out, the top was
             // reached before the last corner.
             if (layout.Problem == null && risers < 1)
-                layout.Problem = i == turns - 1 || remainingRisers == 0
+                layout.Problem = i == runs - 1 || remainingRisers == 0
                     ? "It reaches the top before its last turn; make it shorter or take a turn out."
                     : $"Its run {i + 1} is too short for a tread.";
             // Runs are still recorded after a problem is found, so the layout can show where it
@@ -99,7 +98,7 @@ internal static class PlanGeometry
             // The run's treads plus the step up to the platform are counted, so the next run
             // starts one riser above its last tread.
             z += risers + 1; // the last riser of a run is the platform at its end
-            if (i < turns - 1)
+            if (i < runs - 1)
             {
                 // The platform bridges the corner, from the run's last tread to half the
                 // stair's width past the turn.
