@@ -810,9 +810,9 @@ internal sealed partial class PlanImporter(Document doc, FpPlan plan)
             // Each face is painted separately. A key counts as failed only when no face took the
             // paint.
             var done = 0;
-            foreach (var ref_ in faces)
+            foreach (var reference in faces)
             {
-                if (made.GetGeometryObjectFromReference(ref_) is not Face face) continue;
+                if (made.GetGeometryObjectFromReference(reference) is not Face face) continue;
                 try { _doc.Paint(made.Id, face, material); done++; }
                 catch (Autodesk.Revit.Exceptions.ArgumentException) { }            // Revit refuses some faces
             }
@@ -866,14 +866,14 @@ internal sealed partial class PlanImporter(Document doc, FpPlan plan)
         // lift makes up the difference between the Revit level and the plan level, which LevelFor
         // allows to be up to 1 mm. A point at baseZ then lands exactly at the wall's base offset
         // above the level.
-        XYZ At2(double t, double zMm) => start + dir * (t * Mm) + new XYZ(0, 0, zMm * Mm + lift);
+        XYZ AlongWall(double t, double zMm) => start + dir * (t * Mm) + new XYZ(0, 0, zMm * Mm + lift);
 
         // The profile runs along the base from start to end, then back along the top from end to
         // start, with each top point at least 10 mm above the base. For example, a 4000 mm wall
         // with base 0 and tops (0, 2500) and (4000, 3500) gives (0,0), (4000,0), (4000,3500),
         // (0,2500).
-        var pts = new List<XYZ> { At2(0, baseZ), At2(len, baseZ) };
-        for (int i = top.Count - 1; i >= 0; i--) pts.Add(At2(top[i].Item1, Math.Max(baseZ + 10, top[i].Item2)));
+        var pts = new List<XYZ> { AlongWall(0, baseZ), AlongWall(len, baseZ) };
+        for (int i = top.Count - 1; i >= 0; i--) pts.Add(AlongWall(top[i].Item1, Math.Max(baseZ + 10, top[i].Item2)));
 
         // A wall that rises to nothing makes a zero-length closing side, which Revit won't take.
         var curves = new List<Curve>();
