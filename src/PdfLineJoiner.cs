@@ -608,17 +608,17 @@ internal static class PdfLineJoiner
                 if (last < 0) { first++; continue; }
 
                 // The arc's middle point is the run's middle point moved onto the circle.
-                var end = corners[(first + last) / 2];
-                // total is the middle corner's distance from the centre. Scaling by radius/total
+                var middle = corners[(first + last) / 2];
+                // Scaling by radius over distance, the middle corner's distance from the centre,
                 // slides the corner along its ray onto the circle: a corner 9.9 from a centre of
                 // radius 10 moves out by 0.1.
-                var total = Math.Sqrt((end.x - centre.x) * (end.x - centre.x) + (end.y - centre.y) * (end.y - centre.y));
+                var distance = Math.Sqrt((middle.x - centre.x) * (middle.x - centre.x) + (middle.y - centre.y) * (middle.y - centre.y));
                 arcs.Add(new PdfStroke
                 {
                     X1 = corners[first].x, Y1 = corners[first].y,
                     X2 = corners[last].x, Y2 = corners[last].y,
-                    MidX = centre.x + (end.x - centre.x) * radius / total,
-                    MidY = centre.y + (end.y - centre.y) * radius / total,
+                    MidX = centre.x + (middle.x - centre.x) * radius / distance,
+                    MidY = centre.y + (middle.y - centre.y) * radius / distance,
                     IsArc = true,
                     Width = style.Width
                 });
