@@ -202,9 +202,9 @@ internal sealed class PdfAnnotationFinder
                     inCell.Add(i);
                 }
         }
-        foreach (var roof in Enumerable.Range(0, small.Count).GroupBy(Root))
+        foreach (var cluster in Enumerable.Range(0, small.Count).GroupBy(Root))
         {
-            var members = roof.ToList();
+            var members = cluster.ToList();
             if (members.Count == 1)
             {
                 var single = Describe(small[members[0]].Fill);
@@ -609,11 +609,11 @@ internal sealed class PdfAnnotationFinder
         var seen = new HashSet<double>();
         foreach (var value in values)
         {
-            var paperInches = value / (points / 72);
+            var ratio = value / (points / 72);
             // Every usual scale within two percent of the ratio gets one vote, and
             // no scale gets more than one vote from the same text.
             foreach (var scale in UsualScales)
-                if (Math.Abs(paperInches - scale) <= 0.02 * scale && seen.Add(scale))
+                if (Math.Abs(ratio - scale) <= 0.02 * scale && seen.Add(scale))
                     votes[scale] = votes.TryGetValue(scale, out var n) ? n + 1 : 1;
         }
     }
@@ -668,15 +668,15 @@ internal sealed class PdfAnnotationFinder
 
         // A dimension line broken for its text: one part ends shortly before the
         // text, the other, at the same offset, starts shortly after it.
-        var glyphs = (double)text.Length / 2;
-        var clear = glyphs + 3 * size;
+        var halfLength = text.Length / 2;
+        var clear = halfLength + 3 * size;
         foreach (var line in candidates)
         {
-            if (Math.Abs(line.Off) > 0.8 * size || line.Hi > -0.8 * glyphs || line.Hi < -clear)
+            if (Math.Abs(line.Off) > 0.8 * size || line.Hi > -0.8 * halfLength || line.Hi < -clear)
                 continue;
             foreach (var other in candidates)
             {
-                if (Math.Abs(other.Off - line.Off) > 0.3 || other.Lo < 0.8 * glyphs || other.Lo > clear)
+                if (Math.Abs(other.Off - line.Off) > 0.3 || other.Lo < 0.8 * halfLength || other.Lo > clear)
                     continue;
                 // Among matching pairs, the left part with the smallest offset is kept. The range
                 // runs from its start to the right part's end.
@@ -811,11 +811,11 @@ internal sealed class PdfAnnotationFinder
                 var lateral = (shape.TipX - ox) * nx + (shape.TipY - oy) * ny;
                 var dx = shape.TipX - shape.X;
                 var dy = shape.TipY - shape.Y;
-                var along2 = Math.Sqrt(dx * dx + dy * dy);
+                var tipDistance = Math.Sqrt(dx * dx + dy * dy);
                 // An arrowhead counts when its tip is within 0.4 of the line and its centre-to-tip
                 // direction is within about 25° of the line, pointing either way.
                 if (Math.Abs(lateral) > 0.4 || tAlong < lineFrom - lateralMax || tAlong > lineTo + lateralMax
-                    || along2 < 1e-6 || Math.Abs(dx * ux + dy * uy) < 0.9 * along2)
+                    || tipDistance < 1e-6 || Math.Abs(dx * ux + dy * uy) < 0.9 * tipDistance)
                     continue;
                 var mark = new Mark { At = tAlong, Kind = PdfMark.Arrow };
                 mark.Fills.AddRange(shape.Fills);
@@ -977,7 +977,7 @@ internal sealed class PdfAnnotationFinder
             if (_usedTexts.Contains(text))
                 continue;
             // A text may carry several leaders; each pass takes one, up to four.
-            for (var elbows = 0; elbows < 4; elbows++)
+            for (var leaders = 0; leaders < 4; leaders++)
                 if (!Leader(text)) break;
         }
     }
@@ -1056,7 +1056,7 @@ internal sealed class PdfAnnotationFinder
             // The mark is sought at the far end, facing along the last stroke's direction of
             // travel.
             var mark = MarkAt(nextX, nextY, dx / length, dy / length, size, chain, out var tipX, out var tipY,
-                out var unions, out var shapeUnions);
+                out var markStrokes, out var markFills);
             if (mark != PdfMark.None)
             {
                 // A chain shorter than one text height is too short to be a leader, and an open
@@ -1079,8 +1079,8 @@ internal sealed class PdfAnnotationFinder
                 // Chain, mark strokes and fills are claimed together, so later passes and
                 // TakeOutlines see them as used.
                 _usedStrokes.UnionWith(chain);
-                _usedStrokes.UnionWith(unions);
-                _usedFills.UnionWith(shapeUnions);
+                _usedStrokes.UnionWith(markStrokes);
+                _usedFills.UnionWith(markFills);
                 return true;
             }
 
